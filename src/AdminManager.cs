@@ -1,0 +1,116 @@
+using System.Collections.Generic;
+using System.Web;
+using System.Web.UI.WebControls;
+using System.Web.Hosting;
+using System.Web.Configuration;
+using System.Configuration;
+using System.Configuration.Internal;
+using System.Security.Cryptography;
+using System.DirectoryServices;
+using System.Management;
+using Microsoft.Web.Administration;
+using System.Security.Principal;
+using System.Web.Security;
+using System.Web.UI;
+using System.Data.SqlClient;
+using System.Web.Profile;
+
+namespace FTP2Web
+{
+    public class AdminManager
+    {
+        #region Constructor
+
+        public AdminManager()
+        {
+            configuration = WebConfigurationManager.OpenWebConfiguration("~/");
+
+            System.Configuration.ConfigurationSectionGroup sectionGroup = configuration.SectionGroups["system.web"];
+            authSection = (AuthenticationSection)sectionGroup.Sections["authentication"];
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Gets a particular admin account by name
+        /// </summary>
+        /// <param name="name">The username of the admin account</param>
+        /// <returns>Returns the admin account object for the admin account with the corresponding user name</returns>
+        public AdminAccount GetAdmin(string name)
+        {
+            FormsAuthenticationUser user = authSection.Forms.Credentials.Users[name];
+
+            if (user == null)
+            {
+                return null;
+            }
+            else
+            {
+                string password = authSection.Forms.Credentials.PasswordFormat == FormsAuthPasswordFormat.Clear ? user.Password : null;
+                return new AdminAccount(user.Name, password);
+            }
+        }
+
+        /// <summary>
+        /// Gets the list of registered administrator accounts
+        /// </summary>
+        /// <returns>Returns the list of admin accounts</returns>
+        public List<AdminAccount> GetAdmins()
+        {
+            List<AdminAccount> admins = new List<AdminAccount>();
+
+            foreach (FormsAuthenticationUser user in authSection.Forms.Credentials.Users)
+            {
+                string password = authSection.Forms.Credentials.PasswordFormat == FormsAuthPasswordFormat.Clear ? user.Password : null;
+                admins.Add(new AdminAccount(user.Name, password));
+            }
+
+            return admins;
+        }
+
+        /// <summary>
+        /// Deletes an admin account
+        /// </summary>
+        /// <param name="adminDetails">The object representing the admin account to delete</param>
+        public void DeleteAdmin(AdminAccount adminDetails)
+        {
+            authSection.Forms.Credentials.Users.Remove(adminDetails.Name);
+            configuration.Save();
+        }
+
+        /// <summary>
+        /// Adds a new admin account
+        /// </summary>
+        /// <param name="adminDetails">The properties of the new admin account</param>
+        public void AddAdmin(AdminAccount adminDetails)
+        {
+            string password = FormsAuthentication.HashPasswordForStoringInConfigFile(adminDetails.Password,
+                authSection.Forms.Credentials.PasswordFormat.ToString());
+
+            authSection.Forms.Credentials.Users.Add(new FormsAuthenticationUser(adminDetails.Name, password));
+            
+            configuration.Save();            
+        }
+
+        /// <summary>
+        /// Updates an existing admin account
+        /// </summary>
+        /// <param name="adminDetails">The properties of the existing admin account</param>
+        public void UpdateAdmin(AdminAccount adminDetails)
+        {
+            string password = FormsAuthentication.HashPasswordForStoringInConfigFile(adminDetails.Password,
+                authSection.Forms.Credentials.PasswordFormat.ToString());
+
+            authSection.Forms.Credentials.Users[adminDetails.Name].Password = password;
+                        
+            configuration.Save();
+        }
+
+        #region Data Members
+
+        System.Configuration.Configuration configuration;
+        AuthenticationSection authSection;
+
+        #endregion
+    }
+}
