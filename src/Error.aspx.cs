@@ -17,7 +17,6 @@ using System.Runtime.Serialization.Formatters.Soap;
 using System.IO;
 using System.Data.SqlClient;
 using System.Data.OleDb;
-using System.DirectoryServices.ActiveDirectory;
 using Microsoft.Web.Administration;
 using System.Diagnostics;
 

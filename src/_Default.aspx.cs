@@ -669,7 +669,7 @@ namespace FTP2Web
             if (user == null)
                 return;
 
-            FtpFolderCollection folders = Global.FolderManager.GetFolders(user.Name, user.Groups);
+            List<FtpFolder> folders = Global.FolderManager.GetFolders(user.Name, user.Groups);
 
             foreach (FtpFolder folder in folders)
             {

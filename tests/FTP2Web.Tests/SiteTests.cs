@@ -1,0 +1,140 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace FTP2Web.Tests
+{
+    /// <summary>
+    /// One started site with an FTP user "alice" (password "alice-pwd") for the sign-in tests.
+    /// </summary>
+    public sealed class SignInSite : IDisposable
+    {
+        public readonly Site Site = new Site(s => s.AddRow("accounts.xml", "user", "name", "alice", "password", "alice-pwd"));
+
+        public void Dispose()
+        {
+            Site.Dispose();
+        }
+    }
+
+    public class SiteTests : IClassFixture<SignInSite>
+    {
+        private readonly Site site;
+
+        public SiteTests(SignInSite fixture)
+        {
+            site = fixture.Site;
+        }
+
+        [Fact]
+        public void AdminSignsInToTheAdminPanel()
+        {
+            Page page;
+            site.SignIn("admin", "ftp2web", out page);
+            Assert.EndsWith("/AdminPanel.aspx", page.Url);
+        }
+
+        [Fact]
+        public void FtpUserSignsInToTheUserPanel()
+        {
+            Page page;
+            Browser browser = site.SignIn("alice", "alice-pwd", out page);
+            Assert.EndsWith("/Default.aspx", page.Url);
+            Assert.Contains("alice!", page.Html);
+        }
+
+        [Fact]
+        public void WrongPasswordIsRefused()
+        {
+            Page page;
+            Browser browser = site.SignIn("alice", "wrong", out page);
+            Assert.Contains("Wrong user name or password.", page.Html);
+            Assert.Contains("Login.aspx", browser.Get("Default.aspx").Url);
+        }
+
+        [Fact]
+        public void RegistrationWithAWrongCaptchaTextIsRefused()
+        {
+            Browser browser = site.NewBrowser();
+            Page page = Register(browser, "bob", "11111");
+            Assert.Contains("The text does not match the picture.", page.Html);
+            Assert.DoesNotContain("<name>bob</name>", File.ReadAllText(Path.Combine(site.Root, "App_Data", "accounts.xml")));
+        }
+
+        [Fact]
+        public void RegistrationWithTheCaptchaTextSignsTheNewUserIn()
+        {
+            Page page = null;
+            for (int i = 0; i < 8 && (page == null || !page.Url.EndsWith("/Default.aspx")); i++)
+            {
+                Browser attempt = site.NewBrowser();
+                page = Register(attempt, "carol", Read(attempt.Get("FTP2Web.aspx").Body));
+            }
+            Assert.EndsWith("/Default.aspx", page.Url);
+            Assert.Contains("<name>carol</name>", File.ReadAllText(Path.Combine(site.Root, "App_Data", "accounts.xml")));
+            Assert.True(Directory.Exists(Path.Combine(site.DataStore, "carol")));
+        }
+
+        [Fact]
+        public void CaptchaPageServesAJpegOfTheSessionText()
+        {
+            Browser browser = site.NewBrowser();
+            browser.Get("Login.aspx");
+            Page image = browser.Get("FTP2Web.aspx");
+            Assert.Equal("image/jpeg", image.ContentType);
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, new[] { image.Body[0], image.Body[1] });
+        }
+
+        [Fact]
+        public void ErrorPageShowsAccessDenied()
+        {
+            Page page;
+            Browser browser = site.SignIn("alice", "alice-pwd", out page);
+            Assert.Contains("You have no access to the application.", browser.Get("Error.aspx?cause=denyaccess").Html);
+        }
+
+        [Fact]
+        public void LogoutEndsTheSession()
+        {
+            Page page;
+            Browser browser = site.SignIn("alice", "alice-pwd", out page);
+            browser.Get("Login.aspx");
+            Assert.Equal("image/jpeg", browser.Get("FTP2Web.aspx").ContentType);
+            browser.Get("Logout.aspx");
+            Assert.NotEqual("image/jpeg", browser.Get("FTP2Web.aspx").ContentType);
+        }
+
+        /// <summary>
+        /// Opens the sign-in page and posts the registration form.
+        /// </summary>
+        private static Page Register(Browser browser, string name, string captcha)
+        {
+            return browser.Submit(browser.Get("Login.aspx"), "btnRegister", "txtRegUserName", name,
+                "txtRegPassword", "pwd-" + name, "txtRegPasswordConfirm", "pwd-" + name, "txtCaptcha", captcha);
+        }
+
+        /// <summary>
+        /// Reads the captcha picture as a person would, with tesseract.
+        /// </summary>
+        private static string Read(byte[] jpeg)
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllBytes(file, jpeg);
+            ProcessStartInfo info = new ProcessStartInfo("tesseract", file + " stdout --psm 7 -c tessedit_char_whitelist=ABCDEFGHJKLMNPQRSTUVWXYZ23456789")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            using (Process process = Process.Start(info))
+            {
+                string text = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                File.Delete(file);
+                return Regex.Replace(text, @"\s", "");
+            }
+        }
+    }
+}
