@@ -197,18 +197,23 @@ namespace FTP2Web.Tests
     public sealed class Browser
     {
         private readonly HttpClient client;
+        private readonly HttpClient staying;
         private readonly string baseUrl;
 
         public Browser(string baseUrl)
         {
             this.baseUrl = baseUrl;
-            client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() });
-            client.Timeout = TimeSpan.FromMinutes(3);
+            CookieContainer cookies = new CookieContainer();
+            client = new HttpClient(new HttpClientHandler { CookieContainer = cookies }) { Timeout = TimeSpan.FromMinutes(3) };
+            staying = new HttpClient(new HttpClientHandler { CookieContainer = cookies, AllowAutoRedirect = false });
         }
 
-        public Page Get(string url)
+        /// <summary>
+        /// Opens a page, following redirects unless told not to.
+        /// </summary>
+        public Page Get(string url, bool follow = true)
         {
-            return Send(new HttpRequestMessage(HttpMethod.Get, new Uri(new Uri(baseUrl), url)));
+            return Send(new HttpRequestMessage(HttpMethod.Get, new Uri(new Uri(baseUrl), url)), follow ? client : staying);
         }
 
         /// <summary>
@@ -239,7 +244,7 @@ namespace FTP2Web.Tests
             string action = Page.Attr(form.Value, "action") ?? page.Url;
             HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, new Uri(new Uri(page.Url), action));
             request.Content = new FormUrlEncodedContent(fields);
-            return Send(request);
+            return Send(request, client);
         }
 
         /// <summary>
@@ -251,7 +256,7 @@ namespace FTP2Web.Tests
             return Submit(page, null, all.ToArray());
         }
 
-        private Page Send(HttpRequestMessage request)
+        private static Page Send(HttpRequestMessage request, HttpClient client)
         {
             using (HttpResponseMessage response = client.SendAsync(request).Result)
             {

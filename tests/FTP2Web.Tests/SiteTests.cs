@@ -58,7 +58,7 @@ namespace FTP2Web.Tests
         public void RegistrationWithAWrongCaptchaTextIsRefused()
         {
             Browser browser = site.NewBrowser();
-            Page page = Register(browser, "bob", "11111");
+            Page page = Register(browser, browser.Get("Login.aspx"), "bob", "11111");
             Assert.Contains("The text does not match the picture.", page.Html);
             Assert.DoesNotContain("<name>bob</name>", File.ReadAllText(Path.Combine(site.Root, "App_Data", "accounts.xml")));
         }
@@ -67,10 +67,11 @@ namespace FTP2Web.Tests
         public void RegistrationWithTheCaptchaTextSignsTheNewUserIn()
         {
             Page page = null;
-            for (int i = 0; i < 8 && (page == null || !page.Url.EndsWith("/Default.aspx")); i++)
+            for (int i = 0; i < 15 && (page == null || !page.Url.EndsWith("/Default.aspx")); i++)
             {
                 Browser attempt = site.NewBrowser();
-                page = Register(attempt, "carol", Read(attempt.Get("FTP2Web.aspx").Body));
+                Page form = attempt.Get("Login.aspx");
+                page = Register(attempt, form, "carol", Read(attempt.Get("FTP2Web.aspx").Body));
             }
             Assert.EndsWith("/Default.aspx", page.Url);
             Assert.Contains("<name>carol</name>", File.ReadAllText(Path.Combine(site.Root, "App_Data", "accounts.xml")));
@@ -102,37 +103,38 @@ namespace FTP2Web.Tests
             Browser browser = site.SignIn("alice", "alice-pwd", out page);
             browser.Get("Login.aspx");
             Assert.Equal("image/jpeg", browser.Get("FTP2Web.aspx").ContentType);
-            browser.Get("Logout.aspx");
+            browser.Get("Logout.aspx", false);
             Assert.NotEqual("image/jpeg", browser.Get("FTP2Web.aspx").ContentType);
         }
 
         /// <summary>
-        /// Opens the sign-in page and posts the registration form.
+        /// Posts the registration form of the sign-in page.
         /// </summary>
-        private static Page Register(Browser browser, string name, string captcha)
+        private static Page Register(Browser browser, Page form, string name, string captcha)
         {
-            return browser.Submit(browser.Get("Login.aspx"), "btnRegister", "txtRegUserName", name,
+            return browser.Submit(form, "btnRegister", "txtRegUserName", name,
                 "txtRegPassword", "pwd-" + name, "txtRegPasswordConfirm", "pwd-" + name, "txtCaptcha", captcha);
         }
 
         /// <summary>
-        /// Reads the captcha picture as a person would, with tesseract.
+        /// Reads the captcha picture as a person would: cleaned up by ImageMagick, read by tesseract.
         /// </summary>
         private static string Read(byte[] jpeg)
         {
-            string file = Path.GetTempFileName();
-            File.WriteAllBytes(file, jpeg);
-            ProcessStartInfo info = new ProcessStartInfo("tesseract", file + " stdout --psm 7 -c tessedit_char_whitelist=ABCDEFGHJKLMNPQRSTUVWXYZ23456789")
+            ProcessStartInfo info = new ProcessStartInfo("bash", "-c \"convert jpg:- -colorspace gray -resize 300% -blur 0x3 " +
+                "-threshold 75% png:- | tesseract stdin stdout --psm 7 -c tessedit_char_whitelist=ABCDEFGHJKLMNPQRSTUVWXYZ23456789\"")
             {
                 UseShellExecute = false,
+                RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
             using (Process process = Process.Start(info))
             {
+                process.StandardInput.BaseStream.Write(jpeg, 0, jpeg.Length);
+                process.StandardInput.Close();
                 string text = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                File.Delete(file);
                 return Regex.Replace(text, @"\s", "");
             }
         }

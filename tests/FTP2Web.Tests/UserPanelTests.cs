@@ -1,0 +1,240 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Xml.Linq;
+using Xunit;
+
+namespace FTP2Web.Tests
+{
+    /// <summary>
+    /// A started site with user "ann" of group "team" (its folder "teamdocs" by bob), ann's per-user folder "home"
+    /// made by the admin, zed's folder "zedfiles" and a user "gone".
+    /// </summary>
+    public sealed class UserPanelSite : IDisposable
+    {
+        public readonly Site Site = new Site(s =>
+        {
+            s.AddRow("accounts.xml", "group", "name", "team");
+            s.AddRow("accounts.xml", "user", "name", "ann", "password", "ann-pwd");
+            s.AddRow("accounts.xml", "user", "name", "gone", "password", "gone-pwd");
+            s.AddRow("accounts.xml", "membership", "userId", 1, "groupId", 1);
+            s.AddRow("folders.xml", "folder", "name", "teamdocs", "ownerName", "team", "creatorName", "bob", "location", "");
+            s.AddRow("folders.xml", "folder", "name", "zedfiles", "ownerName", "zed", "creatorName", "zed", "location", "");
+            s.AddRow("folders.xml", "folder", "name", "home", "ownerName", "ann", "creatorName", "admin",
+                "location", Path.Combine(s.DataStore, "%username%"));
+        });
+
+        public void Dispose()
+        {
+            Site.Dispose();
+        }
+    }
+
+    public class UserPanelTests : IClassFixture<UserPanelSite>
+    {
+        private readonly Site site;
+
+        public UserPanelTests(UserPanelSite fixture)
+        {
+            site = fixture.Site;
+        }
+
+        [Fact]
+        public void UserSeesItsOwnAndItsGroupsFoldersWithFtpLinks()
+        {
+            Browser browser;
+            Page page = SignIn(out browser);
+            Assert.Contains("<td>teamdocs</td>", page.Html);
+            Assert.Contains("<td>home</td>", page.Html);
+            Assert.DoesNotContain("zedfiles", page.Html);
+            Assert.Contains("href=\"ftp://127.0.0.1/team/teamdocs/\"", page.Html);
+        }
+
+        [Fact]
+        public void AddingAGroupFolderMakesItsDataFolderAndFtpDirectory()
+        {
+            Browser browser;
+            Page page = NewFolder(out browser);
+            browser.Submit(page, "btnAddUpdateFolder", "txtNewFolderName", "Reports", "ddlAvailableOwners", "team",
+                "cbAllowWrite", null, "cbConcealFtpName", "on");
+            string path = Path.Combine(site.DataStore, "team", "Reports");
+            Assert.True(Directory.Exists(path));
+            XElement vdir = Vdir("team").Elements("entry").Single(e => Prop(e, "Path") == path);
+            Guid.Parse((string)vdir.Attribute("name"));
+            Assert.Equal("1", Prop(vdir, "AccessFlags"));
+            Assert.Contains("127.0.0.1, 255.255.255.255", Prop(vdir, "IPSecurity"));
+
+            page = browser.Submit(browser.PostBack(page, "lbNewFolder", ""), "btnAddUpdateFolder", "txtNewFolderName", "REPORTS");
+            Assert.Contains("A folder with this name exists.", page.Html);
+        }
+
+        [Fact]
+        public void UserEditsAndDeletesOnlyFoldersItCreated()
+        {
+            Browser browser;
+            Page page = NewFolder(out browser);
+            page = browser.Submit(page, "btnAddUpdateFolder", "txtNewFolderName", "Draft");
+            page = browser.Submit(page, Regex.Match(Row(page, "Draft"), "name=\"([^\"]*ctl01)\"").Groups[1].Value + ".x");
+            page = browser.Submit(page, "btnAddUpdateFolder", "txtNewFolderName", "Final");
+            Assert.False(Directory.Exists(Path.Combine(site.DataStore, "ann", "Draft")));
+            Assert.True(Directory.Exists(Path.Combine(site.DataStore, "ann", "Final")));
+            Assert.Null(Vdir("ann", "Draft"));
+            Assert.Equal(Path.Combine(site.DataStore, "ann", "Final"), Prop(Vdir("ann", "Final"), "Path"));
+
+            foreach (string other in new[] { "teamdocs", "home" })
+            {
+                Assert.Contains("deletedisabled.gif", Row(page, other));
+                Assert.Contains("foldereditdisabled.gif", Row(page, other));
+                Assert.DoesNotContain("Delete$", Row(page, other));
+            }
+            page = browser.PostBack(page, "gvFolders", Regex.Match(Row(page, "Final"), @"Delete\$\d+").Value);
+            Assert.DoesNotContain("Final", page.Html);
+            Assert.False(Directory.Exists(Path.Combine(site.DataStore, "ann", "Final")));
+            Assert.Null(Vdir("ann", "Final"));
+        }
+
+        [Fact]
+        public void BrowseShowsTheFolderAsTreeAndFileList()
+        {
+            string folder = Path.Combine(site.DataStore, "team", "teamdocs");
+            Directory.CreateDirectory(Path.Combine(folder, "sub"));
+            File.WriteAllText(Path.Combine(folder, "sub", "inner.txt"), "1");
+            File.WriteAllText(Path.Combine(folder, "top.txt"), "1");
+            Browser browser;
+            Page page = SignIn(out browser);
+            page = browser.Submit(page, Regex.Match(Row(page, "teamdocs"), "name=\"([^\"]*ibtnBrowseFolder)\"").Groups[1].Value + ".x");
+            Assert.Matches("tvFileList[^>]*>teamdocs</a>", page.Html);
+            Assert.Matches("tvFileList[^>]*>sub</a>", page.Html);
+            Assert.Contains("top.txt", page.Html);
+
+            page = browser.PostBack(page, "gvFileList", Regex.Match(Row(page, "sub"), @"Select\$\d+").Value);
+            Assert.Contains("inner.txt", page.Html);
+            Assert.DoesNotContain("top.txt", page.Html);
+            page = browser.Submit(page, Regex.Match(Row(page, "[..]"), "name=\"([^\"]*imgIcon)\"").Groups[1].Value + ".x");
+            Assert.Contains("top.txt", page.Html);
+
+            File.WriteAllText(Path.Combine(folder, "new.txt"), "1");
+            page = browser.Submit(page, "ibtnRefreshFileBrowser.x");
+            Assert.Contains("new.txt", page.Html);
+            page = browser.PostBack(page, "lbClose", "");
+            Assert.DoesNotContain("gvFileList", page.Html);
+        }
+
+        [Fact]
+        public void WithoutAllowCreateFoldersThereIsNoNewFolderLink()
+        {
+            Assert.DoesNotContain("lbNewFolder", With("allowCreateFolders", "False", "True", p => !p.Html.Contains("lbNewFolder")).Html);
+        }
+
+        [Fact]
+        public void WithoutTheFolderBrowserTheBrowseColumnIsHidden()
+        {
+            Assert.DoesNotContain("ibtnBrowseFolder", With("enableFolderBrowser", "False", "True", p => !p.Html.Contains("ibtnBrowseFolder")).Html);
+        }
+
+        [Fact]
+        public void DemoModeShowsItsMessage()
+        {
+            Assert.Contains("This is a demo version", With("demoMode", "True", "False", p => p.Html.Contains("This is a demo version")).Html);
+        }
+
+        [Fact]
+        public void AnErrorOnFirstLoadShowsOnTheErrorPageAndIsLogged()
+        {
+            Page page = With("ftpStoreRoot", "IIS://localhost/MSFTPSVC/7/Root", "IIS://localhost/MSFTPSVC/1/Root",
+                p => p.Url.Contains("Error.aspx"));
+            Assert.EndsWith("/Error.aspx", page.Url);
+            Assert.Contains("MSFTPSVC/7/Root does not exist", page.Html);
+            Assert.Contains("MSFTPSVC/7/Root does not exist", File.ReadAllText(Path.Combine(site.Root, "exceptions.xml")));
+        }
+
+        [Fact]
+        public void SignedInUserWhoseAccountIsGoneIsDenied()
+        {
+            Page page;
+            Browser browser = site.SignIn("gone", "gone-pwd", out page);
+            Assert.EndsWith("/Default.aspx", page.Url);
+            string accounts = Path.Combine(site.Root, "App_Data", "accounts.xml");
+            DataSet data = new DataSet();
+            data.ReadXml(accounts, XmlReadMode.ReadSchema);
+            data.Tables["user"].Select("name = 'gone'")[0].Delete();
+            data.WriteXml(accounts, XmlWriteMode.WriteSchema);
+            site.SetSetting("demoMode", "False");
+            page = Until(() => browser.Get("Default.aspx"), p => p.Url.Contains("Error.aspx"));
+            Assert.EndsWith("/Error.aspx?cause=denyaccess", page.Url);
+            Assert.Contains("You have no access to the application.", page.Html);
+        }
+
+        private Page SignIn(out Browser browser)
+        {
+            Page page;
+            browser = site.SignIn("ann", "ann-pwd", out page);
+            return page;
+        }
+
+        private Page NewFolder(out Browser browser)
+        {
+            Page page = SignIn(out browser);
+            return browser.PostBack(page, "lbNewFolder", "");
+        }
+
+        /// <summary>
+        /// Sets a setting (the site restarts), returns ann's first page once shows holds (or after a minute), restores it.
+        /// </summary>
+        private Page With(string key, string value, string restore, Func<Page, bool> shows)
+        {
+            Browser browser;
+            site.SetSetting(key, value);
+            try
+            {
+                return Until(() => SignIn(out browser), shows);
+            }
+            finally
+            {
+                site.SetSetting(key, restore);
+                Until(() => SignIn(out browser), p => !shows(p));
+            }
+        }
+
+        private static Page Until(Func<Page> get, Func<Page, bool> done)
+        {
+            Page page = get();
+            for (int i = 0; i < 60 && !done(page); i++)
+            {
+                Thread.Sleep(1000);
+                page = get();
+            }
+            return page;
+        }
+
+        /// <summary>
+        /// The grid row (tr) with a cell of the given text.
+        /// </summary>
+        private static string Row(Page page, string cell)
+        {
+            return Regex.Match(page.Html, "<tr[^>]*>((?!</tr>).)*<td[^>]*>" + Regex.Escape(cell) + "</td>((?!</tr>).)*</tr>", RegexOptions.Singleline).Value;
+        }
+
+        /// <summary>
+        /// An entry below the IIS 6 FTP root of the ADSI stand-in's file, or null.
+        /// </summary>
+        private XElement Vdir(params string[] names)
+        {
+            XElement e = XElement.Load(Path.Combine(site.Run, "adsi.xml"));
+            foreach (string name in new[] { "IIS:", "localhost", "MSFTPSVC", "1", "Root" }.Concat(names))
+            {
+                e = e == null ? null : e.Elements("entry").FirstOrDefault(c => (string)c.Attribute("name") == name);
+            }
+            return e;
+        }
+
+        private static string Prop(XElement entry, string name)
+        {
+            XElement p = entry.Elements("property").FirstOrDefault(e => (string)e.Attribute("name") == name);
+            return p == null ? null : (string)p;
+        }
+    }
+}
