@@ -75,7 +75,7 @@ namespace FTP2Web
         public void DeleteAdmin(AdminAccount adminDetails)
         {
             authSection.Forms.Credentials.Users.Remove(adminDetails.Name);
-            configuration.Save();
+            Global.SaveConfiguration(configuration);
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace FTP2Web
 
             authSection.Forms.Credentials.Users.Add(new FormsAuthenticationUser(adminDetails.Name, password));
             
-            configuration.Save();            
+            Global.SaveConfiguration(configuration);            
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace FTP2Web
 
             authSection.Forms.Credentials.Users[adminDetails.Name].Password = password;
                         
-            configuration.Save();
+            Global.SaveConfiguration(configuration);
         }
 
         #region Data Members

@@ -50,7 +50,6 @@
         <asp:Image ID="imgNewAdmin" runat="server" ImageUrl="~/Images/add.gif" AlternateText="New administrator" />
         <asp:LinkButton ID="lbNewAdmin" runat="server" Text="New administrator" OnClick="lbNewAdmin_Click" CausesValidation="false" />
     </asp:Panel>
-    <asp:UpdateProgress ID="uprgAdmins" runat="server" AssociatedUpdatePanelID="upAdmins"><ProgressTemplate>Please wait...</ProgressTemplate></asp:UpdateProgress>
     <asp:Panel ID="pnAddAdmin" runat="server" Visible="false" DefaultButton="btnAddUpdateAdmin">
         <table>
             <tr><td>Name:</td><td><asp:TextBox ID="txtNewAdminName" runat="server" EnableViewState="false" />
@@ -77,6 +76,7 @@
     </asp:Panel>
     </div>
 </ContentTemplate></asp:UpdatePanel>
+<asp:UpdateProgress ID="uprgAdmins" runat="server" AssociatedUpdatePanelID="upAdmins"><ProgressTemplate>Please wait...</ProgressTemplate></asp:UpdateProgress>
 
 <asp:UpdatePanel ID="upGroups" runat="server" UpdateMode="Conditional"><ContentTemplate>
     <asp:ObjectDataSource ID="odsGroups" runat="server" TypeName="FTP2Web.AccountManager" DataObjectTypeName="FTP2Web.GroupAccount"
@@ -102,7 +102,6 @@
         <asp:Image ID="imgNewGroup" runat="server" ImageUrl="~/Images/add.gif" AlternateText="New group" />
         <asp:LinkButton ID="lbNewGroup" runat="server" Text="New group" OnClick="lbNewGroup_Click" CausesValidation="false" />
     </asp:Panel>
-    <asp:UpdateProgress ID="uprgGroups" runat="server" AssociatedUpdatePanelID="upGroups"><ProgressTemplate>Please wait...</ProgressTemplate></asp:UpdateProgress>
     <asp:Panel ID="pnAddGroup" runat="server" Visible="false" DefaultButton="btnAddUpdateGroup">
         <table>
             <tr><td>Name:</td><td><asp:TextBox ID="txtNewGroupName" runat="server" />
@@ -123,6 +122,7 @@
     </asp:Panel>
     </div>
 </ContentTemplate></asp:UpdatePanel>
+<asp:UpdateProgress ID="uprgGroups" runat="server" AssociatedUpdatePanelID="upGroups"><ProgressTemplate>Please wait...</ProgressTemplate></asp:UpdateProgress>
 
 <asp:UpdatePanel ID="upUsers" runat="server" UpdateMode="Conditional"><ContentTemplate>
     <asp:ObjectDataSource ID="odsUsers" runat="server" TypeName="FTP2Web.AccountManager" DataObjectTypeName="FTP2Web.UserAccount"
@@ -152,7 +152,6 @@
         <asp:Image ID="imgNewUser" runat="server" ImageUrl="~/Images/add.gif" AlternateText="New user" />
         <asp:LinkButton ID="lbNewUser" runat="server" Text="New user" OnClick="lbNewUser_Click" CausesValidation="false" />
     </asp:Panel>
-    <asp:UpdateProgress ID="uprgUsers" runat="server" AssociatedUpdatePanelID="upUsers"><ProgressTemplate>Please wait...</ProgressTemplate></asp:UpdateProgress>
     <asp:Panel ID="pnAddUser" runat="server" Visible="false" DefaultButton="btnAddUpdateUser">
         <table>
             <tr><td>Name:</td><td><asp:TextBox ID="txtNewUserName" runat="server" />
@@ -182,6 +181,7 @@
     </asp:Panel>
     </div>
 </ContentTemplate></asp:UpdatePanel>
+<asp:UpdateProgress ID="uprgUsers" runat="server" AssociatedUpdatePanelID="upUsers"><ProgressTemplate>Please wait...</ProgressTemplate></asp:UpdateProgress>
 </asp:Panel>
 
 <asp:Panel ID="pnFoldersView" runat="server">
@@ -208,7 +208,6 @@
         <asp:Image ID="imgNewFolder" runat="server" ImageUrl="~/Images/newfolder.gif" AlternateText="New folder" />
         <asp:LinkButton ID="lbNewFolder" runat="server" Text="New folder" OnClick="lbNewFolder_Click" CausesValidation="false" />
     </asp:Panel>
-    <asp:UpdateProgress ID="uprgFolders" runat="server" AssociatedUpdatePanelID="upFolders"><ProgressTemplate>Please wait...</ProgressTemplate></asp:UpdateProgress>
     <asp:Panel ID="pnAddFolder" runat="server" Visible="false" DefaultButton="btnAddUpdateFolder">
         <table>
             <tr><td>Name:</td><td><asp:TextBox ID="txtNewFolderName" runat="server" />
@@ -241,6 +240,7 @@
     </asp:Panel>
     </div>
 </ContentTemplate></asp:UpdatePanel>
+<asp:UpdateProgress ID="uprgFolders" runat="server" AssociatedUpdatePanelID="upFolders"><ProgressTemplate>Please wait...</ProgressTemplate></asp:UpdateProgress>
 </asp:Panel>
 
 <asp:Panel ID="pnSettingsView" runat="server">
@@ -305,12 +305,12 @@
     </div>
     <asp:ValidationSummary ID="vsSettings" runat="server" ValidationGroup="Settings" CssClass="error" />
     <asp:Button ID="btnSaveSettings" runat="server" Text="Save" ValidationGroup="Settings" OnClick="btnSaveSettings_Click" />
-    <asp:UpdateProgress ID="uprgSettings" runat="server" AssociatedUpdatePanelID="upSettings"><ProgressTemplate>Please wait...</ProgressTemplate></asp:UpdateProgress>
     <asp:Panel ID="pnSuccessMessage" runat="server" Visible="false" EnableViewState="false">
         <asp:Image ID="imgSuccessMessage" runat="server" ImageUrl="~/Images/success.gif" />
         <asp:Label ID="lblSuccessMessage" runat="server" Text="The settings are saved." />
     </asp:Panel>
 </ContentTemplate></asp:UpdatePanel>
+<asp:UpdateProgress ID="uprgSettings" runat="server" AssociatedUpdatePanelID="upSettings"><ProgressTemplate>Please wait...</ProgressTemplate></asp:UpdateProgress>
 </asp:Panel>
 
 <asp:Panel ID="pnLicenseView" runat="server">
@@ -327,12 +327,12 @@
     <asp:Panel ID="pnEnterKey" runat="server" DefaultButton="btnRegister">
         License key: <asp:TextBox ID="txtLicenseKey" runat="server" Columns="60" />
         <asp:Button ID="btnRegister" runat="server" Text="Register" ValidationGroup="Register" OnClick="btnRegister_Click" />
-        <asp:UpdateProgress ID="uprgLicense" runat="server" AssociatedUpdatePanelID="upLicense"><ProgressTemplate>Please wait...</ProgressTemplate></asp:UpdateProgress>
         <asp:CustomValidator ID="cvRegister" runat="server" ValidationGroup="Register" OnServerValidate="cvRegister_ServerValidate"
             Display="Dynamic" CssClass="error" ErrorMessage="The license key is not valid." />
     </asp:Panel>
     </div>
 </ContentTemplate></asp:UpdatePanel>
+<asp:UpdateProgress ID="uprgLicense" runat="server" AssociatedUpdatePanelID="upLicense"><ProgressTemplate>Please wait...</ProgressTemplate></asp:UpdateProgress>
 </asp:Panel>
 </form>
 </body>

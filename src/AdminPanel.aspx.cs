@@ -1390,7 +1390,7 @@ namespace FTP2Web
             wfsConfig.AppSettings.Settings["allowCreateFolders"].Value = cbAllowCreateFolders.Checked.ToString();
             wfsConfig.AppSettings.Settings["deleteFtpDirectories"].Value = cbDeleteFtpDirectories.Checked.ToString();
             wfsConfig.AppSettings.Settings["deleteFilesystemDirectories"].Value = cbDeleteFilesystemDirectories.Checked.ToString();
-            wfsConfig.Save();
+            Global.SaveConfiguration(wfsConfig);
 
             // reset white background
             txtDirectoryRoot.BackColor = txtFtpRoot.BackColor = txtFilesystemRoot.BackColor = txtOperationAccountName.BackColor =

@@ -11,7 +11,7 @@
         <asp:ScriptManager ID="scriptManager" runat="server" OnAsyncPostBackError="scriptManager_AsyncPostBackError" />
         <div class="header">
             <asp:Image ID="imgWelcome" runat="server" ImageUrl="~/Images/welcome.gif" />
-            <asp:Label ID="lblWelcome" runat="server" Text="Welcome, " />
+            <asp:Label ID="lblWelcome" runat="server" Text="Welcome, " EnableViewState="false" />
             <asp:Image ID="imgAdminPanel" runat="server" ImageUrl="~/Images/userpanel.gif" />
             <asp:Label ID="lblPanelCaption" runat="server" Text="User panel" />
             <asp:LinkButton ID="lbSwitchPanel" runat="server" Text="Admin panel" OnClick="lbSwitchPanel_Click" CausesValidation="false" />
@@ -87,7 +87,7 @@
                     <table>
                         <tr>
                             <td valign="top"><asp:Panel ID="pnTree" runat="server">
-                                <asp:TreeView ID="tvFileList" runat="server"
+                                <asp:TreeView ID="tvFileList" runat="server" EnableClientScript="false"
                                     OnTreeNodePopulate="tvFileList_TreeNodePopulate" OnSelectedNodeChanged="tvFileList_SelectedNodeChanged">
                                     <SelectedNodeStyle Font-Bold="true" />
                                 </asp:TreeView>

@@ -510,9 +510,20 @@ namespace FTP2Web
                     configuration.AppSettings.Settings["licenseKey"].Value =
                         EncryptToHexString(value);
 
-                    configuration.Save();
+                    SaveConfiguration(configuration);
                 }
             }
+        }
+
+        /// <summary>
+        /// Saves a web.config opened by the application whole (Mono drops the sections that another open copy
+        /// has read), then restarts the application so that the saved settings take effect, as IIS does
+        /// </summary>
+        /// <param name="config">The opened web.config</param>
+        public static void SaveConfiguration(System.Configuration.Configuration config)
+        {
+            config.Save(ConfigurationSaveMode.Full);
+            ThreadPool.QueueUserWorkItem(delegate { Thread.Sleep(1000); HttpRuntime.UnloadAppDomain(); });
         }
 
         /// <summary>

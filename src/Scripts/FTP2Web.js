@@ -77,7 +77,7 @@ function setPanelsWidth() {
         var divs = view.getElementsByTagName('div');
         for (var j = 0; j < divs.length; j++)
             if (divs[j].className == 'panel') { divs[j].style.minWidth = ''; panels.push(divs[j]); width = Math.max(width, divs[j].scrollWidth); }
-        for (var k = 0; k < panels.length; k++) panels[k].style.minWidth = (width - 18) + 'px';
+        for (var k = 0; k < panels.length; k++) panels[k].style.minWidth = (width - 16) + 'px';
     }
 }
 

@@ -91,7 +91,7 @@ namespace FTP2Web.Tests
                 Assert.DoesNotContain("Delete$", Row(page, other));
             }
             page = browser.PostBack(page, "gvFolders", Regex.Match(Row(page, "Final"), @"Delete\$\d+").Value);
-            Assert.DoesNotContain("Final", page.Html);
+            Assert.Equal("", Row(page, "Final"));
             Assert.False(Directory.Exists(Path.Combine(site.DataStore, "ann", "Final")));
             Assert.Null(Vdir("ann", "Final"));
         }
@@ -162,7 +162,7 @@ namespace FTP2Web.Tests
             data.ReadXml(accounts, XmlReadMode.ReadSchema);
             data.Tables["user"].Select("name = 'gone'")[0].Delete();
             data.WriteXml(accounts, XmlWriteMode.WriteSchema);
-            site.SetSetting("demoMode", "False");
+            Restart("demoMode", "False");
             page = Until(() => browser.Get("Default.aspx"), p => p.Url.Contains("Error.aspx"));
             Assert.EndsWith("/Error.aspx?cause=denyaccess", page.Url);
             Assert.Contains("You have no access to the application.", page.Html);
@@ -187,16 +187,25 @@ namespace FTP2Web.Tests
         private Page With(string key, string value, string restore, Func<Page, bool> shows)
         {
             Browser browser;
-            site.SetSetting(key, value);
+            Restart(key, value);
             try
             {
                 return Until(() => SignIn(out browser), shows);
             }
             finally
             {
-                site.SetSetting(key, restore);
+                Restart(key, restore);
                 Until(() => SignIn(out browser), p => !shows(p));
             }
+        }
+
+        /// <summary>
+        /// Writes a setting and gives the site time to unload (Mono's FastCGI server hangs a request sent meanwhile).
+        /// </summary>
+        private void Restart(string key, string value)
+        {
+            site.SetSetting(key, value);
+            Thread.Sleep(2500);
         }
 
         private static Page Until(Func<Page> get, Func<Page, bool> done)

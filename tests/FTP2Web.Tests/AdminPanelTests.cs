@@ -1,0 +1,418 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Xml.Linq;
+using Xunit;
+
+namespace FTP2Web.Tests
+{
+    /// <summary>
+    /// A started site with the user "ann" (password "ann-pwd"), the group "team", and the demo accounts "TestUser1"
+    /// and "Group1" with TestUser1's folder "DemoDocs".
+    /// </summary>
+    public sealed class AdminPanelSite : IDisposable
+    {
+        public readonly Site Site = new Site(s =>
+        {
+            s.AddRow("accounts.xml", "user", "name", "ann", "password", "ann-pwd");
+            s.AddRow("accounts.xml", "user", "name", "TestUser1", "password", "demo-pwd");
+            s.AddRow("accounts.xml", "group", "name", "team");
+            s.AddRow("accounts.xml", "group", "name", "Group1");
+            s.AddRow("folders.xml", "folder", "name", "DemoDocs", "ownerName", "TestUser1", "creatorName", "admin", "location", "");
+        });
+
+        public void Dispose()
+        {
+            Site.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// A started site of its own for the jobs that rewrite web.config through the admin panel.
+    /// </summary>
+    public sealed class ConfigSite : IDisposable
+    {
+        public readonly Site Site = new Site();
+
+        public void Dispose()
+        {
+            Site.Dispose();
+        }
+    }
+
+    public class AdminPanelTests : IClassFixture<AdminPanelSite>
+    {
+        private readonly Site site;
+
+        public AdminPanelTests(AdminPanelSite fixture)
+        {
+            site = fixture.Site;
+        }
+
+        [Fact]
+        public void GroupIsAddedWithMembersAndEdited()
+        {
+            Browser b;
+            Page page = Open(out b);
+            page = b.PostBack(page, "lbNewGroup", "");
+            page = b.Submit(page, "btnAddUpdateGroup", "txtNewGroupName", "crew",
+                "txtNewGroupDescription", "Crew", Box(page, "cblAvailableUsers", "ann"), "ann");
+            Assert.Contains("<td>ann</td>", Row(page, "gvGroups", "crew"));
+            Assert.True(Directory.Exists(Path.Combine(site.DataStore, "crew")));
+
+            page = b.PostBack(page, Target(page, "gvGroups", "crew", "lbSelect"), "");
+            page = b.Submit(page, "btnAddUpdateGroup", "txtNewGroupDescription", "Crew 2", Box(page, "cblAvailableUsers", "ann"), null,
+                Box(page, "cblAvailableUsers", "TestUser1"), "TestUser1");
+            Assert.Matches("<td>TestUser1</td><td[^>]*>Crew 2</td>", Row(page, "gvGroups", "crew"));
+        }
+
+        [Fact]
+        public void RenamedGroupTakesItsFoldersAlongAndDeletedGroupCleansThemUp()
+        {
+            Browser b;
+            Page page = AddFolder(out b, "dev", "Src");
+            page = b.PostBack(page, Target(page, "gvGroups", "dev", "lbSelect"), "");
+            page = b.Submit(page, "btnAddUpdateGroup", "txtNewGroupName", "devs");
+            Assert.Contains("<td>devs</td>", Row(page, "gvFolders", "Src"));
+            Assert.Null(Vdir("dev"));
+            Assert.Equal(Path.Combine(site.DataStore, "devs", "Src"), Prop(Vdir("devs", "Src"), "Path"));
+            Assert.True(Directory.Exists(Path.Combine(site.DataStore, "devs", "Src")));
+            Assert.False(Directory.Exists(Path.Combine(site.DataStore, "dev")));
+
+            page = b.PostBack(page, Target(page, "gvGroups", "devs", "lbDelete"), "");
+            Assert.Equal("", Row(page, "gvGroups", "devs"));
+            Assert.Equal("", Row(page, "gvFolders", "Src"));
+            Assert.Null(Vdir("devs"));
+            Assert.False(Directory.Exists(Path.Combine(site.DataStore, "devs")));
+        }
+
+        [Fact]
+        public void RenamedGroupTakesItsIis7VirtualDirectoriesAlong()
+        {
+            With("ftpStoreRoot", "IIS://localhost/W3SVC/1/Root", "IIS://localhost/MSFTPSVC/1/Root", p => p.Html.Contains("W3SVC/1/Root"), () =>
+            {
+                Browser b;
+                Page page = AddFolder(out b, "ops", "Logs");
+                string config = File.ReadAllText(Path.Combine(site.Run, "applicationHost.config"));
+                Assert.Contains("path=\"/ops/Logs\"", config);
+                Assert.Contains("<location path=\"Default Web Site/ops/Logs\">", config);
+
+                page = b.PostBack(page, Target(page, "gvGroups", "ops", "lbSelect"), "");
+                b.Submit(page, "btnAddUpdateGroup", "txtNewGroupName", "sre");
+                config = File.ReadAllText(Path.Combine(site.Run, "applicationHost.config"));
+                Assert.Contains("<virtualDirectory path=\"/sre\" physicalPath=\"" + Path.Combine(site.DataStore, "sre") + "\"", config);
+                Assert.Contains("<virtualDirectory path=\"/sre/Logs\" physicalPath=\"" + Path.Combine(site.DataStore, "sre", "Logs") + "\"", config);
+                Assert.Contains("<location path=\"Default Web Site/sre/Logs\">", config);
+                Assert.DoesNotContain("/ops", config);
+            });
+        }
+
+        [Fact]
+        public void UserIsAddedEditedAndDeletedWithItsFolders()
+        {
+            Browser b;
+            Page page = Open(out b);
+            page = b.PostBack(page, "lbNewUser", "");
+            page = b.Submit(page, "btnAddUpdateUser", "txtNewUserName", "carl", "txtNewUserPassword", "carl-pwd",
+                "txtNewUserPasswordConfirm", "carl-pwd", Box(page, "cblAvailableGroups", "team"), "team");
+            Assert.Contains("<td>team</td>", Row(page, "gvUsers", "carl"));
+            Assert.True(Directory.Exists(Path.Combine(site.DataStore, "carl")));
+
+            page = b.PostBack(page, Target(page, "gvUsers", "carl", "lbSelect"), "");
+            page = b.Submit(page, "btnAddUpdateUser", "txtNewUserName", "carla", "txtNewUserPassword", "new-pwd", "txtNewUserPasswordConfirm", "new-pwd",
+                Box(page, "cblAvailableGroups", "team"), null, Box(page, "cblAvailableGroups", "Group1"), "Group1");
+            Assert.Contains("<td>Group1</td>", Row(page, "gvUsers", "carla"));
+            Page user;
+            site.SignIn("carla", "new-pwd", out user);
+            Assert.EndsWith("/Default.aspx", user.Url);
+
+            page = b.Submit(b.PostBack(page, "lbNewFolder", ""), "btnAddUpdateFolder", "txtNewFolderName", "CarlDocs", "ddlAvailableOwners", "carla");
+            Assert.NotNull(Vdir("carla", "CarlDocs"));
+            page = b.PostBack(page, Target(page, "gvUsers", "carla", "lbDelete"), "");
+            Assert.Equal("", Row(page, "gvUsers", "carla"));
+            Assert.Equal("", Row(page, "gvFolders", "CarlDocs"));
+            Assert.Null(Vdir("carla"));
+            Assert.False(Directory.Exists(Path.Combine(site.DataStore, "carla")));
+        }
+
+        [Fact]
+        public void PasswordsAreShownAndHidden()
+        {
+            Browser b;
+            Page page = Open(out b);
+            Assert.Contains("<td>************</td>", Row(page, "gvUsers", "ann"));
+            page = b.Submit(page, "gvUsers$ctl01$ibtnShowPasswords.x");
+            Assert.Contains("<td>ann-pwd</td>", Row(page, "gvUsers", "ann"));
+            Assert.Contains("hidepasswords.gif", page.Html);
+            page = b.Submit(page, "gvUsers$ctl01$ibtnShowPasswords.x");
+            Assert.Contains("<td>************</td>", Row(page, "gvUsers", "ann"));
+        }
+
+        [Fact]
+        public void FolderIsAddedConcealedReadOnlyEditedAndDeleted()
+        {
+            Browser b;
+            Page page = Open(out b);
+            page = b.Submit(b.PostBack(page, "lbNewFolder", ""), "btnAddUpdateFolder", "txtNewFolderName", "Plans", "ddlAvailableOwners", "team",
+                "cbAllowWrite", null, "cbConcealFtpName", "on");
+            string path = Path.Combine(site.DataStore, "team", "Plans");
+            XElement vdir = Vdir("team").Elements("entry").Single(e => Prop(e, "Path") == path);
+            string ftpName = (string)vdir.Attribute("name");
+            Guid.Parse(ftpName);
+            Assert.Equal("1", Prop(vdir, "AccessFlags"));
+            Assert.Contains("ftp://127.0.0.1/team/" + ftpName + "/", Row(page, "gvFolders", "Plans"));
+
+            page = b.Submit(b.PostBack(page, "lbNewFolder", ""), "btnAddUpdateFolder", "txtNewFolderName", "PLANS", "cbConcealFtpName", null);
+            Assert.Contains("This name is already in use.", page.Html);
+
+            page = b.PostBack(page, Target(page, "gvFolders", "Plans", "lbSelect"), "");
+            page = b.Submit(page, "btnAddUpdateFolder", "txtNewFolderName", "Goals", "cbAllowWrite", "on");
+            Assert.False(Directory.Exists(path));
+            Assert.Equal(Path.Combine(site.DataStore, "team", "Goals"), Prop(Vdir("team", ftpName), "Path"));
+            Assert.Equal("3", Prop(Vdir("team", ftpName), "AccessFlags"));
+
+            page = b.PostBack(page, Target(page, "gvFolders", "Goals", "lbDelete"), "");
+            Assert.Equal("", Row(page, "gvFolders", "Goals"));
+            Assert.Null(Vdir("team", ftpName));
+            Assert.False(Directory.Exists(Path.Combine(site.DataStore, "team", "Goals")));
+        }
+
+        [Fact]
+        public void FolderIsAddedAtACustomOrPerUserLocationWhoseRootExists()
+        {
+            Browser b;
+            Page page = Open(out b);
+            page = b.PostBack(page, "lbNewFolder", "");
+            page = b.Submit(page, "btnAddUpdateFolder", "txtNewFolderName", "Far", "ddlAvailableOwners", "ann", "Location", "rbCustomLocation",
+                "txtNewFolderLocation", @"Q:\nowhere");
+            Assert.Contains("The root of the physical path does not exist.", page.Html);
+
+            string custom = Path.Combine(site.Run, "custom", "far");
+            page = b.Submit(page, "btnAddUpdateFolder", "txtNewFolderLocation", custom);
+            Assert.True(Directory.Exists(custom));
+            Assert.Equal(custom, Prop(Vdir("ann", "Far"), "Path"));
+
+            page = b.Submit(b.PostBack(page, "lbNewFolder", ""), "btnAddUpdateFolder", "txtNewFolderName", "Mine", "ddlAvailableOwners", "team",
+                "Location", "rbCustomLocation", "txtNewFolderLocation", Path.Combine(site.Run, "homes", "%username%"));
+            Assert.Contains("<td>team</td>", Row(page, "gvFolders", "Mine"));
+            Assert.Null(Vdir("team", "Mine"));
+            Assert.False(Directory.Exists(Path.Combine(site.Run, "homes")));
+        }
+
+        [Fact]
+        public void SettingsAreShownAndAMissingDataStoreOrFtpRootIsRefused()
+        {
+            Browser b;
+            Page page = Open(out b);
+            Assert.Contains("value=\"" + site.DataStore + "\"", page.Html);
+            Assert.Contains("value=\"IIS://localhost/MSFTPSVC/1/Root\"", page.Html);
+            string config = File.ReadAllText(Path.Combine(site.Root, "web.config"));
+            page = b.Submit(page, "btnSaveSettings", "txtFilesystemRoot", Path.Combine(site.Run, "missing"));
+            Assert.Contains("The data store root does not exist.", page.Html);
+            page = b.Submit(page, "btnSaveSettings", "txtFtpRoot", "IIS://localhost/MSFTPSVC/7/Root");
+            Assert.Contains("The FTP root does not exist in IIS.", page.Html);
+            Assert.Equal(config, File.ReadAllText(Path.Combine(site.Root, "web.config")));
+        }
+
+        [Fact]
+        public void MissingDataStoreRootIsMarkedAndDisablesTheAccountAndFolderPanels()
+        {
+            With("dataStoreRoot", Path.Combine(site.Run, "missing"), site.DataStore, p => p.Html.Contains("Some errors are detected"), () =>
+            {
+                Browser b;
+                Page page = Open(out b);
+                Assert.Matches("txtFilesystemRoot\"[^>]*background-color:#FFE8E8", page.Html);
+                Assert.Contains("<div id=\"pnError\" class=\"panel\" style=\"display:block\">", page.Html);
+                foreach (string panel in new[] { "pnAdmins", "pnGroups", "pnUsers", "pnFolders", "pnToggleAddFolder" })
+                    Assert.Contains("<div id=\"" + panel + "\" class=\"aspNetDisabled\">", page.Html);
+            });
+        }
+
+        [Fact]
+        public void UnregisteredCopyAlertsAndAWrongKeyIsRefused()
+        {
+            Browser b;
+            Page page = Open(out b);
+            Assert.Contains("alert('This is an unregistered 30-day evaluation copy of the product.')", page.Html);
+            page = b.Submit(page, "btnRegister", "txtLicenseKey", Guid.NewGuid().ToString("N"));
+            Assert.Contains("The license key is not valid.", page.Html);
+            Assert.Contains("This is an unregistered 30-day evaluation copy", page.Html);
+        }
+
+        [Fact]
+        public void DemoModeKeepsTheDemoAccountsAndFolders()
+        {
+            With("demoMode", "True", "False", p => p.Html.Contains("This is a demo version"), () =>
+            {
+                Browser b;
+                Page page = Open(out b);
+                page = b.PostBack(page, Target(page, "gvUsers", "TestUser1", "lbDelete"), "");
+                Assert.Contains("alert('In the demo version you cannot delete this user.')", page.Html);
+                page = b.PostBack(page, Target(page, "gvGroups", "Group1", "lbDelete"), "");
+                Assert.Contains("alert('In the demo version you cannot delete this group.')", page.Html);
+                page = b.PostBack(page, Target(page, "gvFolders", "DemoDocs", "lbDelete"), "");
+                Assert.Contains("alert('In the demo version you cannot delete this folder.')", page.Html);
+                Assert.NotEqual("", Row(page, "gvUsers", "TestUser1"));
+                Assert.NotEqual("", Row(page, "gvGroups", "Group1"));
+                Assert.NotEqual("", Row(page, "gvFolders", "DemoDocs"));
+            });
+        }
+
+        private Page Open(out Browser browser)
+        {
+            Page page;
+            browser = site.SignIn("admin", "ftp2web", out page);
+            return page;
+        }
+
+        /// <summary>
+        /// Adds a group and a folder of it at the default location.
+        /// </summary>
+        private Page AddFolder(out Browser b, string group, string folder)
+        {
+            Page page = Open(out b);
+            page = b.Submit(b.PostBack(page, "lbNewGroup", ""), "btnAddUpdateGroup", "txtNewGroupName", group);
+            return b.Submit(b.PostBack(page, "lbNewFolder", ""), "btnAddUpdateFolder", "txtNewFolderName", folder, "ddlAvailableOwners", group,
+                "cbConcealFtpName", null);
+        }
+
+        /// <summary>
+        /// Runs a check while a setting has another value (the site restarts; shows tells when it has), then restores it.
+        /// </summary>
+        private void With(string key, string value, string restore, Func<Page, bool> shows, Action check)
+        {
+            Browser b;
+            Restart(key, value);
+            try
+            {
+                Until(() => Open(out b), shows);
+                check();
+            }
+            finally
+            {
+                Restart(key, restore);
+                Until(() => Open(out b), p => !shows(p));
+            }
+        }
+
+        /// <summary>
+        /// Writes a setting and gives the site time to unload (Mono's FastCGI server hangs a request sent meanwhile).
+        /// </summary>
+        private void Restart(string key, string value)
+        {
+            site.SetSetting(key, value);
+            Thread.Sleep(2500);
+        }
+
+        private static void Until(Func<Page> get, Func<Page, bool> done)
+        {
+            for (int i = 0; i < 60 && !done(get()); i++) Thread.Sleep(1000);
+        }
+
+        /// <summary>
+        /// The row (tr) of a grid with a cell of the given text, or "".
+        /// </summary>
+        public static string Row(Page page, string grid, string cell)
+        {
+            string table = Regex.Match(page.Html, "id=\"" + grid + "\".*?</table>", RegexOptions.Singleline).Value;
+            return Regex.Match(table, "<tr[^>]*>((?!</tr>).)*<td[^>]*>" + Regex.Escape(cell) + "</td>((?!</tr>).)*</tr>", RegexOptions.Singleline).Value;
+        }
+
+        /// <summary>
+        /// The postback target of a grid row's link button (lbSelect, lbDelete).
+        /// </summary>
+        public static string Target(Page page, string grid, string cell, string button)
+        {
+            return Regex.Match(Row(page, grid, cell), grid + @"\$ctl\d+\$" + button).Value;
+        }
+
+        /// <summary>
+        /// The field name of a check box list's item.
+        /// </summary>
+        private static string Box(Page page, string list, string item)
+        {
+            return Regex.Match(page.Html, "name=\"(" + list + @"\$\d+)""[^>]*value=""" + item + "\"").Groups[1].Value;
+        }
+
+        /// <summary>
+        /// An entry below the IIS 6 FTP root of the ADSI stand-in's file, or null.
+        /// </summary>
+        private XElement Vdir(params string[] names)
+        {
+            XElement e = XElement.Load(Path.Combine(site.Run, "adsi.xml"));
+            foreach (string name in new[] { "IIS:", "localhost", "MSFTPSVC", "1", "Root" }.Concat(names))
+                e = e == null ? null : e.Elements("entry").FirstOrDefault(c => (string)c.Attribute("name") == name);
+            return e;
+        }
+
+        private static string Prop(XElement entry, string name)
+        {
+            XElement p = entry.Elements("property").FirstOrDefault(e => (string)e.Attribute("name") == name);
+            return p == null ? null : (string)p;
+        }
+    }
+
+    /// <summary>
+    /// Jobs that save web.config (the site restarts after it: each waits a moment after saving).
+    /// </summary>
+    public class AdminConfigTests : IClassFixture<ConfigSite>
+    {
+        private readonly Site site;
+
+        public AdminConfigTests(ConfigSite fixture)
+        {
+            site = fixture.Site;
+        }
+
+        [Fact]
+        public void AdminIsAddedSignsInChangesItsPasswordAndIsDeleted()
+        {
+            Page page;
+            Browser admin = site.SignIn("admin", "ftp2web", out page);
+            Assert.Contains("deletedisabled.gif", AdminPanelTests.Row(page, "gvAdmins", "admin"));
+            page = admin.Submit(admin.PostBack(page, "lbNewAdmin", ""), "btnAddUpdateAdmin", "txtNewAdminName", "boss",
+                "txtNewAdminPassword", "boss-pwd", "txtNewAdminPasswordConfirm", "boss-pwd");
+            Thread.Sleep(2500);
+            page = admin.Submit(admin.PostBack(admin.Get("AdminPanel.aspx"), "lbNewAdmin", ""), "btnAddUpdateAdmin", "txtNewAdminName", "boss",
+                "txtNewAdminPassword", "other-pwd", "txtNewAdminPasswordConfirm", "other-pwd");
+            Assert.Contains("This name is already in use.", page.Html);
+
+            Browser boss = site.SignIn("boss", "boss-pwd", out page);
+            Assert.EndsWith("/AdminPanel.aspx", page.Url);
+            page = boss.PostBack(page, AdminPanelTests.Target(page, "gvAdmins", "boss", "lbSelect"), "");
+            boss.Submit(page, "btnAddUpdateAdmin", "txtNewAdminPassword", "new-pwd", "txtNewAdminPasswordConfirm", "new-pwd");
+            Thread.Sleep(2500);
+            site.SignIn("boss", "new-pwd", out page);
+            Assert.EndsWith("/AdminPanel.aspx", page.Url);
+
+            page = admin.Get("AdminPanel.aspx");
+            admin.PostBack(page, AdminPanelTests.Target(page, "gvAdmins", "boss", "lbDelete"), "");
+            Thread.Sleep(2500);
+            Assert.Equal("", AdminPanelTests.Row(admin.Get("AdminPanel.aspx"), "gvAdmins", "boss"));
+            site.SignIn("boss", "new-pwd", out page);
+            Assert.Contains("Wrong user name or password.", page.Html);
+        }
+
+        [Fact]
+        public void SettingsAreSavedToWebConfigAndTheSignInStays()
+        {
+            Page page;
+            Browser admin = site.SignIn("admin", "ftp2web", out page);
+            page = admin.Submit(page, "btnSaveSettings", "txtFtpHost", "ftp.example.com", "cbAllowRegistration", null);
+            Assert.Contains("The settings are saved.", page.Html);
+            string config = File.ReadAllText(Path.Combine(site.Root, "web.config"));
+            Assert.Contains("key=\"ftpHostName\" value=\"ftp.example.com\"", config);
+            Assert.Contains("key=\"allowRegistration\" value=\"False\"", config);
+            Assert.Contains("<user name=\"admin\"", config);
+
+            Thread.Sleep(2500);
+            page = admin.Get("AdminPanel.aspx");
+            Assert.EndsWith("/AdminPanel.aspx", page.Url);
+            Assert.Contains("value=\"ftp.example.com\"", page.Html);
+            site.SignIn("admin", "ftp2web", out page);
+            Assert.EndsWith("/AdminPanel.aspx", page.Url);
+        }
+    }
+}
