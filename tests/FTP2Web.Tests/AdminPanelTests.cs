@@ -231,6 +231,16 @@ namespace FTP2Web.Tests
         }
 
         [Fact]
+        public void OperationAccountThatCannotLogOnIsMarked()
+        {
+            With("operationAccountName", "ftpops", "", p => p.Html.Contains("Some errors are detected"), () =>
+            {
+                Browser b;
+                Assert.Matches("txtOperationAccountName\"[^>]*background-color:#FFE8E8", Open(out b).Html);
+            });
+        }
+
+        [Fact]
         public void UnregisteredCopyAlertsAndAWrongKeyIsRefused()
         {
             Browser b;
