@@ -59,13 +59,13 @@ namespace FTP2Web.Tests
             page = b.PostBack(page, "lbNewGroup", "");
             page = b.Submit(page, "btnAddUpdateGroup", "txtNewGroupName", "crew",
                 "txtNewGroupDescription", "Crew", Box(page, "cblAvailableUsers", "ann"), "ann");
-            Assert.Contains("<td>ann</td>", Row(page, "gvGroups", "crew"));
+            Assert.Contains("<td>ann</td>", page.Row("gvGroups", "crew"));
             Assert.True(Directory.Exists(Path.Combine(site.DataStore, "crew")));
 
-            page = b.PostBack(page, Target(page, "gvGroups", "crew", "lbSelect"), "");
+            page = b.PostBack(page, page.Target("gvGroups", "crew", "lbSelect"), "");
             page = b.Submit(page, "btnAddUpdateGroup", "txtNewGroupDescription", "Crew 2", Box(page, "cblAvailableUsers", "ann"), null,
                 Box(page, "cblAvailableUsers", "TestUser1"), "TestUser1");
-            Assert.Matches("<td>TestUser1</td><td[^>]*>Crew 2</td>", Row(page, "gvGroups", "crew"));
+            Assert.Matches("<td>TestUser1</td><td[^>]*>Crew 2</td>", page.Row("gvGroups", "crew"));
         }
 
         [Fact]
@@ -73,18 +73,18 @@ namespace FTP2Web.Tests
         {
             Browser b;
             Page page = AddFolder(out b, "dev", "Src");
-            page = b.PostBack(page, Target(page, "gvGroups", "dev", "lbSelect"), "");
+            page = b.PostBack(page, page.Target("gvGroups", "dev", "lbSelect"), "");
             page = b.Submit(page, "btnAddUpdateGroup", "txtNewGroupName", "devs");
-            Assert.Contains("<td>devs</td>", Row(page, "gvFolders", "Src"));
-            Assert.Null(Vdir("dev"));
-            Assert.Equal(Path.Combine(site.DataStore, "devs", "Src"), Prop(Vdir("devs", "Src"), "Path"));
+            Assert.Contains("<td>devs</td>", page.Row("gvFolders", "Src"));
+            Assert.Null(site.Vdir("dev"));
+            Assert.Equal(Path.Combine(site.DataStore, "devs", "Src"), Site.Prop(site.Vdir("devs", "Src"), "Path"));
             Assert.True(Directory.Exists(Path.Combine(site.DataStore, "devs", "Src")));
             Assert.False(Directory.Exists(Path.Combine(site.DataStore, "dev")));
 
-            page = b.PostBack(page, Target(page, "gvGroups", "devs", "lbDelete"), "");
-            Assert.Equal("", Row(page, "gvGroups", "devs"));
-            Assert.Equal("", Row(page, "gvFolders", "Src"));
-            Assert.Null(Vdir("devs"));
+            page = b.PostBack(page, page.Target("gvGroups", "devs", "lbDelete"), "");
+            Assert.Equal("", page.Row("gvGroups", "devs"));
+            Assert.Equal("", page.Row("gvFolders", "Src"));
+            Assert.Null(site.Vdir("devs"));
             Assert.False(Directory.Exists(Path.Combine(site.DataStore, "devs")));
         }
 
@@ -99,7 +99,7 @@ namespace FTP2Web.Tests
                 Assert.Contains("path=\"/ops/Logs\"", config);
                 Assert.Contains("<location path=\"Default Web Site/ops/Logs\">", config);
 
-                page = b.PostBack(page, Target(page, "gvGroups", "ops", "lbSelect"), "");
+                page = b.PostBack(page, page.Target("gvGroups", "ops", "lbSelect"), "");
                 b.Submit(page, "btnAddUpdateGroup", "txtNewGroupName", "sre");
                 config = File.ReadAllText(Path.Combine(site.Run, "applicationHost.config"));
                 Assert.Contains("<virtualDirectory path=\"/sre\" physicalPath=\"" + Path.Combine(site.DataStore, "sre") + "\"", config);
@@ -117,23 +117,23 @@ namespace FTP2Web.Tests
             page = b.PostBack(page, "lbNewUser", "");
             page = b.Submit(page, "btnAddUpdateUser", "txtNewUserName", "carl", "txtNewUserPassword", "carl-pwd",
                 "txtNewUserPasswordConfirm", "carl-pwd", Box(page, "cblAvailableGroups", "team"), "team");
-            Assert.Contains("<td>team</td>", Row(page, "gvUsers", "carl"));
+            Assert.Contains("<td>team</td>", page.Row("gvUsers", "carl"));
             Assert.True(Directory.Exists(Path.Combine(site.DataStore, "carl")));
 
-            page = b.PostBack(page, Target(page, "gvUsers", "carl", "lbSelect"), "");
+            page = b.PostBack(page, page.Target("gvUsers", "carl", "lbSelect"), "");
             page = b.Submit(page, "btnAddUpdateUser", "txtNewUserName", "carla", "txtNewUserPassword", "new-pwd", "txtNewUserPasswordConfirm", "new-pwd",
                 Box(page, "cblAvailableGroups", "team"), null, Box(page, "cblAvailableGroups", "Group1"), "Group1");
-            Assert.Contains("<td>Group1</td>", Row(page, "gvUsers", "carla"));
+            Assert.Contains("<td>Group1</td>", page.Row("gvUsers", "carla"));
             Page user;
             site.SignIn("carla", "new-pwd", out user);
             Assert.EndsWith("/Default.aspx", user.Url);
 
             page = b.Submit(b.PostBack(page, "lbNewFolder", ""), "btnAddUpdateFolder", "txtNewFolderName", "CarlDocs", "ddlAvailableOwners", "carla");
-            Assert.NotNull(Vdir("carla", "CarlDocs"));
-            page = b.PostBack(page, Target(page, "gvUsers", "carla", "lbDelete"), "");
-            Assert.Equal("", Row(page, "gvUsers", "carla"));
-            Assert.Equal("", Row(page, "gvFolders", "CarlDocs"));
-            Assert.Null(Vdir("carla"));
+            Assert.NotNull(site.Vdir("carla", "CarlDocs"));
+            page = b.PostBack(page, page.Target("gvUsers", "carla", "lbDelete"), "");
+            Assert.Equal("", page.Row("gvUsers", "carla"));
+            Assert.Equal("", page.Row("gvFolders", "CarlDocs"));
+            Assert.Null(site.Vdir("carla"));
             Assert.False(Directory.Exists(Path.Combine(site.DataStore, "carla")));
         }
 
@@ -142,12 +142,12 @@ namespace FTP2Web.Tests
         {
             Browser b;
             Page page = Open(out b);
-            Assert.Contains("<td>************</td>", Row(page, "gvUsers", "ann"));
+            Assert.Contains("<td>************</td>", page.Row("gvUsers", "ann"));
             page = b.Submit(page, "gvUsers$ctl01$ibtnShowPasswords.x");
-            Assert.Contains("<td>ann-pwd</td>", Row(page, "gvUsers", "ann"));
+            Assert.Contains("<td>ann-pwd</td>", page.Row("gvUsers", "ann"));
             Assert.Contains("hidepasswords.gif", page.Html);
             page = b.Submit(page, "gvUsers$ctl01$ibtnShowPasswords.x");
-            Assert.Contains("<td>************</td>", Row(page, "gvUsers", "ann"));
+            Assert.Contains("<td>************</td>", page.Row("gvUsers", "ann"));
         }
 
         [Fact]
@@ -158,24 +158,24 @@ namespace FTP2Web.Tests
             page = b.Submit(b.PostBack(page, "lbNewFolder", ""), "btnAddUpdateFolder", "txtNewFolderName", "Plans", "ddlAvailableOwners", "team",
                 "cbAllowWrite", null, "cbConcealFtpName", "on");
             string path = Path.Combine(site.DataStore, "team", "Plans");
-            XElement vdir = Vdir("team").Elements("entry").Single(e => Prop(e, "Path") == path);
+            XElement vdir = site.Vdir("team").Elements("entry").Single(e => Site.Prop(e, "Path") == path);
             string ftpName = (string)vdir.Attribute("name");
             Guid.Parse(ftpName);
-            Assert.Equal("1", Prop(vdir, "AccessFlags"));
-            Assert.Contains("ftp://127.0.0.1/team/" + ftpName + "/", Row(page, "gvFolders", "Plans"));
+            Assert.Equal("1", Site.Prop(vdir, "AccessFlags"));
+            Assert.Contains("ftp://127.0.0.1/team/" + ftpName + "/", page.Row("gvFolders", "Plans"));
 
             page = b.Submit(b.PostBack(page, "lbNewFolder", ""), "btnAddUpdateFolder", "txtNewFolderName", "PLANS", "cbConcealFtpName", null);
             Assert.Contains("This name is already in use.", page.Html);
 
-            page = b.PostBack(page, Target(page, "gvFolders", "Plans", "lbSelect"), "");
+            page = b.PostBack(page, page.Target("gvFolders", "Plans", "lbSelect"), "");
             page = b.Submit(page, "btnAddUpdateFolder", "txtNewFolderName", "Goals", "cbAllowWrite", "on");
             Assert.False(Directory.Exists(path));
-            Assert.Equal(Path.Combine(site.DataStore, "team", "Goals"), Prop(Vdir("team", ftpName), "Path"));
-            Assert.Equal("3", Prop(Vdir("team", ftpName), "AccessFlags"));
+            Assert.Equal(Path.Combine(site.DataStore, "team", "Goals"), Site.Prop(site.Vdir("team", ftpName), "Path"));
+            Assert.Equal("3", Site.Prop(site.Vdir("team", ftpName), "AccessFlags"));
 
-            page = b.PostBack(page, Target(page, "gvFolders", "Goals", "lbDelete"), "");
-            Assert.Equal("", Row(page, "gvFolders", "Goals"));
-            Assert.Null(Vdir("team", ftpName));
+            page = b.PostBack(page, page.Target("gvFolders", "Goals", "lbDelete"), "");
+            Assert.Equal("", page.Row("gvFolders", "Goals"));
+            Assert.Null(site.Vdir("team", ftpName));
             Assert.False(Directory.Exists(Path.Combine(site.DataStore, "team", "Goals")));
         }
 
@@ -192,12 +192,12 @@ namespace FTP2Web.Tests
             string custom = Path.Combine(site.Run, "custom", "far");
             page = b.Submit(page, "btnAddUpdateFolder", "txtNewFolderLocation", custom);
             Assert.True(Directory.Exists(custom));
-            Assert.Equal(custom, Prop(Vdir("ann", "Far"), "Path"));
+            Assert.Equal(custom, Site.Prop(site.Vdir("ann", "Far"), "Path"));
 
             page = b.Submit(b.PostBack(page, "lbNewFolder", ""), "btnAddUpdateFolder", "txtNewFolderName", "Mine", "ddlAvailableOwners", "team",
                 "Location", "rbCustomLocation", "txtNewFolderLocation", Path.Combine(site.Run, "homes", "%username%"));
-            Assert.Contains("<td>team</td>", Row(page, "gvFolders", "Mine"));
-            Assert.Null(Vdir("team", "Mine"));
+            Assert.Contains("<td>team</td>", page.Row("gvFolders", "Mine"));
+            Assert.Null(site.Vdir("team", "Mine"));
             Assert.False(Directory.Exists(Path.Combine(site.Run, "homes")));
         }
 
@@ -258,15 +258,15 @@ namespace FTP2Web.Tests
             {
                 Browser b;
                 Page page = Open(out b);
-                page = b.PostBack(page, Target(page, "gvUsers", "TestUser1", "lbDelete"), "");
+                page = b.PostBack(page, page.Target("gvUsers", "TestUser1", "lbDelete"), "");
                 Assert.Contains("alert('In the demo version you cannot delete this user.')", page.Html);
-                page = b.PostBack(page, Target(page, "gvGroups", "Group1", "lbDelete"), "");
+                page = b.PostBack(page, page.Target("gvGroups", "Group1", "lbDelete"), "");
                 Assert.Contains("alert('In the demo version you cannot delete this group.')", page.Html);
-                page = b.PostBack(page, Target(page, "gvFolders", "DemoDocs", "lbDelete"), "");
+                page = b.PostBack(page, page.Target("gvFolders", "DemoDocs", "lbDelete"), "");
                 Assert.Contains("alert('In the demo version you cannot delete this folder.')", page.Html);
-                Assert.NotEqual("", Row(page, "gvUsers", "TestUser1"));
-                Assert.NotEqual("", Row(page, "gvGroups", "Group1"));
-                Assert.NotEqual("", Row(page, "gvFolders", "DemoDocs"));
+                Assert.NotEqual("", page.Row("gvUsers", "TestUser1"));
+                Assert.NotEqual("", page.Row("gvGroups", "Group1"));
+                Assert.NotEqual("", page.Row("gvFolders", "DemoDocs"));
             });
         }
 
@@ -294,48 +294,17 @@ namespace FTP2Web.Tests
         private void With(string key, string value, string restore, Func<Page, bool> shows, Action check)
         {
             Browser b;
-            Restart(key, value);
+            site.SetSetting(key, value);
             try
             {
-                Until(() => Open(out b), shows);
+                Site.Until(() => Open(out b), shows);
                 check();
             }
             finally
             {
-                Restart(key, restore);
-                Until(() => Open(out b), p => !shows(p));
+                site.SetSetting(key, restore);
+                Site.Until(() => Open(out b), p => !shows(p));
             }
-        }
-
-        /// <summary>
-        /// Writes a setting and gives the site time to unload (Mono's FastCGI server hangs a request sent meanwhile).
-        /// </summary>
-        private void Restart(string key, string value)
-        {
-            site.SetSetting(key, value);
-            Thread.Sleep(2500);
-        }
-
-        private static void Until(Func<Page> get, Func<Page, bool> done)
-        {
-            for (int i = 0; i < 60 && !done(get()); i++) Thread.Sleep(1000);
-        }
-
-        /// <summary>
-        /// The row (tr) of a grid with a cell of the given text, or "".
-        /// </summary>
-        public static string Row(Page page, string grid, string cell)
-        {
-            string table = Regex.Match(page.Html, "id=\"" + grid + "\".*?</table>", RegexOptions.Singleline).Value;
-            return Regex.Match(table, "<tr[^>]*>((?!</tr>).)*<td[^>]*>" + Regex.Escape(cell) + "</td>((?!</tr>).)*</tr>", RegexOptions.Singleline).Value;
-        }
-
-        /// <summary>
-        /// The postback target of a grid row's link button (lbSelect, lbDelete).
-        /// </summary>
-        public static string Target(Page page, string grid, string cell, string button)
-        {
-            return Regex.Match(Row(page, grid, cell), grid + @"\$ctl\d+\$" + button).Value;
         }
 
         /// <summary>
@@ -346,22 +315,6 @@ namespace FTP2Web.Tests
             return Regex.Match(page.Html, "name=\"(" + list + @"\$\d+)""[^>]*value=""" + item + "\"").Groups[1].Value;
         }
 
-        /// <summary>
-        /// An entry below the IIS 6 FTP root of the ADSI stand-in's file, or null.
-        /// </summary>
-        private XElement Vdir(params string[] names)
-        {
-            XElement e = XElement.Load(Path.Combine(site.Run, "adsi.xml"));
-            foreach (string name in new[] { "IIS:", "localhost", "MSFTPSVC", "1", "Root" }.Concat(names))
-                e = e == null ? null : e.Elements("entry").FirstOrDefault(c => (string)c.Attribute("name") == name);
-            return e;
-        }
-
-        private static string Prop(XElement entry, string name)
-        {
-            XElement p = entry.Elements("property").FirstOrDefault(e => (string)e.Attribute("name") == name);
-            return p == null ? null : (string)p;
-        }
     }
 
     /// <summary>
@@ -381,7 +334,7 @@ namespace FTP2Web.Tests
         {
             Page page;
             Browser admin = site.SignIn("admin", "ftp2web", out page);
-            Assert.Contains("deletedisabled.gif", AdminPanelTests.Row(page, "gvAdmins", "admin"));
+            Assert.Contains("deletedisabled.gif", page.Row("gvAdmins", "admin"));
             page = admin.Submit(admin.PostBack(page, "lbNewAdmin", ""), "btnAddUpdateAdmin", "txtNewAdminName", "boss",
                 "txtNewAdminPassword", "boss-pwd", "txtNewAdminPasswordConfirm", "boss-pwd");
             Thread.Sleep(2500);
@@ -391,16 +344,16 @@ namespace FTP2Web.Tests
 
             Browser boss = site.SignIn("boss", "boss-pwd", out page);
             Assert.EndsWith("/AdminPanel.aspx", page.Url);
-            page = boss.PostBack(page, AdminPanelTests.Target(page, "gvAdmins", "boss", "lbSelect"), "");
+            page = boss.PostBack(page, page.Target("gvAdmins", "boss", "lbSelect"), "");
             boss.Submit(page, "btnAddUpdateAdmin", "txtNewAdminPassword", "new-pwd", "txtNewAdminPasswordConfirm", "new-pwd");
             Thread.Sleep(2500);
             site.SignIn("boss", "new-pwd", out page);
             Assert.EndsWith("/AdminPanel.aspx", page.Url);
 
             page = admin.Get("AdminPanel.aspx");
-            admin.PostBack(page, AdminPanelTests.Target(page, "gvAdmins", "boss", "lbDelete"), "");
+            admin.PostBack(page, page.Target("gvAdmins", "boss", "lbDelete"), "");
             Thread.Sleep(2500);
-            Assert.Equal("", AdminPanelTests.Row(admin.Get("AdminPanel.aspx"), "gvAdmins", "boss"));
+            Assert.Equal("", admin.Get("AdminPanel.aspx").Row("gvAdmins", "boss"));
             site.SignIn("boss", "new-pwd", out page);
             Assert.Contains("Wrong user name or password.", page.Html);
         }

@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml.Linq;
 
 namespace FTP2Web.Tests
 {
@@ -67,6 +69,45 @@ namespace FTP2Web.Tests
             string text = Regex.Replace(File.ReadAllText(config), "(key=\"" + Regex.Escape(key) + "\" value=\")[^\"]*",
                 m => m.Groups[1].Value + WebUtility.HtmlEncode(value));
             File.WriteAllText(config, text);
+            if (serve != null)
+            {
+                // give the site time to unload: Mono's FastCGI server hangs a request sent meanwhile
+                Thread.Sleep(2500);
+            }
+        }
+
+        /// <summary>
+        /// Opens a page until it shows what done looks for (a minute at most), as the site restarts.
+        /// </summary>
+        public static Page Until(Func<Page> get, Func<Page, bool> done)
+        {
+            Page page = get();
+            for (int i = 0; i < 60 && !done(page); i++)
+            {
+                Thread.Sleep(1000);
+                page = get();
+            }
+            return page;
+        }
+
+        /// <summary>
+        /// An entry below the IIS 6 FTP root in the ADSI stand-in's file, or null.
+        /// </summary>
+        public XElement Vdir(params string[] names)
+        {
+            XElement e = XElement.Load(Path.Combine(Run, "adsi.xml"));
+            foreach (string name in new[] { "IIS:", "localhost", "MSFTPSVC", "1", "Root" }.Concat(names))
+                e = e == null ? null : e.Elements("entry").FirstOrDefault(c => (string)c.Attribute("name") == name);
+            return e;
+        }
+
+        /// <summary>
+        /// The value of a property of an entry of the ADSI stand-in's file, or null.
+        /// </summary>
+        public static string Prop(XElement entry, string name)
+        {
+            XElement p = entry.Elements("property").FirstOrDefault(e => (string)e.Attribute("name") == name);
+            return p == null ? null : (string)p;
         }
 
         /// <summary>
@@ -179,6 +220,23 @@ namespace FTP2Web.Tests
             foreach (Match area in Regex.Matches(html, @"<textarea\b([^>]*)>(.*?)</textarea>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
                 fields.Add(new KeyValuePair<string, string>(Attr(area.Groups[1].Value, "name"), WebUtility.HtmlDecode(area.Groups[2].Value)));
             return fields;
+        }
+
+        /// <summary>
+        /// The row (tr) of a grid with a cell of the given text, or "".
+        /// </summary>
+        public string Row(string grid, string cell)
+        {
+            string table = Regex.Match(Html, "id=\"" + grid + "\".*?</table>", RegexOptions.Singleline).Value;
+            return Regex.Match(table, "<tr[^>]*>((?!</tr>).)*<td[^>]*>" + Regex.Escape(cell) + "</td>((?!</tr>).)*</tr>", RegexOptions.Singleline).Value;
+        }
+
+        /// <summary>
+        /// The postback target of a grid row's link button (lbSelect, lbDelete).
+        /// </summary>
+        public string Target(string grid, string cell, string button)
+        {
+            return Regex.Match(Row(grid, cell), grid + @"\$ctl\d+\$" + button).Value;
         }
 
         /// <summary>

@@ -62,10 +62,10 @@ namespace FTP2Web.Tests
                 "cbAllowWrite", null, "cbConcealFtpName", "on");
             string path = Path.Combine(site.DataStore, "team", "Reports");
             Assert.True(Directory.Exists(path));
-            XElement vdir = Vdir("team").Elements("entry").Single(e => Prop(e, "Path") == path);
+            XElement vdir = site.Vdir("team").Elements("entry").Single(e => Site.Prop(e, "Path") == path);
             Guid.Parse((string)vdir.Attribute("name"));
-            Assert.Equal("1", Prop(vdir, "AccessFlags"));
-            Assert.Contains("127.0.0.1, 255.255.255.255", Prop(vdir, "IPSecurity"));
+            Assert.Equal("1", Site.Prop(vdir, "AccessFlags"));
+            Assert.Contains("127.0.0.1, 255.255.255.255", Site.Prop(vdir, "IPSecurity"));
 
             page = browser.Submit(browser.PostBack(page, "lbNewFolder", ""), "btnAddUpdateFolder", "txtNewFolderName", "REPORTS");
             Assert.Contains("A folder with this name exists.", page.Html);
@@ -77,23 +77,23 @@ namespace FTP2Web.Tests
             Browser browser;
             Page page = NewFolder(out browser);
             page = browser.Submit(page, "btnAddUpdateFolder", "txtNewFolderName", "Draft");
-            page = browser.Submit(page, Regex.Match(Row(page, "Draft"), "name=\"([^\"]*ctl01)\"").Groups[1].Value + ".x");
+            page = browser.Submit(page, Regex.Match(page.Row("gvFolders", "Draft"), "name=\"([^\"]*ctl01)\"").Groups[1].Value + ".x");
             page = browser.Submit(page, "btnAddUpdateFolder", "txtNewFolderName", "Final");
             Assert.False(Directory.Exists(Path.Combine(site.DataStore, "ann", "Draft")));
             Assert.True(Directory.Exists(Path.Combine(site.DataStore, "ann", "Final")));
-            Assert.Null(Vdir("ann", "Draft"));
-            Assert.Equal(Path.Combine(site.DataStore, "ann", "Final"), Prop(Vdir("ann", "Final"), "Path"));
+            Assert.Null(site.Vdir("ann", "Draft"));
+            Assert.Equal(Path.Combine(site.DataStore, "ann", "Final"), Site.Prop(site.Vdir("ann", "Final"), "Path"));
 
             foreach (string other in new[] { "teamdocs", "home" })
             {
-                Assert.Contains("deletedisabled.gif", Row(page, other));
-                Assert.Contains("foldereditdisabled.gif", Row(page, other));
-                Assert.DoesNotContain("Delete$", Row(page, other));
+                Assert.Contains("deletedisabled.gif", page.Row("gvFolders", other));
+                Assert.Contains("foldereditdisabled.gif", page.Row("gvFolders", other));
+                Assert.DoesNotContain("Delete$", page.Row("gvFolders", other));
             }
-            page = browser.PostBack(page, "gvFolders", Regex.Match(Row(page, "Final"), @"Delete\$\d+").Value);
-            Assert.Equal("", Row(page, "Final"));
+            page = browser.PostBack(page, "gvFolders", Regex.Match(page.Row("gvFolders", "Final"), @"Delete\$\d+").Value);
+            Assert.Equal("", page.Row("gvFolders", "Final"));
             Assert.False(Directory.Exists(Path.Combine(site.DataStore, "ann", "Final")));
-            Assert.Null(Vdir("ann", "Final"));
+            Assert.Null(site.Vdir("ann", "Final"));
         }
 
         [Fact]
@@ -105,15 +105,15 @@ namespace FTP2Web.Tests
             File.WriteAllText(Path.Combine(folder, "top.txt"), "1");
             Browser browser;
             Page page = SignIn(out browser);
-            page = browser.Submit(page, Regex.Match(Row(page, "teamdocs"), "name=\"([^\"]*ibtnBrowseFolder)\"").Groups[1].Value + ".x");
+            page = browser.Submit(page, Regex.Match(page.Row("gvFolders", "teamdocs"), "name=\"([^\"]*ibtnBrowseFolder)\"").Groups[1].Value + ".x");
             Assert.Matches("tvFileList[^>]*>teamdocs</a>", page.Html);
             Assert.Matches("tvFileList[^>]*>sub</a>", page.Html);
             Assert.Contains("top.txt", page.Html);
 
-            page = browser.PostBack(page, "gvFileList", Regex.Match(Row(page, "sub"), @"Select\$\d+").Value);
+            page = browser.PostBack(page, "gvFileList", Regex.Match(page.Row("gvFileList", "sub"), @"Select\$\d+").Value);
             Assert.Contains("inner.txt", page.Html);
             Assert.DoesNotContain("top.txt", page.Html);
-            page = browser.Submit(page, Regex.Match(Row(page, "[..]"), "name=\"([^\"]*imgIcon)\"").Groups[1].Value + ".x");
+            page = browser.Submit(page, Regex.Match(page.Row("gvFileList", "[..]"), "name=\"([^\"]*imgIcon)\"").Groups[1].Value + ".x");
             Assert.Contains("top.txt", page.Html);
 
             File.WriteAllText(Path.Combine(folder, "new.txt"), "1");
@@ -162,8 +162,8 @@ namespace FTP2Web.Tests
             data.ReadXml(accounts, XmlReadMode.ReadSchema);
             data.Tables["user"].Select("name = 'gone'")[0].Delete();
             data.WriteXml(accounts, XmlWriteMode.WriteSchema);
-            Restart("demoMode", "False");
-            page = Until(() => browser.Get("Default.aspx"), p => p.Url.Contains("Error.aspx"));
+            site.SetSetting("demoMode", "False");
+            page = Site.Until(() => browser.Get("Default.aspx"), p => p.Url.Contains("Error.aspx"));
             Assert.EndsWith("/Error.aspx?cause=denyaccess", page.Url);
             Assert.Contains("You have no access to the application.", page.Html);
         }
@@ -187,63 +187,16 @@ namespace FTP2Web.Tests
         private Page With(string key, string value, string restore, Func<Page, bool> shows)
         {
             Browser browser;
-            Restart(key, value);
+            site.SetSetting(key, value);
             try
             {
-                return Until(() => SignIn(out browser), shows);
+                return Site.Until(() => SignIn(out browser), shows);
             }
             finally
             {
-                Restart(key, restore);
-                Until(() => SignIn(out browser), p => !shows(p));
+                site.SetSetting(key, restore);
+                Site.Until(() => SignIn(out browser), p => !shows(p));
             }
-        }
-
-        /// <summary>
-        /// Writes a setting and gives the site time to unload (Mono's FastCGI server hangs a request sent meanwhile).
-        /// </summary>
-        private void Restart(string key, string value)
-        {
-            site.SetSetting(key, value);
-            Thread.Sleep(2500);
-        }
-
-        private static Page Until(Func<Page> get, Func<Page, bool> done)
-        {
-            Page page = get();
-            for (int i = 0; i < 60 && !done(page); i++)
-            {
-                Thread.Sleep(1000);
-                page = get();
-            }
-            return page;
-        }
-
-        /// <summary>
-        /// The grid row (tr) with a cell of the given text.
-        /// </summary>
-        private static string Row(Page page, string cell)
-        {
-            return Regex.Match(page.Html, "<tr[^>]*>((?!</tr>).)*<td[^>]*>" + Regex.Escape(cell) + "</td>((?!</tr>).)*</tr>", RegexOptions.Singleline).Value;
-        }
-
-        /// <summary>
-        /// An entry below the IIS 6 FTP root of the ADSI stand-in's file, or null.
-        /// </summary>
-        private XElement Vdir(params string[] names)
-        {
-            XElement e = XElement.Load(Path.Combine(site.Run, "adsi.xml"));
-            foreach (string name in new[] { "IIS:", "localhost", "MSFTPSVC", "1", "Root" }.Concat(names))
-            {
-                e = e == null ? null : e.Elements("entry").FirstOrDefault(c => (string)c.Attribute("name") == name);
-            }
-            return e;
-        }
-
-        private static string Prop(XElement entry, string name)
-        {
-            XElement p = entry.Elements("property").FirstOrDefault(e => (string)e.Attribute("name") == name);
-            return p == null ? null : (string)p;
         }
     }
 }
