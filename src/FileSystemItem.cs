@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
+using System.Web;
 using System.Web.Configuration;
 
 namespace FTP2Web
@@ -90,7 +91,7 @@ namespace FTP2Web
             {
                 return LockStatus.NotLocked;
             }
-            return security.GetOwner(typeof(SecurityIdentifier)) == WindowsIdentity.GetCurrent().User ?
+            return security.GetOwner(typeof(SecurityIdentifier)) == CurrentUser ?
                 LockStatus.Locked : LockStatus.LockedOther;
         }
 
@@ -100,7 +101,7 @@ namespace FTP2Web
         public void Lock()
         {
             FileSystemSecurity security = GetSecurity();
-            security.SetOwner(WindowsIdentity.GetCurrent().User);
+            security.SetOwner(CurrentUser);
             security.AddAccessRule(CreateLockRule());
             SetSecurity(security);
         }
@@ -118,6 +119,18 @@ namespace FTP2Web
         #endregion
 
         #region Helpers
+
+        /// <summary>
+        /// The signed-in Windows user (the page may impersonate the operation account meanwhile)
+        /// </summary>
+        private static SecurityIdentifier CurrentUser
+        {
+            get
+            {
+                WindowsIdentity user = HttpContext.Current.User.Identity as WindowsIdentity;
+                return (user ?? WindowsIdentity.GetCurrent()).User;
+            }
+        }
 
         private FileSystemAccessRule CreateLockRule()
         {
