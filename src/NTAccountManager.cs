@@ -88,17 +88,7 @@ namespace FTP2Web
         [DataObjectMethod(DataObjectMethodType.Delete, true)]
         public void DeleteGroup(GroupAccount groupDetails)
         {
-            groupDetails.Name = RemoveEntry(groupDetails.Path);
-
-            if (Global.DeleteFtpDirectories)
-            {
-                groupDetails.DeleteFtpDirectory();
-            }
-
-            if (Global.DeleteFilesystemDirectories)
-            {
-                groupDetails.DeleteFilesystemDirectory();
-            }
+            DeleteAccount(groupDetails);
         }
 
         /// <summary>
@@ -170,17 +160,7 @@ namespace FTP2Web
         [DataObjectMethod(DataObjectMethodType.Delete, true)]
         public void DeleteUser(UserAccount userDetails)
         {
-            userDetails.Name = RemoveEntry(userDetails.Path);
-
-            if (Global.DeleteFtpDirectories)
-            {
-                userDetails.DeleteFtpDirectory();
-            }
-
-            if (Global.DeleteFilesystemDirectories)
-            {
-                userDetails.DeleteFilesystemDirectory();
-            }
+            DeleteAccount(userDetails);
         }
 
         /// <summary>
@@ -240,15 +220,23 @@ namespace FTP2Web
         }
 
         /// <summary>
-        /// Removes the account at the given path from the container
+        /// Removes the account at its path from the container, then its FTP and home folders as configured
         /// </summary>
-        /// <returns>Returns the name the account had</returns>
-        private string RemoveEntry(string path)
+        private void DeleteAccount(Account account)
         {
-            DirectoryEntry entry = new DirectoryEntry(path);
-            string name = entry.Name;
+            DirectoryEntry entry = new DirectoryEntry(account.Path);
+            account.Name = entry.Name;
             Root.Children.Remove(entry);
-            return name;
+
+            if (Global.DeleteFtpDirectories)
+            {
+                account.DeleteFtpDirectory();
+            }
+
+            if (Global.DeleteFilesystemDirectories)
+            {
+                account.DeleteFilesystemDirectory();
+            }
         }
 
         /// <summary>
