@@ -289,22 +289,12 @@ namespace FTP2Web.Tests
         }
 
         /// <summary>
-        /// Runs a check while a setting has another value (the site restarts; shows tells when it has), then restores it.
+        /// Runs a check as admin while a setting has another value (shows tells when the site has restarted with it).
         /// </summary>
         private void With(string key, string value, string restore, Func<Page, bool> shows, Action check)
         {
             Browser b;
-            site.SetSetting(key, value);
-            try
-            {
-                Site.Until(() => Open(out b), shows);
-                check();
-            }
-            finally
-            {
-                site.SetSetting(key, restore);
-                Site.Until(() => Open(out b), p => !shows(p));
-            }
+            site.With(key, value, restore, () => Open(out b), shows, p => check());
         }
 
         /// <summary>

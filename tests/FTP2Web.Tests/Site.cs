@@ -77,6 +77,24 @@ namespace FTP2Web.Tests
         }
 
         /// <summary>
+        /// Runs a check while a setting has another value: the site restarts, open is retried until its page
+        /// shows the setting, that page goes to check; then the setting is restored the same way.
+        /// </summary>
+        public void With(string key, string value, string restore, Func<Page> open, Func<Page, bool> shows, Action<Page> check)
+        {
+            SetSetting(key, value);
+            try
+            {
+                check(Until(open, shows));
+            }
+            finally
+            {
+                SetSetting(key, restore);
+                Until(open, p => !shows(p));
+            }
+        }
+
+        /// <summary>
         /// Opens a page until it shows what done looks for (a minute at most), as the site restarts.
         /// </summary>
         public static Page Until(Func<Page> get, Func<Page, bool> done)

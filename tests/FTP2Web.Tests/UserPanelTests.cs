@@ -182,21 +182,14 @@ namespace FTP2Web.Tests
         }
 
         /// <summary>
-        /// Sets a setting (the site restarts), returns ann's first page once shows holds (or after a minute), restores it.
+        /// Ann's first page while a setting has another value (shows tells when the site has restarted with it).
         /// </summary>
         private Page With(string key, string value, string restore, Func<Page, bool> shows)
         {
             Browser browser;
-            site.SetSetting(key, value);
-            try
-            {
-                return Site.Until(() => SignIn(out browser), shows);
-            }
-            finally
-            {
-                site.SetSetting(key, restore);
-                Site.Until(() => SignIn(out browser), p => !shows(p));
-            }
+            Page page = null;
+            site.With(key, value, restore, () => SignIn(out browser), shows, p => page = p);
+            return page;
         }
     }
 }
