@@ -38,7 +38,7 @@ namespace FTP2Web
         /// <returns>Returns the admin account object for the admin account with the corresponding user name</returns>
         public AdminAccount GetAdmin(string name)
         {
-            FormsAuthenticationUser user = authSection.Forms.Credentials.Users[name];
+            FormsAuthenticationUser user = authSection.Forms.Credentials.Users[name.ToLowerInvariant()];
 
             if (user == null)
             {

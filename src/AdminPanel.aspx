@@ -41,7 +41,7 @@
             <Columns>
                 <asp:TemplateField><ItemTemplate><asp:LinkButton ID="lbDelete" runat="server" CommandName="Delete" CausesValidation="false"><img src="Images/delete.gif" alt="Delete" border="0" /></asp:LinkButton></ItemTemplate></asp:TemplateField>
                 <asp:TemplateField><ItemTemplate><asp:LinkButton ID="lbSelect" runat="server" CommandName="Select" CausesValidation="false"><img src="Images/edit.gif" alt="Edit" border="0" /></asp:LinkButton></ItemTemplate></asp:TemplateField>
-                <asp:BoundField DataField="Name" HeaderText="Name" />
+                <asp:BoundField DataField="Name" HeaderText="Name" HtmlEncode="False" />
                 <asp:BoundField DataField="Password" HeaderText="Password" />
             </Columns>
         </asp:GridView>
@@ -92,7 +92,7 @@
             <Columns>
                 <asp:TemplateField><ItemTemplate><asp:LinkButton ID="lbDelete" runat="server" CommandName="Delete" CausesValidation="false"><img src="Images/delete.gif" alt="Delete" border="0" /></asp:LinkButton></ItemTemplate></asp:TemplateField>
                 <asp:TemplateField><ItemTemplate><asp:LinkButton ID="lbSelect" runat="server" CommandName="Select" CausesValidation="false"><img src="Images/edit.gif" alt="Edit" border="0" /></asp:LinkButton></ItemTemplate></asp:TemplateField>
-                <asp:BoundField DataField="Name" HeaderText="Name" />
+                <asp:BoundField DataField="Name" HeaderText="Name" HtmlEncode="False" />
                 <asp:BoundField DataField="Users" HeaderText="Members" />
                 <asp:BoundField DataField="Description" HeaderText="Description" />
             </Columns>
@@ -138,7 +138,7 @@
             <Columns>
                 <asp:TemplateField><ItemTemplate><asp:LinkButton ID="lbDelete" runat="server" CommandName="Delete" CausesValidation="false"><img src="Images/delete.gif" alt="Delete" border="0" /></asp:LinkButton></ItemTemplate></asp:TemplateField>
                 <asp:TemplateField><ItemTemplate><asp:LinkButton ID="lbSelect" runat="server" CommandName="Select" CausesValidation="false"><img src="Images/edit.gif" alt="Edit" border="0" /></asp:LinkButton></ItemTemplate></asp:TemplateField>
-                <asp:BoundField DataField="Name" HeaderText="Name" />
+                <asp:BoundField DataField="Name" HeaderText="Name" HtmlEncode="False" />
                 <asp:TemplateField>
                     <HeaderTemplate>Password <asp:ImageButton ID="ibtnShowPasswords" runat="server" ImageUrl="~/Images/showpasswords.gif"
                         AlternateText="Show or hide passwords" CausesValidation="false" OnClick="ibtnShowPasswords_Click" /></HeaderTemplate>
@@ -197,9 +197,9 @@
             <Columns>
                 <asp:TemplateField><ItemTemplate><asp:LinkButton ID="lbDelete" runat="server" CommandName="Delete" CausesValidation="false"><img src="Images/delete.gif" alt="Delete" border="0" /></asp:LinkButton></ItemTemplate></asp:TemplateField>
                 <asp:TemplateField><ItemTemplate><asp:LinkButton ID="lbSelect" runat="server" CommandName="Select" CausesValidation="false"><img src="Images/folderedit.gif" alt="Edit" border="0" /></asp:LinkButton></ItemTemplate></asp:TemplateField>
-                <asp:BoundField DataField="Name" HeaderText="Name" />
+                <asp:BoundField DataField="Name" HeaderText="Name" HtmlEncode="False" />
                 <asp:BoundField DataField="Description" HeaderText="Description" />
-                <asp:BoundField DataField="OwnerName" HeaderText="Owner" />
+                <asp:BoundField DataField="OwnerName" HeaderText="Owner" HtmlEncode="False" />
                 <asp:TemplateField><ItemTemplate><asp:HyperLink ID="hlOpenFolder" runat="server" ImageUrl="~/Images/open.gif" Text="Open" Target="_blank" /></ItemTemplate></asp:TemplateField>
             </Columns>
         </asp:GridView>

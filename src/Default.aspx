@@ -37,9 +37,9 @@
                                 DeleteText="<img src='Images/delete.gif' alt='Delete' border='0' />" />
                             <asp:CommandField ShowSelectButton="true" ButtonType="Image"
                                 SelectImageUrl="~/Images/folderedit.gif" SelectText="Edit" />
-                            <asp:BoundField DataField="Name" HeaderText="Name" />
+                            <asp:BoundField DataField="Name" HeaderText="Name" HtmlEncode="False" />
                             <asp:BoundField DataField="Description" HeaderText="Description" />
-                            <asp:BoundField DataField="OwnerName" HeaderText="Owner" />
+                            <asp:BoundField DataField="OwnerName" HeaderText="Owner" HtmlEncode="False" />
                             <asp:TemplateField>
                                 <ItemTemplate>
                                     <asp:ImageButton ID="ibtnBrowseFolder" runat="server" ImageUrl="~/Images/browse.gif"
@@ -112,7 +112,7 @@
                                                 <asp:Image ID="imgLock" runat="server" Visible="false" AlternateText="Locked" />
                                             </ItemTemplate>
                                         </asp:TemplateField>
-                                        <asp:BoundField DataField="Name" HeaderText="Name" />
+                                        <asp:BoundField DataField="Name" HeaderText="Name" HtmlEncode="False" />
                                         <asp:BoundField DataField="Size" HeaderText="Size" />
                                     </Columns>
                                 </asp:GridView>

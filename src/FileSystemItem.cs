@@ -1,5 +1,7 @@
 using System;
+using System.ComponentModel;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Web;
@@ -103,7 +105,7 @@ namespace FTP2Web
             FileSystemSecurity security = GetSecurity();
             security.SetOwner(CurrentUser);
             security.AddAccessRule(CreateLockRule());
-            SetSecurity(security);
+            SetSecurityAsRestorer(security);
         }
 
         /// <summary>
@@ -127,8 +129,7 @@ namespace FTP2Web
         {
             get
             {
-                WindowsIdentity user = HttpContext.Current.User.Identity as WindowsIdentity;
-                return (user ?? WindowsIdentity.GetCurrent()).User;
+                return ((WindowsIdentity)HttpContext.Current.User.Identity).User;
             }
         }
 
@@ -159,6 +160,75 @@ namespace FTP2Web
                 Directory.SetAccessControl(fullName, (DirectorySecurity)security);
             }
         }
+
+        /// <summary>
+        /// Sets the ACL with SeRestorePrivilege enabled in the token of the thread (or of the process when it does not
+        /// impersonate), so that an owner that is not in the token may be set; the privilege is left as it was afterwards
+        /// </summary>
+        private void SetSecurityAsRestorer(FileSystemSecurity security)
+        {
+            IntPtr token;
+            if (!OpenThreadToken(GetCurrentThread(), TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, true, out token) &&
+                !OpenProcessToken(GetCurrentProcess(), TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, out token))
+            {
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+            }
+
+            try
+            {
+                TOKEN_PRIVILEGES enable = new TOKEN_PRIVILEGES { PrivilegeCount = 1, Attributes = SE_PRIVILEGE_ENABLED };
+                TOKEN_PRIVILEGES previous = new TOKEN_PRIVILEGES();
+                int length;
+                if (!LookupPrivilegeValue(null, "SeRestorePrivilege", out enable.Luid) ||
+                    !AdjustTokenPrivileges(token, false, ref enable, Marshal.SizeOf(previous), out previous, out length))
+                {
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                }
+
+                try
+                {
+                    SetSecurity(security);
+                }
+                finally
+                {
+                    AdjustTokenPrivileges(token, false, ref previous, Marshal.SizeOf(previous), out enable, out length);
+                }
+            }
+            finally
+            {
+                CloseHandle(token);
+            }
+        }
+
+        #endregion
+
+        #region Advapi32 interop
+
+        private const int TOKEN_ADJUST_PRIVILEGES = 0x0020;
+        private const int TOKEN_QUERY = 0x0008;
+        private const uint SE_PRIVILEGE_ENABLED = 0x00000002;
+
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern bool OpenThreadToken(IntPtr threadHandle, int desiredAccess, bool openAsSelf, out IntPtr tokenHandle);
+
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern bool OpenProcessToken(IntPtr processHandle, int desiredAccess, out IntPtr tokenHandle);
+
+        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        private static extern bool LookupPrivilegeValue(string systemName, string name, out long luid);
+
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern bool AdjustTokenPrivileges(IntPtr tokenHandle, bool disableAllPrivileges, ref TOKEN_PRIVILEGES newState,
+            int bufferLength, out TOKEN_PRIVILEGES previousState, out int returnLength);
+
+        [DllImport("kernel32.dll")]
+        private static extern IntPtr GetCurrentThread();
+
+        [DllImport("kernel32.dll")]
+        private static extern IntPtr GetCurrentProcess();
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr handle);
 
         #endregion
 

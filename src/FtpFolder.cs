@@ -101,14 +101,47 @@ namespace FTP2Web
                 {
                     return Path.Combine(Path.Combine(Global.DataStoreRoot, OwnerName), Name);
                 }
-                return IsPerUser ? Location.Replace("%username%", Global.CurrentUserName) : Location;
+                return IsPerUser ? Location.Replace("%username%", UserName) : Location;
             }
         }
 
         /// <summary>
-        /// Gets the owner part of the FTP path: the current user for a per-user location, else the owner
+        /// Gets the user that a per-user location stands for: the one it was taken for, else the current user
         /// </summary>
-        private string FtpOwner { get { return IsPerUser ? Global.CurrentUserName : OwnerName; } }
+        private string UserName { get { return userName ?? Global.CurrentUserName; } }
+
+        /// <summary>
+        /// Gets the users of the owner: the owner user, or the owner group's users
+        /// </summary>
+        private string[] OwnerUsers
+        {
+            get
+            {
+                GroupAccount group = Global.AccountManager.GetGroup(OwnerName);
+                return group == null ? new[] { OwnerName } : group.Users.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            }
+        }
+
+        /// <summary>
+        /// Gets the folder as each user that it stands for: each of the owner's users for a per-user location, else itself
+        /// </summary>
+        private List<FtpFolder> PerUserFolders
+        {
+            get
+            {
+                List<FtpFolder> folders = new List<FtpFolder>();
+                foreach (string user in IsPerUser && userName == null ? OwnerUsers : new[] { userName })
+                {
+                    folders.Add(For(user));
+                }
+                return folders;
+            }
+        }
+
+        /// <summary>
+        /// Gets the owner part of the FTP path: the user for a per-user location, else the owner
+        /// </summary>
+        private string FtpOwner { get { return IsPerUser ? UserName : OwnerName; } }
 
         /// <summary>
         /// Gets the FTP virtual path of the folder, "/owner/ftp name"
@@ -146,7 +179,10 @@ namespace FTP2Web
         /// </summary>
         public void DeleteFilesystemDirectory()
         {
-            DeletePhysicalDirectory(PhysicalPath);
+            foreach (FtpFolder folder in PerUserFolders)
+            {
+                DeletePhysicalDirectory(folder.PhysicalPath);
+            }
         }
 
         /// <summary>
@@ -155,6 +191,11 @@ namespace FTP2Web
         /// <param name="newFolder">The new state of the folder</param>
         public void UpdateFilesystemDirectory(FtpFolder newFolder)
         {
+            if (UpdatePerUser(newFolder, (oldFolder, folder) => oldFolder.UpdateFilesystemDirectory(folder)))
+            {
+                return;
+            }
+
             string oldPath = PhysicalPath;
             string newPath = newFolder.PhysicalPath;
 
@@ -174,6 +215,11 @@ namespace FTP2Web
         /// </summary>
         public void CreateFtpDirectory()
         {
+            if (IsPerUser)
+            {
+                CreateFilesystemDirectory();
+            }
+
             if (Global.IsFtp7)
             {
                 using (ServerManager sm = new ServerManager())
@@ -193,7 +239,10 @@ namespace FTP2Web
         /// </summary>
         public void DeleteFtpDirectory()
         {
-            DeleteVirtualDirectory(VirtualPath);
+            foreach (FtpFolder folder in PerUserFolders)
+            {
+                DeleteVirtualDirectory(folder.VirtualPath);
+            }
         }
 
         /// <summary>
@@ -203,6 +252,11 @@ namespace FTP2Web
         /// <param name="newFolder">The new state of the folder</param>
         public void UpdateFtpDirectory(FtpFolder newFolder)
         {
+            if (UpdatePerUser(newFolder, (oldFolder, folder) => oldFolder.UpdateFtpDirectory(folder)))
+            {
+                return;
+            }
+
             string oldPath = VirtualPath;
             string newPath = newFolder.VirtualPath;
             bool moved = String.Compare(oldPath, newPath, true) != 0;
@@ -301,6 +355,34 @@ namespace FTP2Web
         #endregion
 
         #region Helpers (shared with the accounts)
+
+        /// <summary>
+        /// Gets a copy of the folder that stands for the given user
+        /// </summary>
+        private FtpFolder For(string user)
+        {
+            FtpFolder folder = (FtpFolder)MemberwiseClone();
+            folder.userName = user;
+            return folder;
+        }
+
+        /// <summary>
+        /// Runs an update once for each user of the new owner when either state has a per-user location
+        /// </summary>
+        /// <returns>Whether the update was run per user</returns>
+        private bool UpdatePerUser(FtpFolder newFolder, Action<FtpFolder, FtpFolder> update)
+        {
+            if (userName != null || !IsPerUser && !newFolder.IsPerUser)
+            {
+                return false;
+            }
+
+            foreach (string user in newFolder.OwnerUsers)
+            {
+                update(For(user), newFolder.For(user));
+            }
+            return true;
+        }
 
         /// <summary>
         /// Deletes a physical folder with its content, if it exists
@@ -448,6 +530,7 @@ namespace FTP2Web
         private string creatorName;
         private bool allowRead;
         private bool allowWrite;
+        private string userName;
 
         #endregion
     }

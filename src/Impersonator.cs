@@ -20,7 +20,7 @@ namespace FTP2Web
         /// <param name="password">The password of the account</param>
         public Impersonator(string userName, string domain, string password)
         {
-            if (!LogonUser(userName, domain ?? ".", password, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out token))
+            if (!Logon(userName, domain, password, out token))
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
@@ -42,7 +42,7 @@ namespace FTP2Web
             try
             {
                 IntPtr handle;
-                if (!LogonUser(userName, domain ?? ".", password, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out handle))
+                if (!Logon(userName, domain, password, out handle))
                 {
                     return false;
                 }
@@ -53,6 +53,25 @@ namespace FTP2Web
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Logs an account on; without a domain, "DOMAIN\user" names its domain, "user@domain" needs none and
+        /// any other name is a local account
+        /// </summary>
+        private static bool Logon(string userName, string domain, string password, out IntPtr handle)
+        {
+            if (domain == null && userName.Contains("\\"))
+            {
+                string[] parts = userName.Split('\\');
+                domain = parts[0];
+                userName = parts[1];
+            }
+            else if (domain == null && !userName.Contains("@"))
+            {
+                domain = ".";
+            }
+            return LogonUser(userName, domain, password, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out handle);
         }
 
         /// <summary>

@@ -8,14 +8,5 @@ namespace FTP2Web
     [Serializable]
     public class InvalidSessionException : Exception
     {
-        /// <summary>
-        /// Creates the exception with the default message
-        /// </summary>
-        public InvalidSessionException() { }
-
-        /// <summary>
-        /// Creates the exception with a message
-        /// </summary>
-        public InvalidSessionException(string message) : base(message) { }
     }
 }

@@ -55,11 +55,11 @@ namespace FTP2Web
         {
             string name = txtUserName.Text.Trim();
             UserAccount user = Global.AccountManager.GetUser(name);
+            AdminAccount admin = FormsAuthentication.Authenticate(name, txtPassword.Text) ? Global.AdminManager.GetAdmin(name) : null;
 
-            if (FormsAuthentication.Authenticate(name, txtPassword.Text) ||
-                (user != null && !String.IsNullOrEmpty(user.Password) && user.Password == txtPassword.Text))
+            if (admin != null || (user != null && !String.IsNullOrEmpty(user.Password) && user.Password == txtPassword.Text))
             {
-                FormsAuthentication.RedirectFromLoginPage(user != null ? user.Name : name, false);
+                FormsAuthentication.RedirectFromLoginPage(admin != null ? admin.Name : user.Name, false);
             }
             else
             {
@@ -73,7 +73,7 @@ namespace FTP2Web
         protected void btnRegister_Click(object sender, EventArgs e)
         {
             Page.Validate("Register");
-            if (!Page.IsValid || !Global.AllowRegistration)
+            if (!Page.IsValid)
             {
                 return;
             }

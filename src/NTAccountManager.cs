@@ -98,11 +98,11 @@ namespace FTP2Web
         public void UpdateGroup(GroupAccount groupDetails)
         {
             DirectoryEntry entry = new DirectoryEntry(groupDetails.Path);
+            Rename(entry, groupDetails.Name);
             entry.Properties["Description"].Value = groupDetails.Description ?? String.Empty;
             entry.CommitChanges();
 
             SetLinks(entry, groupDetails.Users, "User");
-            Rename(entry, groupDetails.Name);
         }
 
         #endregion
@@ -170,6 +170,7 @@ namespace FTP2Web
         public void UpdateUser(UserAccount userDetails)
         {
             DirectoryEntry entry = new DirectoryEntry(userDetails.Path);
+            Rename(entry, userDetails.Name);
 
             if (!String.IsNullOrEmpty(userDetails.Password))
             {
@@ -178,7 +179,6 @@ namespace FTP2Web
             }
 
             SetLinks(entry, userDetails.Groups, "Group");
-            Rename(entry, userDetails.Name);
         }
 
         #endregion

@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Security.AccessControl;
 
@@ -190,6 +191,28 @@ namespace FTP2Web
         /// Nonzero if the token is elevated.
         /// </summary>
         public uint TokenIsElevated;
+    }
+
+    /// <summary>
+    /// The privileges of a token to adjust, here one privilege with its attributes.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    public struct TOKEN_PRIVILEGES
+    {
+        /// <summary>
+        /// The number of privileges (1, or 0 when none was changed).
+        /// </summary>
+        public uint PrivilegeCount;
+
+        /// <summary>
+        /// The locally unique identifier of the privilege.
+        /// </summary>
+        public long Luid;
+
+        /// <summary>
+        /// The attributes of the privilege (SE_PRIVILEGE_ENABLED, or 0 to disable it).
+        /// </summary>
+        public uint Attributes;
     }
     #endregion
 }

@@ -151,6 +151,7 @@ namespace FTP2Web
                     ddlAvailableOwners.Items.Add(group);
                 }
             }
+            ddlAvailableOwners.SelectedIndex = ddlAvailableOwners.Items.IndexOf(ddlAvailableOwners.Items.FindByValue(selectedGroup));
             
             if (!IsPostBack)
             {

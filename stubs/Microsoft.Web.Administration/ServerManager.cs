@@ -9,7 +9,6 @@ using System.Configuration;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Xml.Linq;
 
 namespace Microsoft.Web.Administration
@@ -56,16 +55,7 @@ namespace Microsoft.Web.Administration
         {
             lock (sync)
             {
-                string tmp = file + ".tmp";
-                doc.Save(tmp);
-                if (File.Exists(file))
-                {
-                    File.Replace(tmp, file, null);
-                }
-                else
-                {
-                    File.Move(tmp, file);
-                }
+                doc.Save(file);
             }
         }
 
@@ -121,8 +111,6 @@ namespace Microsoft.Web.Administration
 
         public Application this[int index] { get { return this.ElementAt(index); } }
 
-        public int Count { get { return el.Elements("application").Count(); } }
-
         public IEnumerator<Application> GetEnumerator()
         {
             return el.Elements("application").Select(e => new Application { el = e }).ToList().GetEnumerator();
@@ -137,8 +125,6 @@ namespace Microsoft.Web.Administration
     public class Application
     {
         internal XElement el;
-
-        public string Path { get { return (string)el.Attribute("path"); } }
 
         public VirtualDirectoryCollection VirtualDirectories { get { return new VirtualDirectoryCollection { el = el }; } }
     }
@@ -159,14 +145,8 @@ namespace Microsoft.Web.Administration
             }
         }
 
-        public int Count { get { return el.Elements("virtualDirectory").Count(); } }
-
         public VirtualDirectory Add(string path, string physicalPath)
         {
-            if (this[path] != null)
-            {
-                throw new COMException(String.Format("Cannot add duplicate collection entry of type 'virtualDirectory' with unique key attribute 'path' set to '{0}'", path));
-            }
             XElement e = new XElement("virtualDirectory", new XAttribute("path", path), new XAttribute("physicalPath", physicalPath));
             el.Add(e);
             return new VirtualDirectory { el = e };
@@ -214,11 +194,6 @@ namespace Microsoft.Web.Administration
     public class Configuration
     {
         internal XElement root;
-
-        public ConfigurationSection GetSection(string sectionPath)
-        {
-            return Section(root, sectionPath);
-        }
 
         public ConfigurationSection GetSection(string sectionPath, string locationPath)
         {
@@ -313,8 +288,6 @@ namespace Microsoft.Web.Administration
     /// </summary>
     public class ConfigurationElementCollection : ConfigurationElement, IEnumerable<ConfigurationElement>
     {
-        public int Count { get { return el.Elements("add").Count(); } }
-
         public ConfigurationElement CreateElement(string elementTagName)
         {
             return new ConfigurationElement { el = new XElement(elementTagName) };
@@ -324,14 +297,6 @@ namespace Microsoft.Web.Administration
         {
             el.Add(element.el);
             return element;
-        }
-
-        public void Remove(ConfigurationElement element)
-        {
-            if (element.el.Parent == el)
-            {
-                element.el.Remove();
-            }
         }
 
         public void Clear()

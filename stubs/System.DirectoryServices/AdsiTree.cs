@@ -85,6 +85,11 @@ namespace System.DirectoryServices
             return new COMException(String.Format("The directory object {0} does not exist.", what), unchecked((int)0x80070003));
         }
 
+        public static COMException AlreadyExists(string name)
+        {
+            return new COMException(String.Format("The object {0} already exists.", name), unchecked((int)0x80071392));
+        }
+
         public static AdsiNode Root
         {
             get
@@ -190,8 +195,7 @@ namespace System.DirectoryServices
                     return new IPSecurityStandIn
                     {
                         GrantByDefault = (bool)p.Attribute("grantByDefault"),
-                        IPGrant = p.Elements("grant").Select(g => (object)g.Value).ToArray(),
-                        IPDeny = p.Elements("deny").Select(g => (object)g.Value).ToArray()
+                        IPGrant = p.Elements("grant").Select(g => (object)g.Value).ToArray()
                     };
                 default: return p.Value;
             }
@@ -217,8 +221,7 @@ namespace System.DirectoryServices
             else
             {
                 e.Add(new XAttribute("grantByDefault", ipSec.GrantByDefault),
-                    (ipSec.IPGrant ?? new object[0]).Select(g => new XElement("grant", g)),
-                    (ipSec.IPDeny ?? new object[0]).Select(d => new XElement("deny", d)));
+                    (ipSec.IPGrant ?? new object[0]).Select(g => new XElement("grant", g)));
             }
             return e;
         }

@@ -14,7 +14,7 @@ namespace System.DirectoryServices
     /// <summary>
     /// An ADSI object: a node of the stand-in's tree, addressed by its ADsPath.
     /// </summary>
-    public class DirectoryEntry : IDisposable
+    public class DirectoryEntry
     {
         private readonly string path;
         private AdsiNode node;
@@ -120,14 +120,6 @@ namespace System.DirectoryServices
 
         internal void SetProperty(string name, object value)
         {
-            if (value is Enum)
-            {
-                value = Convert.ToInt32(value);
-            }
-            if (!(value == null || value is string || value is int || value is bool || value is IPSecurityStandIn))
-            {
-                throw new NotSupportedException(String.Format("Property values of type {0} are not supported.", value.GetType()));
-            }
             lock (AdsiTree.Sync) pending[name] = value;
         }
 
@@ -157,13 +149,7 @@ namespace System.DirectoryServices
                     {
                         throw AdsiTree.NotFound(arg);
                     }
-                    bool isMember = group.Members.Contains(member);
-                    if (AdsiTree.Is(methodName, "Add") == isMember)
-                    {
-                        throw new COMException(isMember ? "The specified account name is already a member of the group."
-                            : "The specified account name is not a member of the group.", unchecked((int)(isMember ? 0x80070562 : 0x80070561)));
-                    }
-                    if (isMember) group.Members.Remove(member); else group.Members.Add(member);
+                    if (AdsiTree.Is(methodName, "Add")) group.Members.Add(member); else group.Members.Remove(member);
                 }
                 else if (call("Members", "Group"))
                 {
@@ -194,7 +180,7 @@ namespace System.DirectoryServices
                 AdsiNode n = Bind(), other = n.Parent.Child(newName);
                 if (other != null && other != n)
                 {
-                    throw new COMException(String.Format("The object {0} already exists.", newName), unchecked((int)0x80071392));
+                    throw AdsiTree.AlreadyExists(newName);
                 }
                 n.Name = newName;
                 AdsiTree.Save();
@@ -213,7 +199,7 @@ namespace System.DirectoryServices
                     }
                     if (newParent.Child(newName) != null)
                     {
-                        throw new COMException(String.Format("The object {0} already exists.", newName), unchecked((int)0x80071392));
+                        throw AdsiTree.AlreadyExists(newName);
                     }
                     node = newParent.Add(new AdsiNode(newName, newClass));
                     newParent = null;
@@ -228,8 +214,6 @@ namespace System.DirectoryServices
                 AdsiTree.Save();
             }
         }
-
-        public void Dispose() { }
     }
 
     /// <summary>
@@ -244,21 +228,6 @@ namespace System.DirectoryServices
         public DirectoryEntry Add(string name, string schemaClassName)
         {
             lock (AdsiTree.Sync) return new DirectoryEntry(owner.Bind(), name, schemaClassName);
-        }
-
-        public DirectoryEntry Find(string name) { return Find(name, null); }
-
-        public DirectoryEntry Find(string name, string schemaClassName)
-        {
-            lock (AdsiTree.Sync)
-            {
-                AdsiNode child = owner.Bind().Child(name);
-                if (child == null || schemaClassName != null && !AdsiTree.Is(child.SchemaClass, schemaClassName))
-                {
-                    throw AdsiTree.NotFound(name);
-                }
-                return new DirectoryEntry(child);
-            }
         }
 
         /// <summary>Deletes the child with its subtree, and its users from the groups.</summary>
@@ -298,8 +267,6 @@ namespace System.DirectoryServices
         internal PropertyCollection(DirectoryEntry owner) { this.owner = owner; }
 
         public PropertyValueCollection this[string propertyName] { get { return new PropertyValueCollection(owner, propertyName); } }
-
-        public bool Contains(string propertyName) { return owner.GetProperty(propertyName) != null; }
     }
 
     /// <summary>

@@ -13,16 +13,12 @@ namespace System.DirectoryServices
         /// <summary>The addresses granted access (when GrantByDefault is false).</summary>
         public object[] IPGrant { get; set; } = new object[0];
 
-        /// <summary>The addresses denied access (when GrantByDefault is true).</summary>
-        public object[] IPDeny { get; set; } = new object[0];
-
         internal IPSecurityStandIn Clone()
         {
             return new IPSecurityStandIn
             {
                 GrantByDefault = GrantByDefault,
-                IPGrant = (object[])(IPGrant ?? new object[0]).Clone(),
-                IPDeny = (object[])(IPDeny ?? new object[0]).Clone()
+                IPGrant = (object[])(IPGrant ?? new object[0]).Clone()
             };
         }
     }

@@ -9,37 +9,29 @@ using Xunit;
 namespace FTP2Web.Tests
 {
     /// <summary>
-    /// A started site with the user "ann" (password "ann-pwd"), the group "team", and the demo accounts "TestUser1"
+    /// A started site with the user "ann" (password "ann-pwd") in the group "team", and the demo accounts "TestUser1"
     /// and "Group1" with TestUser1's folder "DemoDocs".
     /// </summary>
-    public sealed class AdminPanelSite : IDisposable
+    public sealed class AdminPanelSite : Site
     {
-        public readonly Site Site = new Site(s =>
+        public AdminPanelSite() : base(s =>
         {
             s.AddRow("accounts.xml", "user", "name", "ann", "password", "ann-pwd");
             s.AddRow("accounts.xml", "user", "name", "TestUser1", "password", "demo-pwd");
             s.AddRow("accounts.xml", "group", "name", "team");
             s.AddRow("accounts.xml", "group", "name", "Group1");
+            s.AddRow("accounts.xml", "membership", "userId", 1, "groupId", 1);
             s.AddRow("folders.xml", "folder", "name", "DemoDocs", "ownerName", "TestUser1", "creatorName", "admin", "location", "");
-        });
-
-        public void Dispose()
+        })
         {
-            Site.Dispose();
         }
     }
 
     /// <summary>
     /// A started site of its own for the jobs that rewrite web.config through the admin panel.
     /// </summary>
-    public sealed class ConfigSite : IDisposable
+    public sealed class ConfigSite : Site
     {
-        public readonly Site Site = new Site();
-
-        public void Dispose()
-        {
-            Site.Dispose();
-        }
     }
 
     public class AdminPanelTests : IClassFixture<AdminPanelSite>
@@ -48,7 +40,7 @@ namespace FTP2Web.Tests
 
         public AdminPanelTests(AdminPanelSite fixture)
         {
-            site = fixture.Site;
+            site = fixture;
         }
 
         [Fact]
@@ -180,7 +172,7 @@ namespace FTP2Web.Tests
         }
 
         [Fact]
-        public void FolderIsAddedAtACustomOrPerUserLocationWhoseRootExists()
+        public void FolderIsAddedEditedAndDeletedAtACustomOrPerUserLocationWhoseRootExists()
         {
             Browser b;
             Page page = Open(out b);
@@ -199,6 +191,18 @@ namespace FTP2Web.Tests
             Assert.Contains("<td>team</td>", page.Row("gvFolders", "Mine"));
             Assert.Null(site.Vdir("team", "Mine"));
             Assert.False(Directory.Exists(Path.Combine(site.Run, "homes")));
+
+            Page user;
+            site.SignIn("ann", "ann-pwd", out user);
+            Assert.True(Directory.Exists(Path.Combine(site.Run, "homes", "ann")));
+            page = b.PostBack(page, page.Target("gvFolders", "Mine", "lbSelect"), "");
+            page = b.Submit(page, "btnAddUpdateFolder", "txtNewFolderDescription", "Homes of the members");
+            Assert.Contains("Homes of the members", page.Row("gvFolders", "Mine"));
+            Assert.Null(site.Vdir("admin"));
+            Assert.False(Directory.Exists(Path.Combine(site.Run, "homes", "admin")));
+            Assert.NotNull(site.Vdir("ann", "Mine"));
+            b.PostBack(page, page.Target("gvFolders", "Mine", "lbDelete"), "");
+            Assert.Null(site.Vdir("ann", "Mine"));
         }
 
         [Fact]
@@ -246,7 +250,7 @@ namespace FTP2Web.Tests
             Browser b;
             Page page = Open(out b);
             Assert.Contains("alert('This is an unregistered 30-day evaluation copy of the product.')", page.Html);
-            page = b.Submit(page, "btnRegister", "txtLicenseKey", Guid.NewGuid().ToString("N"));
+            page = b.Submit(page, "btnRegister", "txtLicenseKey", "0123456789ABCDEF0123456789ABCDEF");
             Assert.Contains("The license key is not valid.", page.Html);
             Assert.Contains("This is an unregistered 30-day evaluation copy", page.Html);
         }
@@ -316,7 +320,7 @@ namespace FTP2Web.Tests
 
         public AdminConfigTests(ConfigSite fixture)
         {
-            site = fixture.Site;
+            site = fixture;
         }
 
         [Fact]
@@ -325,14 +329,14 @@ namespace FTP2Web.Tests
             Page page;
             Browser admin = site.SignIn("admin", "ftp2web", out page);
             Assert.Contains("deletedisabled.gif", page.Row("gvAdmins", "admin"));
-            page = admin.Submit(admin.PostBack(page, "lbNewAdmin", ""), "btnAddUpdateAdmin", "txtNewAdminName", "boss",
+            page = admin.Submit(admin.PostBack(page, "lbNewAdmin", ""), "btnAddUpdateAdmin", "txtNewAdminName", "Boss",
                 "txtNewAdminPassword", "boss-pwd", "txtNewAdminPasswordConfirm", "boss-pwd");
             Thread.Sleep(2500);
-            page = admin.Submit(admin.PostBack(admin.Get("AdminPanel.aspx"), "lbNewAdmin", ""), "btnAddUpdateAdmin", "txtNewAdminName", "boss",
+            page = admin.Submit(admin.PostBack(admin.Get("AdminPanel.aspx"), "lbNewAdmin", ""), "btnAddUpdateAdmin", "txtNewAdminName", "BOSS",
                 "txtNewAdminPassword", "other-pwd", "txtNewAdminPasswordConfirm", "other-pwd");
             Assert.Contains("This name is already in use.", page.Html);
 
-            Browser boss = site.SignIn("boss", "boss-pwd", out page);
+            Browser boss = site.SignIn("Boss", "boss-pwd", out page);
             Assert.EndsWith("/AdminPanel.aspx", page.Url);
             page = boss.PostBack(page, page.Target("gvAdmins", "boss", "lbSelect"), "");
             boss.Submit(page, "btnAddUpdateAdmin", "txtNewAdminPassword", "new-pwd", "txtNewAdminPasswordConfirm", "new-pwd");

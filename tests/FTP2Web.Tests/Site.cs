@@ -13,9 +13,10 @@ using System.Xml.Linq;
 namespace FTP2Web.Tests
 {
     /// <summary>
-    /// A copy of the site started as ./serve starts it, in a folder of its own on free loopback ports.
+    /// A copy of the site started as ./serve starts it, in a folder of its own on free loopback ports
+    /// (a test class's fixture derives from it, with the rows its tests need).
     /// </summary>
-    public sealed class Site : IDisposable
+    public class Site : IDisposable
     {
         public readonly string Run;
         public readonly string Root;
@@ -40,14 +41,14 @@ namespace FTP2Web.Tests
             DataStore = Path.Combine(Run, "data");
             int port = FreePort();
             BaseUrl = String.Format("http://127.0.0.1:{0}/", port);
-            Serve(port, 0, true).WaitForExit();
+            Serve(Run, port, 0, true).WaitForExit();
             foreach (string setting in settings)
             {
                 string[] pair = setting.Split(new[] { '=' }, 2);
                 SetSetting(pair[0], pair[1]);
             }
             if (prepare != null) prepare(this);
-            serve = Serve(port, FreePort(), false);
+            serve = Serve(Run, port, FreePort(), false);
             for (int i = 0; ; i++)
             {
                 try
@@ -113,10 +114,18 @@ namespace FTP2Web.Tests
         /// </summary>
         public XElement Vdir(params string[] names)
         {
-            XElement e = XElement.Load(Path.Combine(Run, "adsi.xml"));
+            XElement e = Adsi(Run);
             foreach (string name in new[] { "IIS:", "localhost", "MSFTPSVC", "1", "Root" }.Concat(names))
                 e = e == null ? null : e.Elements("entry").FirstOrDefault(c => (string)c.Attribute("name") == name);
             return e;
+        }
+
+        /// <summary>
+        /// The ADSI stand-in's file of a copy of the site.
+        /// </summary>
+        public static XElement Adsi(string run)
+        {
+            return XElement.Load(Path.Combine(run, "adsi.xml"));
         }
 
         /// <summary>
@@ -177,12 +186,15 @@ namespace FTP2Web.Tests
             try { Directory.Delete(Run, true); } catch (IOException) { }
         }
 
-        private Process Serve(int port, int fcgiPort, bool layoutOnly)
+        /// <summary>
+        /// Runs ./serve for a copy of the site in the folder run (layoutOnly: lays it out and exits).
+        /// </summary>
+        public static Process Serve(string run, int port, int fcgiPort, bool layoutOnly)
         {
             string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "serve"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
             ProcessStartInfo info = new ProcessStartInfo("bash", Path.Combine(root, "serve")) { UseShellExecute = false };
-            info.EnvironmentVariables["FTP2WEB_RUN"] = Run;
+            info.EnvironmentVariables["FTP2WEB_RUN"] = run;
             info.EnvironmentVariables["PORT"] = port.ToString();
             info.EnvironmentVariables["FCGI_PORT"] = fcgiPort.ToString();
             info.EnvironmentVariables["SKIP_BUILD"] = "1";

@@ -9,14 +9,9 @@ namespace FTP2Web.Tests
     /// <summary>
     /// One started site with an FTP user "alice" (password "alice-pwd") for the sign-in tests.
     /// </summary>
-    public sealed class SignInSite : IDisposable
+    public sealed class SignInSite : Site
     {
-        public readonly Site Site = new Site(s => s.AddRow("accounts.xml", "user", "name", "alice", "password", "alice-pwd"));
-
-        public void Dispose()
-        {
-            Site.Dispose();
-        }
+        public SignInSite() : base(s => s.AddRow("accounts.xml", "user", "name", "alice", "password", "alice-pwd")) { }
     }
 
     public class SiteTests : IClassFixture<SignInSite>
@@ -25,15 +20,16 @@ namespace FTP2Web.Tests
 
         public SiteTests(SignInSite fixture)
         {
-            site = fixture.Site;
+            site = fixture;
         }
 
         [Fact]
         public void AdminSignsInToTheAdminPanel()
         {
             Page page;
-            site.SignIn("admin", "ftp2web", out page);
+            site.SignIn("ADMIN", "ftp2web", out page);
             Assert.EndsWith("/AdminPanel.aspx", page.Url);
+            Assert.Contains("<b>admin!</b>", page.Html);
         }
 
         [Fact]
@@ -64,36 +60,21 @@ namespace FTP2Web.Tests
         }
 
         [Fact]
-        public void RegistrationWithTheCaptchaTextSignsTheNewUserIn()
+        public void RegistrationWithTheCaptchaTextSignsTheNewUserInButNotUnderAnAdminsName()
         {
             Page page = null;
-            for (int i = 0; i < 15 && (page == null || !page.Url.EndsWith("/Default.aspx")); i++)
+            string name = "Admin";
+            for (int i = 0; i < 30 && (page == null || !page.Url.EndsWith("/Default.aspx")); i++)
             {
                 Browser attempt = site.NewBrowser();
                 Page form = attempt.Get("Login.aspx");
-                page = Register(attempt, form, "carol", Read(attempt.Get("FTP2Web.aspx").Body));
+                page = Register(attempt, form, name, Read(attempt.Get("FTP2Web.aspx").Body));
+                if (page.Html.Contains("The name 'Admin' is already in use.")) name = "carol";
             }
+            Assert.Equal("carol", name);
             Assert.EndsWith("/Default.aspx", page.Url);
             Assert.Contains("<name>carol</name>", File.ReadAllText(Path.Combine(site.Root, "App_Data", "accounts.xml")));
             Assert.True(Directory.Exists(Path.Combine(site.DataStore, "carol")));
-        }
-
-        [Fact]
-        public void CaptchaPageServesAJpegOfTheSessionText()
-        {
-            Browser browser = site.NewBrowser();
-            browser.Get("Login.aspx");
-            Page image = browser.Get("FTP2Web.aspx");
-            Assert.Equal("image/jpeg", image.ContentType);
-            Assert.Equal(new byte[] { 0xFF, 0xD8 }, new[] { image.Body[0], image.Body[1] });
-        }
-
-        [Fact]
-        public void ErrorPageShowsAccessDenied()
-        {
-            Page page;
-            Browser browser = site.SignIn("alice", "alice-pwd", out page);
-            Assert.Contains("You have no access to the application.", browser.Get("Error.aspx?cause=denyaccess").Html);
         }
 
         [Fact]

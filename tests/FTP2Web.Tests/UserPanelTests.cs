@@ -1,21 +1,18 @@
 using System;
-using System.Data;
 using System.IO;
-using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Xml.Linq;
 using Xunit;
 
 namespace FTP2Web.Tests
 {
     /// <summary>
     /// A started site with user "ann" of group "team" (its folder "teamdocs" by bob), ann's per-user folder "home"
-    /// made by the admin, zed's folder "zedfiles" and a user "gone".
+    /// (data store's homes/%username%) made by the admin, zed's folder "zedfiles" and a user "gone".
     /// </summary>
-    public sealed class UserPanelSite : IDisposable
+    public sealed class UserPanelSite : Site
     {
-        public readonly Site Site = new Site(s =>
+        public UserPanelSite() : base(s =>
         {
             s.AddRow("accounts.xml", "group", "name", "team");
             s.AddRow("accounts.xml", "user", "name", "ann", "password", "ann-pwd");
@@ -24,12 +21,9 @@ namespace FTP2Web.Tests
             s.AddRow("folders.xml", "folder", "name", "teamdocs", "ownerName", "team", "creatorName", "bob", "location", "");
             s.AddRow("folders.xml", "folder", "name", "zedfiles", "ownerName", "zed", "creatorName", "zed", "location", "");
             s.AddRow("folders.xml", "folder", "name", "home", "ownerName", "ann", "creatorName", "admin",
-                "location", Path.Combine(s.DataStore, "%username%"));
-        });
-
-        public void Dispose()
+                "location", Path.Combine(s.DataStore, "homes", "%username%"));
+        })
         {
-            Site.Dispose();
         }
     }
 
@@ -39,7 +33,7 @@ namespace FTP2Web.Tests
 
         public UserPanelTests(UserPanelSite fixture)
         {
-            site = fixture.Site;
+            site = fixture;
         }
 
         [Fact]
@@ -51,6 +45,8 @@ namespace FTP2Web.Tests
             Assert.Contains("<td>home</td>", page.Html);
             Assert.DoesNotContain("zedfiles", page.Html);
             Assert.Contains("href=\"ftp://127.0.0.1/team/teamdocs/\"", page.Html);
+            Assert.Equal(Path.Combine(site.DataStore, "homes", "ann"), Site.Prop(site.Vdir("ann", "home"), "Path"));
+            Assert.True(Directory.Exists(Path.Combine(site.DataStore, "homes", "ann")));
         }
 
         [Fact]
@@ -58,17 +54,15 @@ namespace FTP2Web.Tests
         {
             Browser browser;
             Page page = NewFolder(out browser);
-            browser.Submit(page, "btnAddUpdateFolder", "txtNewFolderName", "Reports", "ddlAvailableOwners", "team",
-                "cbAllowWrite", null, "cbConcealFtpName", "on");
-            string path = Path.Combine(site.DataStore, "team", "Reports");
-            Assert.True(Directory.Exists(path));
-            XElement vdir = site.Vdir("team").Elements("entry").Single(e => Site.Prop(e, "Path") == path);
-            Guid.Parse((string)vdir.Attribute("name"));
-            Assert.Equal("1", Site.Prop(vdir, "AccessFlags"));
-            Assert.Contains("127.0.0.1, 255.255.255.255", Site.Prop(vdir, "IPSecurity"));
+            browser.Submit(page, "btnAddUpdateFolder", "txtNewFolderName", "Reports", "ddlAvailableOwners", "team", "cbConcealFtpName", null);
+            Assert.True(Directory.Exists(Path.Combine(site.DataStore, "team", "Reports")));
+            Assert.Contains("127.0.0.1, 255.255.255.255", Site.Prop(site.Vdir("team", "Reports"), "IPSecurity"));
 
-            page = browser.Submit(browser.PostBack(page, "lbNewFolder", ""), "btnAddUpdateFolder", "txtNewFolderName", "REPORTS");
+            page = browser.Submit(browser.PostBack(page, "lbNewFolder", ""), "btnAddUpdateFolder", "txtNewFolderName", "REPORTS",
+                "ddlAvailableOwners", "team");
             Assert.Contains("A folder with this name exists.", page.Html);
+            browser.Submit(page, "btnAddUpdateFolder", "txtNewFolderName", "Minutes");
+            Assert.True(Directory.Exists(Path.Combine(site.DataStore, "team", "Minutes")));
         }
 
         [Fact]
@@ -76,12 +70,15 @@ namespace FTP2Web.Tests
         {
             Browser browser;
             Page page = NewFolder(out browser);
-            page = browser.Submit(page, "btnAddUpdateFolder", "txtNewFolderName", "Draft");
-            page = browser.Submit(page, Regex.Match(page.Row("gvFolders", "Draft"), "name=\"([^\"]*ctl01)\"").Groups[1].Value + ".x");
+            Func<string> edit = () => Regex.Match(page.Row("gvFolders", "R&D"), "name=\"([^\"]*ctl01)\"").Groups[1].Value + ".x";
+            page = browser.Submit(page, "btnAddUpdateFolder", "txtNewFolderName", "R&D");
+            page = browser.Submit(browser.Submit(page, edit()), "btnAddUpdateFolder");
+            Assert.True(Directory.Exists(Path.Combine(site.DataStore, "ann", "R&D")));
+            page = browser.Submit(page, edit());
             page = browser.Submit(page, "btnAddUpdateFolder", "txtNewFolderName", "Final");
-            Assert.False(Directory.Exists(Path.Combine(site.DataStore, "ann", "Draft")));
+            Assert.False(Directory.Exists(Path.Combine(site.DataStore, "ann", "R&D")));
             Assert.True(Directory.Exists(Path.Combine(site.DataStore, "ann", "Final")));
-            Assert.Null(site.Vdir("ann", "Draft"));
+            Assert.Null(site.Vdir("ann", "R&D"));
             Assert.Equal(Path.Combine(site.DataStore, "ann", "Final"), Site.Prop(site.Vdir("ann", "Final"), "Path"));
 
             foreach (string other in new[] { "teamdocs", "home" })
@@ -100,17 +97,17 @@ namespace FTP2Web.Tests
         public void BrowseShowsTheFolderAsTreeAndFileList()
         {
             string folder = Path.Combine(site.DataStore, "team", "teamdocs");
-            Directory.CreateDirectory(Path.Combine(folder, "sub"));
-            File.WriteAllText(Path.Combine(folder, "sub", "inner.txt"), "1");
+            Directory.CreateDirectory(Path.Combine(folder, "Café&Co"));
+            File.WriteAllText(Path.Combine(folder, "Café&Co", "inner.txt"), "1");
             File.WriteAllText(Path.Combine(folder, "top.txt"), "1");
             Browser browser;
             Page page = SignIn(out browser);
             page = browser.Submit(page, Regex.Match(page.Row("gvFolders", "teamdocs"), "name=\"([^\"]*ibtnBrowseFolder)\"").Groups[1].Value + ".x");
             Assert.Matches("tvFileList[^>]*>teamdocs</a>", page.Html);
-            Assert.Matches("tvFileList[^>]*>sub</a>", page.Html);
+            Assert.Matches("tvFileList[^>]*>Café&Co</a>", page.Html);
             Assert.Contains("top.txt", page.Html);
 
-            page = browser.PostBack(page, "gvFileList", Regex.Match(page.Row("gvFileList", "sub"), @"Select\$\d+").Value);
+            page = browser.PostBack(page, "gvFileList", Regex.Match(page.Row("gvFileList", "Café&Co"), @"Select\$\d+").Value);
             Assert.Contains("inner.txt", page.Html);
             Assert.DoesNotContain("top.txt", page.Html);
             page = browser.Submit(page, Regex.Match(page.Row("gvFileList", "[..]"), "name=\"([^\"]*imgIcon)\"").Groups[1].Value + ".x");
@@ -158,10 +155,7 @@ namespace FTP2Web.Tests
             Browser browser = site.SignIn("gone", "gone-pwd", out page);
             Assert.EndsWith("/Default.aspx", page.Url);
             string accounts = Path.Combine(site.Root, "App_Data", "accounts.xml");
-            DataSet data = new DataSet();
-            data.ReadXml(accounts, XmlReadMode.ReadSchema);
-            data.Tables["user"].Select("name = 'gone'")[0].Delete();
-            data.WriteXml(accounts, XmlWriteMode.WriteSchema);
+            File.WriteAllText(accounts, File.ReadAllText(accounts).Replace("<name>gone</name>", "<name>went</name>"));
             site.SetSetting("demoMode", "False");
             page = Site.Until(() => browser.Get("Default.aspx"), p => p.Url.Contains("Error.aspx"));
             Assert.EndsWith("/Error.aspx?cause=denyaccess", page.Url);

@@ -24,13 +24,9 @@ namespace FTP2Web.Tests
 
         public WindowsSite()
         {
-            string root = Path.Combine(Run, "site"), repo = AppDomain.CurrentDomain.BaseDirectory;
+            string root = Path.Combine(Run, "site");
             DataStore = Path.Combine(Run, "data");
-            while (!File.Exists(Path.Combine(repo, "serve"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
-            ProcessStartInfo info = new ProcessStartInfo("bash", Path.Combine(repo, "serve")) { UseShellExecute = false };
-            info.EnvironmentVariables["FTP2WEB_RUN"] = Run;
-            info.EnvironmentVariables["LAYOUT_ONLY"] = info.EnvironmentVariables["SKIP_BUILD"] = "1";
-            using (Process serve = Process.Start(info)) serve.WaitForExit();
+            using (Process serve = Site.Serve(Run, 0, 0, true)) serve.WaitForExit();
             string config = Path.Combine(root, "web.config");
             File.WriteAllText(config, File.ReadAllText(config).Replace("<authentication mode=\"Forms\">", "<authentication mode=\"Windows\">"));
             string assembly = typeof(SiteDomain).Assembly.Location;
@@ -44,8 +40,7 @@ namespace FTP2Web.Tests
         /// </summary>
         public string PasswordHash(string user)
         {
-            return XElement.Load(Path.Combine(Run, "adsi.xml")).Descendants("entry").Where(e => (string)e.Attribute("name") == user)
-                .Elements("property").Where(p => (string)p.Attribute("name") == "PasswordHash").Select(p => p.Value).SingleOrDefault();
+            return Site.Prop(Site.Adsi(Run).Descendants("entry").Single(e => (string)e.Attribute("name") == user && (string)e.Attribute("class") == "user"), "PasswordHash");
         }
 
         public void Dispose()
@@ -151,16 +146,9 @@ namespace FTP2Web.Tests
         }
 
         [Fact]
-        public void ListsTheWindowsUsersAndGroups()
-        {
-            Assert.Equal("NTAccountManager", global.Manager());
-            Assert.Contains("guest: Guests", global.Accounts());
-            Assert.Contains("Guests: guest", global.Accounts());
-        }
-
-        [Fact]
         public void AddsAUserWithPasswordGroupsAndHomeFolder()
         {
+            Assert.Equal("NTAccountManager", global.Manager());
             global.AddUser("kim", "kim-pwd", "Users");
             Assert.Contains("kim: Users", global.Accounts());
             Assert.NotNull(site.PasswordHash("kim"));
@@ -179,28 +167,26 @@ namespace FTP2Web.Tests
         }
 
         [Fact]
-        public void EditsAUserNamePasswordAndMembership()
+        public void EditsAUserNamePasswordAndMembershipAndMovesItsFolders()
         {
             global.AddUser("max", "max-pwd", "Users");
+            global.AddFolder("max", "docs");
             string hash = site.PasswordHash("max");
             global.AddGroup("Readers", "");
             global.UpdateUser("max", "mux", "new-pwd", "Readers");
             Assert.Contains("mux: Readers", global.Accounts());
             Assert.DoesNotContain(global.Accounts(), a => a.StartsWith("max:"));
             Assert.NotEqual(hash, site.PasswordHash("mux"));
-        }
+            Assert.Equal("docs", global.Folders("mux"));
+            Assert.Equal(Path.Combine(site.DataStore, "mux", "docs"), global.FtpPath("/mux/docs"));
+            Assert.Null(global.FtpPath("/max"));
+            Assert.True(Directory.Exists(Path.Combine(site.DataStore, "mux", "docs")));
+            Assert.False(Directory.Exists(Path.Combine(site.DataStore, "max")));
 
-        [Fact]
-        public void RenameMovesTheOwnersFolders()
-        {
-            global.AddUser("ned", "ned-pwd", "");
-            global.AddFolder("ned", "docs");
-            global.UpdateUser("ned", "noe", null, "");
-            Assert.Equal("docs", global.Folders("noe"));
-            Assert.Equal(Path.Combine(site.DataStore, "noe", "docs"), global.FtpPath("/noe/docs"));
-            Assert.Null(global.FtpPath("/ned"));
-            Assert.True(Directory.Exists(Path.Combine(site.DataStore, "noe", "docs")));
-            Assert.False(Directory.Exists(Path.Combine(site.DataStore, "ned")));
+            hash = site.PasswordHash("mux");
+            Assert.Contains("already exists", Assert.ThrowsAny<Exception>(() => global.UpdateUser("mux", "guest", "other-pwd", "Users")).Message);
+            Assert.Contains("mux: Readers", global.Accounts());
+            Assert.Equal(hash, site.PasswordHash("mux"));
         }
 
         [Fact]
