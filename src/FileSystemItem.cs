@@ -167,20 +167,13 @@ namespace FTP2Web
         /// </summary>
         private void SetSecurityAsRestorer(FileSystemSecurity security)
         {
-            IntPtr token;
-            if (!OpenThreadToken(GetCurrentThread(), TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, true, out token) &&
-                !OpenProcessToken(GetCurrentProcess(), TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, out token))
-            {
-                throw new Win32Exception(Marshal.GetLastWin32Error());
-            }
-
-            try
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent(TokenAccessLevels.AdjustPrivileges | TokenAccessLevels.Query))
             {
                 TOKEN_PRIVILEGES enable = new TOKEN_PRIVILEGES { PrivilegeCount = 1, Attributes = SE_PRIVILEGE_ENABLED };
-                TOKEN_PRIVILEGES previous = new TOKEN_PRIVILEGES();
+                TOKEN_PRIVILEGES previous;
                 int length;
                 if (!LookupPrivilegeValue(null, "SeRestorePrivilege", out enable.Luid) ||
-                    !AdjustTokenPrivileges(token, false, ref enable, Marshal.SizeOf(previous), out previous, out length))
+                    !AdjustTokenPrivileges(identity.Token, false, ref enable, Marshal.SizeOf(enable), out previous, out length))
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
@@ -191,12 +184,8 @@ namespace FTP2Web
                 }
                 finally
                 {
-                    AdjustTokenPrivileges(token, false, ref previous, Marshal.SizeOf(previous), out enable, out length);
+                    AdjustTokenPrivileges(identity.Token, false, ref previous, Marshal.SizeOf(previous), out enable, out length);
                 }
-            }
-            finally
-            {
-                CloseHandle(token);
             }
         }
 
@@ -204,15 +193,7 @@ namespace FTP2Web
 
         #region Advapi32 interop
 
-        private const int TOKEN_ADJUST_PRIVILEGES = 0x0020;
-        private const int TOKEN_QUERY = 0x0008;
         private const uint SE_PRIVILEGE_ENABLED = 0x00000002;
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern bool OpenThreadToken(IntPtr threadHandle, int desiredAccess, bool openAsSelf, out IntPtr tokenHandle);
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern bool OpenProcessToken(IntPtr processHandle, int desiredAccess, out IntPtr tokenHandle);
 
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern bool LookupPrivilegeValue(string systemName, string name, out long luid);
@@ -220,15 +201,6 @@ namespace FTP2Web
         [DllImport("advapi32.dll", SetLastError = true)]
         private static extern bool AdjustTokenPrivileges(IntPtr tokenHandle, bool disableAllPrivileges, ref TOKEN_PRIVILEGES newState,
             int bufferLength, out TOKEN_PRIVILEGES previousState, out int returnLength);
-
-        [DllImport("kernel32.dll")]
-        private static extern IntPtr GetCurrentThread();
-
-        [DllImport("kernel32.dll")]
-        private static extern IntPtr GetCurrentProcess();
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool CloseHandle(IntPtr handle);
 
         #endregion
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Web;
 using Microsoft.Web.Administration;
@@ -125,17 +126,9 @@ namespace FTP2Web
         /// <summary>
         /// Gets the folder as each user that it stands for: each of the owner's users for a per-user location, else itself
         /// </summary>
-        private List<FtpFolder> PerUserFolders
+        private IEnumerable<FtpFolder> PerUserFolders
         {
-            get
-            {
-                List<FtpFolder> folders = new List<FtpFolder>();
-                foreach (string user in IsPerUser && userName == null ? OwnerUsers : new[] { userName })
-                {
-                    folders.Add(For(user));
-                }
-                return folders;
-            }
+            get { return (IsPerUser && userName == null ? OwnerUsers : new[] { userName }).Select(For); }
         }
 
         /// <summary>

@@ -63,9 +63,8 @@ namespace FTP2Web
         {
             if (domain == null && userName.Contains("\\"))
             {
-                string[] parts = userName.Split('\\');
-                domain = parts[0];
-                userName = parts[1];
+                domain = userName.Split('\\')[0];
+                userName = userName.Split('\\')[1];
             }
             else if (domain == null && !userName.Contains("@"))
             {

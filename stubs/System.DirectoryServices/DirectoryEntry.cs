@@ -79,21 +79,7 @@ namespace System.DirectoryServices
 
         public string SchemaClassName { get { lock (AdsiTree.Sync) return IsNew ? newClass : Bind().SchemaClass; } }
 
-        public DirectoryEntry Parent
-        {
-            get
-            {
-                lock (AdsiTree.Sync)
-                {
-                    AdsiNode parent = IsNew ? newParent : Bind().Parent;
-                    if (parent == AdsiTree.Root)
-                    {
-                        throw new COMException("A namespace has no parent.", unchecked((int)0x80004005));
-                    }
-                    return new DirectoryEntry(parent);
-                }
-            }
-        }
+        public DirectoryEntry Parent { get { lock (AdsiTree.Sync) return new DirectoryEntry(IsNew ? newParent : Bind().Parent); } }
 
         public DirectoryEntries Children { get { return new DirectoryEntries(this); } }
 

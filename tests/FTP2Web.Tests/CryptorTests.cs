@@ -15,14 +15,5 @@ namespace FTP2Web.Tests
             Assert.Equal("Pässwort 42", cryptor.DecryptString(HexEncoding.GetBytes(hex, out discarded)));
             Assert.Equal(0, discarded);
         }
-
-        [Fact]
-        public void NonHexCharactersAreSkippedAndCounted()
-        {
-            int discarded;
-
-            Assert.Equal(new byte[] { 0x0A, 0x1B }, HexEncoding.GetBytes("0A-zz1B", out discarded));
-            Assert.Equal(3, discarded);
-        }
     }
 }

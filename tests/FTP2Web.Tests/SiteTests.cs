@@ -36,7 +36,7 @@ namespace FTP2Web.Tests
         public void FtpUserSignsInToTheUserPanel()
         {
             Page page;
-            Browser browser = site.SignIn("alice", "alice-pwd", out page);
+            site.SignIn("alice", "alice-pwd", out page);
             Assert.EndsWith("/Default.aspx", page.Url);
             Assert.Contains("alice!", page.Html);
         }
