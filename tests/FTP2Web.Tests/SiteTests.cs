@@ -68,7 +68,9 @@ namespace FTP2Web.Tests
             {
                 Browser attempt = site.NewBrowser();
                 Page form = attempt.Get("Login.aspx");
-                page = Register(attempt, form, name, Read(attempt.Get("FTP2Web.aspx").Body));
+                string text = Read(attempt.Get("FTP2Web.aspx").Body);
+                attempt.Get("favicon.ico"); // as a browser asks for the page's icon
+                page = Register(attempt, form, name, text);
                 if (page.Html.Contains("The name 'Admin' is already in use.")) name = "carol";
             }
             Assert.Equal("carol", name);
