@@ -107,7 +107,7 @@ namespace FTP2Web
         }
 
         /// <summary>
-        /// Gets the user that a per-user location stands for: the one it was taken for, else the current user
+        /// Gets the user of a per-user location: the one it was taken for, else the current user
         /// </summary>
         private string UserName { get { return userName ?? Global.CurrentUserName; } }
 
@@ -124,7 +124,7 @@ namespace FTP2Web
         }
 
         /// <summary>
-        /// Gets the folder as each user that it stands for: each of the owner's users for a per-user location, else itself
+        /// Gets the folder as each of the owner's users for a per-user location, else itself
         /// </summary>
         private IEnumerable<FtpFolder> PerUserFolders
         {
@@ -360,9 +360,8 @@ namespace FTP2Web
         }
 
         /// <summary>
-        /// Runs an update once for each user of the new owner when either state has a per-user location
+        /// Runs an update for each user of the new owner when either state has a per-user location (returns true)
         /// </summary>
-        /// <returns>Whether the update was run per user</returns>
         private bool UpdatePerUser(FtpFolder newFolder, Action<FtpFolder, FtpFolder> update)
         {
             if (userName != null || !IsPerUser && !newFolder.IsPerUser)

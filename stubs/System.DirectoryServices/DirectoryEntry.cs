@@ -150,10 +150,6 @@ namespace System.DirectoryServices
                 {
                     Bind().Properties["ServerState"] = AdsiTree.Is(methodName, "Start") ? 2 : 4;
                 }
-                else
-                {
-                    throw new COMException(String.Format("Unknown name: {0}.", methodName), unchecked((int)0x80020006));
-                }
                 AdsiTree.Save();
                 return null;
             }
