@@ -600,6 +600,7 @@ namespace FTP2Web
         {
             lock (Global.syncAccounts)
             {
+                dsAccounts.Clear();
                 dsAccounts.ReadXml(dataFile);
             }
         }

@@ -84,8 +84,8 @@ namespace FTP2Web
         /// <param name="adminDetails">The properties of the new admin account</param>
         public void AddAdmin(AdminAccount adminDetails)
         {
-            string password = FormsAuthentication.HashPasswordForStoringInConfigFile(adminDetails.Password,
-                authSection.Forms.Credentials.PasswordFormat.ToString());
+            string password = authSection.Forms.Credentials.PasswordFormat == FormsAuthPasswordFormat.Clear ? adminDetails.Password :
+                FormsAuthentication.HashPasswordForStoringInConfigFile(adminDetails.Password, authSection.Forms.Credentials.PasswordFormat.ToString());
 
             authSection.Forms.Credentials.Users.Add(new FormsAuthenticationUser(adminDetails.Name, password));
             
@@ -98,8 +98,8 @@ namespace FTP2Web
         /// <param name="adminDetails">The properties of the existing admin account</param>
         public void UpdateAdmin(AdminAccount adminDetails)
         {
-            string password = FormsAuthentication.HashPasswordForStoringInConfigFile(adminDetails.Password,
-                authSection.Forms.Credentials.PasswordFormat.ToString());
+            string password = authSection.Forms.Credentials.PasswordFormat == FormsAuthPasswordFormat.Clear ? adminDetails.Password :
+                FormsAuthentication.HashPasswordForStoringInConfigFile(adminDetails.Password, authSection.Forms.Credentials.PasswordFormat.ToString());
 
             authSection.Forms.Credentials.Users[adminDetails.Name].Password = password;
                         

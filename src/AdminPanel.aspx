@@ -11,7 +11,7 @@
 <asp:ScriptManager ID="scriptManager" runat="server" OnAsyncPostBackError="scriptManager_AsyncPostBackError" />
 <div class="header">
     <asp:Image ID="imgWelcome" runat="server" ImageUrl="~/Images/welcome.gif" />
-    <asp:Label ID="lblWelcome" runat="server" Text="Welcome, " />
+    <asp:Label ID="lblWelcome" runat="server" Text="Welcome, " EnableViewState="false" />
     <asp:Image ID="imgAdminPanel" runat="server" ImageUrl="~/Images/adminpanel.gif" />
     <asp:Label ID="lblPanelCaption" runat="server" Text="Admin panel" />
     <asp:LinkButton ID="lbSwitchPanel" runat="server" Text="User panel" OnClick="lbSwitchPanel_Click" CausesValidation="false" />

@@ -209,6 +209,20 @@ namespace FTP2Web
         protected CustomValidator cvRegister;
         #endregion
 
+        #region Properties
+        /// <summary>
+        /// Gets the operation account's password as entered, or the stored one when the field is left empty for the same account
+        /// </summary>
+        private string OperationPasswordEntered
+        {
+            get
+            {
+                return String.IsNullOrEmpty(txtOperationAccountPassword.Text) && txtOperationAccountName.Text == Global.OperationUser ?
+                    Global.OperationPassword : txtOperationAccountPassword.Text;
+            }
+        }
+        #endregion
+
         #region Event Handlers
         protected void Page_Init(object sender, EventArgs e)
         {
@@ -362,9 +376,10 @@ namespace FTP2Web
                 "<div id='divDetails' style='display:none'>{1}</div>";
 
             Exception baseException = e.Exception.InnerException ?? e.Exception;
-            string details = String.Format(detailsFormat, baseException.GetType(), baseException.Message,
-                baseException.TargetSite, baseException.StackTrace.Replace("\r\n   at", "<br>at"));
-            scriptManager.AsyncPostBackErrorMessage = String.Format(errorMessageFormat, baseException.Message, details);
+            string details = String.Format(detailsFormat, HttpUtility.HtmlEncode(baseException.GetType().ToString()),
+                HttpUtility.HtmlEncode(baseException.Message), HttpUtility.HtmlEncode(Convert.ToString(baseException.TargetSite)),
+                HttpUtility.HtmlEncode(baseException.StackTrace).Replace("\r\n   at", "<br>at"));
+            scriptManager.AsyncPostBackErrorMessage = String.Format(errorMessageFormat, HttpUtility.HtmlEncode(baseException.Message), details);
 
             // write the exception object to the application folder
             try
@@ -446,6 +461,11 @@ namespace FTP2Web
         {
             btnAddUpdateAdmin.CommandName = "Add";
             btnAddUpdateAdmin.Text = "Add";
+            txtNewAdminName.ReadOnly = false;
+            txtNewAdminName.Text = String.Empty;
+            txtNewAdminPassword.Attributes.Remove("value");
+            txtNewAdminPasswordConfirm.Attributes.Remove("value");
+            cvNewAdminName.Enabled = revNewAdminPassword.Enabled = true;
             pnAddAdmin.Visible = true;
         }
 
@@ -842,7 +862,7 @@ namespace FTP2Web
 
         protected void cvOperationAccountName_ServerValidate(object source, ServerValidateEventArgs args)
         {
-            args.IsValid = Impersonator.TryLogon(txtOperationAccountName.Text, null, txtOperationAccountPassword.Text);
+            args.IsValid = Impersonator.TryLogon(txtOperationAccountName.Text, null, OperationPasswordEntered);
         }
 
         protected void cvDirectoryRoot_ServerValidate(object source, ServerValidateEventArgs args)
@@ -969,7 +989,7 @@ namespace FTP2Web
                 nameCell.ToolTip = ((GroupAccount)e.Row.DataItem).Description;
 
                 // users tooltip
-                TableCell usersCell = e.Row.Cells[ciGroupDescription];
+                TableCell usersCell = e.Row.Cells[ciGroupUsers];
                 usersCell.ToolTip = Server.HtmlDecode(usersCell.Text);
                 if (usersCell.Text.Length > 50) // Length of users column text no more than 2 lines
                 {
@@ -1349,9 +1369,13 @@ namespace FTP2Web
             // impersonate configured operation account
             if (!Global.IsCurrentProcessAdmin && 
                 !String.IsNullOrEmpty(txtOperationAccountName.Text) &&
-                !String.IsNullOrEmpty(txtOperationAccountPassword.Text))
+                !String.IsNullOrEmpty(OperationPasswordEntered))
             {
-                impersonator = new Impersonator(txtOperationAccountName.Text, null, txtOperationAccountPassword.Text);
+                if (impersonator != null)
+                {
+                    impersonator.Dispose();
+                }
+                impersonator = new Impersonator(txtOperationAccountName.Text, null, OperationPasswordEntered);
             }
             
             // save new settings to web.config
@@ -1368,14 +1392,14 @@ namespace FTP2Web
             wfsConfig.AppSettings.Settings["ftpHostName"].Value = txtFtpHost.Text;
 
             wfsConfig.AppSettings.Settings["operationAccountName"].Value = txtOperationAccountName.Text;
-            if (!String.IsNullOrEmpty(txtOperationAccountPassword.Text) && !String.IsNullOrEmpty(txtOperationAccountName.Text))
+            if (!String.IsNullOrEmpty(OperationPasswordEntered) && !String.IsNullOrEmpty(txtOperationAccountName.Text))
             {
                 wfsConfig.AppSettings.Settings["operationAccountPassword"].Value = HexEncoding.ToString(
-                    (cryptor.EncryptString(txtOperationAccountPassword.Text)));
+                    (cryptor.EncryptString(OperationPasswordEntered)));
 
-                // reset asterisk stub back to normal for specified account during current session
-                txtOperationAccountPassword.Attributes.Add("value", txtOperationAccountPassword.Text);
-                txtOperationAccountPasswordConfirm.Attributes.Add("value", txtOperationAccountPasswordConfirm.Text);
+                // the password fields stay empty: the password is not sent back to the browser
+                txtOperationAccountPassword.Attributes.Add("value", String.Empty);
+                txtOperationAccountPasswordConfirm.Attributes.Add("value", String.Empty);
             }
             else
             {
@@ -1623,8 +1647,9 @@ namespace FTP2Web
 
             // load operation account
             txtOperationAccountName.Text = Global.OperationUser;
-            txtOperationAccountPassword.Attributes.Add("value", Global.OperationPassword);
-            txtOperationAccountPasswordConfirm.Attributes.Add("value", Global.OperationPassword);
+            // the stored password is never sent to the browser: empty fields keep it
+            txtOperationAccountPassword.Attributes.Add("value", String.Empty);
+            txtOperationAccountPasswordConfirm.Attributes.Add("value", String.Empty);
 
             // load application user permissions settings
             cbAllowRegistration.Checked = Global.AllowRegistration;

@@ -26,6 +26,13 @@ namespace FTP2Web
         /// </summary>
         public CaptchaImage(string text, int width, int height, string familyName)
         {
+            // a generator of its own for each picture, seeded from the shared one under a lock
+            Random random;
+            lock (seeds)
+            {
+                random = new Random(seeds.Next());
+            }
+
             FontFamily family;
             try
             {
@@ -64,27 +71,30 @@ namespace FTP2Web
                 format.LineAlignment = StringAlignment.Center;
                 path.AddString(text, family, (int)FontStyle.Bold, fontSize, rect, format);
 
-                // warp the text onto a quadrilateral with random corners (bilinear, by hand:
+                // warp the text, if any, onto a quadrilateral with random corners (bilinear, by hand:
                 // libgdiplus does not implement GraphicsPath.Warp)
-                float v = 8F;
-                PointF[] q =
+                if (path.PointCount > 0)
                 {
-                    new PointF(random.Next(width) / v, random.Next(height) / v),
-                    new PointF(width - random.Next(width) / v, random.Next(height) / v),
-                    new PointF(random.Next(width) / v, height - random.Next(height) / v),
-                    new PointF(width - random.Next(width) / v, height - random.Next(height) / v)
-                };
-                PointF[] points = path.PathPoints;
-                for (int i = 0; i < points.Length; i++)
-                {
-                    float x = points[i].X / width, y = points[i].Y / height;
-                    float a = (1 - x) * (1 - y), b = x * (1 - y), c = (1 - x) * y, d = x * y;
-                    points[i] = new PointF(a * q[0].X + b * q[1].X + c * q[2].X + d * q[3].X,
-                        a * q[0].Y + b * q[1].Y + c * q[2].Y + d * q[3].Y);
-                }
-                using (GraphicsPath warped = new GraphicsPath(points, path.PathTypes))
-                {
-                    g.FillPath(Brushes.DimGray, warped);
+                    float v = 8F;
+                    PointF[] q =
+                    {
+                        new PointF(random.Next(width) / v, random.Next(height) / v),
+                        new PointF(width - random.Next(width) / v, random.Next(height) / v),
+                        new PointF(random.Next(width) / v, height - random.Next(height) / v),
+                        new PointF(width - random.Next(width) / v, height - random.Next(height) / v)
+                    };
+                    PointF[] points = path.PathPoints;
+                    for (int i = 0; i < points.Length; i++)
+                    {
+                        float x = points[i].X / width, y = points[i].Y / height;
+                        float a = (1 - x) * (1 - y), b = x * (1 - y), c = (1 - x) * y, d = x * y;
+                        points[i] = new PointF(a * q[0].X + b * q[1].X + c * q[2].X + d * q[3].X,
+                            a * q[0].Y + b * q[1].Y + c * q[2].Y + d * q[3].Y);
+                    }
+                    using (GraphicsPath warped = new GraphicsPath(points, path.PathTypes))
+                    {
+                        g.FillPath(Brushes.DimGray, warped);
+                    }
                 }
 
                 // light noise spots
@@ -117,7 +127,7 @@ namespace FTP2Web
 
         #region Data Members
 
-        private static readonly Random random = new Random();
+        private static readonly Random seeds = new Random();
         private Bitmap image;
 
         #endregion

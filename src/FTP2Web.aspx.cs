@@ -26,13 +26,13 @@ namespace FTP2Web
         protected void Page_Load(object sender, EventArgs e)
         {
 
-            CaptchaImage objCaptcha = new CaptchaImage(Session["CaptchaImageText"].ToString(), 200, 50, "Century Schoolbook");
-
-            // Clear the response stream and write the bytes of the image
-            Response.Clear();
-            Response.ContentType = "image/jpeg";
-            objCaptcha.Image.Save(Response.OutputStream, System.Drawing.Imaging.ImageFormat.Jpeg);
-            objCaptcha.Dispose();
+            using (CaptchaImage objCaptcha = new CaptchaImage(Convert.ToString(Session["CaptchaImageText"]), 200, 50, "Century Schoolbook"))
+            {
+                // Clear the response stream and write the bytes of the image
+                Response.Clear();
+                Response.ContentType = "image/jpeg";
+                objCaptcha.Image.Save(Response.OutputStream, System.Drawing.Imaging.ImageFormat.Jpeg);
+            }
         }
     }
 }

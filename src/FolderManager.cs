@@ -254,13 +254,13 @@ namespace FTP2Web
                     {
                         vpath = vd.Path;
 
-                        if (vpath.StartsWith(oldFolderPvr))
+                        if (vpath == oldFolderPvr || vpath.StartsWith(oldFolderPvr + "/"))
                         {
-                            vd.Path = vd.Path.Replace(oldFolderPvr, newFolderPvr);
-                            vd.PhysicalPath = vd.PhysicalPath.Replace(Path.Combine(Global.DataStoreRoot, oldOwnerName), Path.Combine(Global.DataStoreRoot, newOwnerName));
+                            vd.Path = newFolderPvr + vpath.Substring(oldFolderPvr.Length);
+                            vd.PhysicalPath = MoveOwnerPath(vd.PhysicalPath, oldOwnerName, newOwnerName);
 
                             //driectory is actually a location in applicationHost.config.
-                            config.RenameLocationPath(String.Format("{0}{1}", Global.FtpSiteName, vpath), String.Format("{0}{1}", Global.FtpSiteName, vpath.Replace(oldFolderPvr, newFolderPvr)));
+                            config.RenameLocationPath(String.Format("{0}{1}", Global.FtpSiteName, vpath), String.Format("{0}{1}", Global.FtpSiteName, vd.Path));
                         }
                     }
                     sm.CommitChanges();
@@ -274,21 +274,25 @@ namespace FTP2Web
                     return;
                 }
 
-                DirectoryEntry ftDir = new DirectoryEntry(entPath);
-                DirectoryEntry childEntry = GetChildEntry(ftDir, oldOwnerName);
-
-                if (childEntry != null)
+                using (DirectoryEntry ftDir = new DirectoryEntry(entPath))
+                using (DirectoryEntry childEntry = GetChildEntry(ftDir, oldOwnerName))
                 {
-                    physicalPath = childEntry.Properties["Path"].Value as string;
-                    childEntry.Rename(newOwnerName);
-                    childEntry.Properties["Path"].Value = physicalPath.Replace(oldOwnerName, newOwnerName);
-                    childEntry.CommitChanges();
-
-                    foreach (DirectoryEntry subEntry in childEntry.Children)
+                    if (childEntry != null)
                     {
-                        physicalPath = subEntry.Properties["Path"].Value as string;
-                        subEntry.Properties["Path"].Value = physicalPath.Replace(oldOwnerName, newOwnerName);
-                        subEntry.CommitChanges();
+                        physicalPath = childEntry.Properties["Path"].Value as string;
+                        childEntry.Rename(newOwnerName);
+                        childEntry.Properties["Path"].Value = MoveOwnerPath(physicalPath, oldOwnerName, newOwnerName);
+                        childEntry.CommitChanges();
+
+                        foreach (DirectoryEntry subEntry in childEntry.Children)
+                        {
+                            using (subEntry)
+                            {
+                                physicalPath = subEntry.Properties["Path"].Value as string;
+                                subEntry.Properties["Path"].Value = MoveOwnerPath(physicalPath, oldOwnerName, newOwnerName);
+                                subEntry.CommitChanges();
+                            }
+                        }
                     }
                 }
             }
@@ -336,6 +340,16 @@ namespace FTP2Web
             {
                 dsFolders.WriteXml(dataFile, XmlWriteMode.WriteSchema);
             }
+        }
+
+        /// <summary>
+        /// Gets a physical path moved from the old owner's data folder to the new owner's one; other paths stay
+        /// </summary>
+        private static string MoveOwnerPath(string physicalPath, string oldOwnerName, string newOwnerName)
+        {
+            string oldOwnerPath = Path.Combine(Global.DataStoreRoot, oldOwnerName);
+            return physicalPath == oldOwnerPath || physicalPath.StartsWith(oldOwnerPath + Path.DirectorySeparatorChar) ?
+                Path.Combine(Global.DataStoreRoot, newOwnerName) + physicalPath.Substring(oldOwnerPath.Length) : physicalPath;
         }
 
         private DirectoryEntry GetChildEntry(DirectoryEntry parentEntry, string childName)

@@ -179,12 +179,13 @@ namespace FTP2Web
         }
 
         /// <summary>
-        /// Moves the physical folder to the place of the folder's new state (or creates it there)
+        /// Moves the physical folder to the place of the folder's new state (or creates it there); the per-user
+        /// folders of users who are no longer the owner's keep their data
         /// </summary>
         /// <param name="newFolder">The new state of the folder</param>
         public void UpdateFilesystemDirectory(FtpFolder newFolder)
         {
-            if (UpdatePerUser(newFolder, (oldFolder, folder) => oldFolder.UpdateFilesystemDirectory(folder)))
+            if (UpdatePerUser(newFolder, (oldFolder, folder) => oldFolder.UpdateFilesystemDirectory(folder), oldFolder => { }))
             {
                 return;
             }
@@ -245,7 +246,7 @@ namespace FTP2Web
         /// <param name="newFolder">The new state of the folder</param>
         public void UpdateFtpDirectory(FtpFolder newFolder)
         {
-            if (UpdatePerUser(newFolder, (oldFolder, folder) => oldFolder.UpdateFtpDirectory(folder)))
+            if (UpdatePerUser(newFolder, (oldFolder, folder) => oldFolder.UpdateFtpDirectory(folder), oldFolder => oldFolder.DeleteFtpDirectory()))
             {
                 return;
             }
@@ -272,13 +273,14 @@ namespace FTP2Web
             }
             else
             {
-                DirectoryEntry entry = GetFtp6Entry(oldPath);
                 object ipSecurity = null;
-
-                if (moved && entry != null)
+                using (DirectoryEntry entry = GetFtp6Entry(oldPath))
                 {
-                    ipSecurity = entry.Properties["IPSecurity"].Value;
-                    DeleteVirtualDirectory(oldPath);
+                    if (moved && entry != null)
+                    {
+                        ipSecurity = entry.Properties["IPSecurity"].Value;
+                        DeleteVirtualDirectory(oldPath);
+                    }
                 }
                 newFolder.SaveFtp6Directory(ipSecurity);
             }
@@ -321,27 +323,29 @@ namespace FTP2Web
             }
             else
             {
-                DirectoryEntry entry = GetFtp6Entry(VirtualPath);
-                if (entry == null)
+                using (DirectoryEntry entry = GetFtp6Entry(VirtualPath))
                 {
-                    return;
+                    if (entry == null)
+                    {
+                        return;
+                    }
+
+                    object ipSecurity = entry.Properties["IPSecurity"].Value;
+                    Type type = ipSecurity.GetType();
+                    List<object> grants = new List<object>((object[])type.InvokeMember("IPGrant", BindingFlags.GetProperty, null, ipSecurity, null));
+                    string grant = String.Format("{0}, 255.255.255.255", ip);
+
+                    if (grants.Contains(grant))
+                    {
+                        return;
+                    }
+
+                    grants.Add(grant);
+                    type.InvokeMember("IPGrant", BindingFlags.SetProperty, null, ipSecurity, new object[] { grants.ToArray() });
+                    type.InvokeMember("GrantByDefault", BindingFlags.SetProperty, null, ipSecurity, new object[] { false });
+                    entry.Properties["IPSecurity"].Value = ipSecurity;
+                    entry.CommitChanges();
                 }
-
-                object ipSecurity = entry.Properties["IPSecurity"].Value;
-                Type type = ipSecurity.GetType();
-                List<object> grants = new List<object>((object[])type.InvokeMember("IPGrant", BindingFlags.GetProperty, null, ipSecurity, null));
-                string grant = String.Format("{0}, 255.255.255.255", ip);
-
-                if (grants.Contains(grant))
-                {
-                    return;
-                }
-
-                grants.Add(grant);
-                type.InvokeMember("IPGrant", BindingFlags.SetProperty, null, ipSecurity, new object[] { grants.ToArray() });
-                type.InvokeMember("GrantByDefault", BindingFlags.SetProperty, null, ipSecurity, new object[] { false });
-                entry.Properties["IPSecurity"].Value = ipSecurity;
-                entry.CommitChanges();
             }
         }
 
@@ -360,18 +364,24 @@ namespace FTP2Web
         }
 
         /// <summary>
-        /// Runs an update for each user of the new owner when either state has a per-user location (returns true)
+        /// Runs an update for each user of the new owner when either state has a per-user location (returns true):
+        /// once for a shared new location; the old per-user copies of the other users go to drop
         /// </summary>
-        private bool UpdatePerUser(FtpFolder newFolder, Action<FtpFolder, FtpFolder> update)
+        private bool UpdatePerUser(FtpFolder newFolder, Action<FtpFolder, FtpFolder> update, Action<FtpFolder> drop)
         {
             if (userName != null || !IsPerUser && !newFolder.IsPerUser)
             {
                 return false;
             }
 
-            foreach (string user in newFolder.OwnerUsers)
+            string[] users = newFolder.IsPerUser ? newFolder.OwnerUsers : newFolder.OwnerUsers.Take(1).ToArray();
+            foreach (string user in users)
             {
                 update(For(user), newFolder.For(user));
+            }
+            foreach (string user in (IsPerUser ? OwnerUsers : new string[0]).Except(users, StringComparer.OrdinalIgnoreCase))
+            {
+                drop(For(user));
             }
             return true;
         }
@@ -419,10 +429,15 @@ namespace FTP2Web
             }
             else
             {
-                DirectoryEntry entry = GetFtp6Entry(vpath);
-                if (entry != null)
+                using (DirectoryEntry entry = GetFtp6Entry(vpath))
                 {
-                    entry.Parent.Children.Remove(entry);
+                    if (entry != null)
+                    {
+                        using (DirectoryEntry parent = entry.Parent)
+                        {
+                            parent.Children.Remove(entry);
+                        }
+                    }
                 }
             }
         }
@@ -467,16 +482,18 @@ namespace FTP2Web
         /// <param name="ipSecurity">The IP restrictions to carry over, or null</param>
         private void SaveFtp6Directory(object ipSecurity)
         {
-            DirectoryEntry owner = GetOrAddFtp6Entry(new DirectoryEntry(Global.FtpStoreRoot), FtpOwner, Path.Combine(Global.DataStoreRoot, FtpOwner));
-            DirectoryEntry folder = GetOrAddFtp6Entry(owner, FtpFolderName, PhysicalPath);
-
-            folder.Properties["Path"].Value = PhysicalPath;
-            folder.Properties["AccessFlags"].Value = (AllowRead ? 1 : 0) | (AllowWrite ? 2 : 0);
-            if (ipSecurity != null)
+            using (DirectoryEntry root = new DirectoryEntry(Global.FtpStoreRoot))
+            using (DirectoryEntry owner = GetOrAddFtp6Entry(root, FtpOwner, Path.Combine(Global.DataStoreRoot, FtpOwner)))
+            using (DirectoryEntry folder = GetOrAddFtp6Entry(owner, FtpFolderName, PhysicalPath))
             {
-                folder.Properties["IPSecurity"].Value = ipSecurity;
+                folder.Properties["Path"].Value = PhysicalPath;
+                folder.Properties["AccessFlags"].Value = (AllowRead ? 1 : 0) | (AllowWrite ? 2 : 0);
+                if (ipSecurity != null)
+                {
+                    folder.Properties["IPSecurity"].Value = ipSecurity;
+                }
+                folder.CommitChanges();
             }
-            folder.CommitChanges();
         }
 
         /// <summary>

@@ -177,7 +177,14 @@ namespace FTP2Web
             }
             set
             {
-                configuration.AppSettings.Settings["ftpHostName"].Value = value;
+                if (configuration.AppSettings.Settings["ftpHostName"] == null)
+                {
+                    configuration.AppSettings.Settings.Add("ftpHostName", value);
+                }
+                else
+                {
+                    configuration.AppSettings.Settings["ftpHostName"].Value = value;
+                }
                 configuration.Save();
             }
         }
@@ -207,7 +214,10 @@ namespace FTP2Web
                 {
                     do
                     {
-                        deFtpServer = deFtpServer.Parent;
+                        using (DirectoryEntry child = deFtpServer)
+                        {
+                            deFtpServer = deFtpServer.Parent;
+                        }
                     }
                     while (String.Compare(deFtpServer.SchemaClassName, schemaName, true) != 0);
 
@@ -216,6 +226,10 @@ namespace FTP2Web
                 catch
                 {
                     return null;
+                }
+                finally
+                {
+                    deFtpServer.Dispose();
                 }
             }
         }
@@ -232,13 +246,20 @@ namespace FTP2Web
             {
                 do
                 {
-                    deFtpServer = deFtpServer.Parent;
+                    using (DirectoryEntry child = deFtpServer)
+                    {
+                        deFtpServer = deFtpServer.Parent;
+                    }
                 }
                 while (String.Compare(deFtpServer.SchemaClassName, schemaName, true) != 0);
 
                 deFtpServer.Invoke("Stop",null);
             }
             catch { }
+            finally
+            {
+                deFtpServer.Dispose();
+            }
         }
 
         /// <summary>
@@ -253,13 +274,20 @@ namespace FTP2Web
             {
                 do
                 {
-                    deFtpServer = deFtpServer.Parent;
+                    using (DirectoryEntry child = deFtpServer)
+                    {
+                        deFtpServer = deFtpServer.Parent;
+                    }
                 }
                 while (String.Compare(deFtpServer.SchemaClassName, schemaName, true) != 0);
 
                 deFtpServer.Invoke("Start", null);
             }
             catch { }
+            finally
+            {
+                deFtpServer.Dispose();
+            }
         }
 
         /// <summary>
@@ -365,7 +393,14 @@ namespace FTP2Web
             }
             set
             {
-                configuration.AppSettings.Settings["demoStoreRoot"].Value = value;
+                if (configuration.AppSettings.Settings["demoStoreRoot"] == null)
+                {
+                    configuration.AppSettings.Settings.Add("demoStoreRoot", value);
+                }
+                else
+                {
+                    configuration.AppSettings.Settings["demoStoreRoot"].Value = value;
+                }
                 configuration.Save();
             }
         }
@@ -484,7 +519,14 @@ namespace FTP2Web
             }
             set
             {
-                configuration.AppSettings.Settings["demoMode"].Value = value.ToString();
+                if (configuration.AppSettings.Settings["demoMode"] == null)
+                {
+                    configuration.AppSettings.Settings.Add("demoMode", value.ToString());
+                }
+                else
+                {
+                    configuration.AppSettings.Settings["demoMode"].Value = value.ToString();
+                }
                 configuration.Save();
             }
         }

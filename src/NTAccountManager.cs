@@ -35,7 +35,16 @@ namespace FTP2Web
         /// <summary>
         /// Gets the computer or domain name of the container
         /// </summary>
-        public string Domain { get { return Root.Name; } }
+        public string Domain
+        {
+            get
+            {
+                using (DirectoryEntry root = Root)
+                {
+                    return root.Name;
+                }
+            }
+        }
 
         private DirectoryEntry Root { get { return new DirectoryEntry(directoryRoot); } }
 
@@ -53,7 +62,10 @@ namespace FTP2Web
 
             foreach (DirectoryEntry entry in GetEntries("Group"))
             {
-                groups.Add(ToGroup(entry));
+                using (entry)
+                {
+                    groups.Add(ToGroup(entry));
+                }
             }
 
             return groups;
@@ -64,8 +76,10 @@ namespace FTP2Web
         /// </summary>
         public GroupAccount GetGroup(string name)
         {
-            DirectoryEntry entry = FindEntry(name, "Group");
-            return entry == null ? null : ToGroup(entry);
+            using (DirectoryEntry entry = FindEntry(name, "Group"))
+            {
+                return entry == null ? null : ToGroup(entry);
+            }
         }
 
         /// <summary>
@@ -74,7 +88,11 @@ namespace FTP2Web
         [DataObjectMethod(DataObjectMethodType.Insert, true)]
         public void AddGroup(GroupAccount groupDetails)
         {
-            DirectoryEntry entry = Root.Children.Add(groupDetails.Name, "group");
+            DirectoryEntry entry;
+            using (DirectoryEntry root = Root)
+            {
+                entry = root.Children.Add(groupDetails.Name, "group");
+            }
             entry.Properties["Description"].Value = groupDetails.Description ?? String.Empty;
             entry.CommitChanges();
 
@@ -119,7 +137,10 @@ namespace FTP2Web
 
             foreach (DirectoryEntry entry in GetEntries("User"))
             {
-                users.Add(ToUser(entry));
+                using (entry)
+                {
+                    users.Add(ToUser(entry));
+                }
             }
 
             return users;
@@ -130,8 +151,10 @@ namespace FTP2Web
         /// </summary>
         public UserAccount GetUser(string name)
         {
-            DirectoryEntry entry = FindEntry(name, "User");
-            return entry == null ? null : ToUser(entry);
+            using (DirectoryEntry entry = FindEntry(name, "User"))
+            {
+                return entry == null ? null : ToUser(entry);
+            }
         }
 
         /// <summary>
@@ -140,7 +163,11 @@ namespace FTP2Web
         [DataObjectMethod(DataObjectMethodType.Insert, true)]
         public void AddUser(UserAccount userDetails)
         {
-            DirectoryEntry entry = Root.Children.Add(userDetails.Name, "user");
+            DirectoryEntry entry;
+            using (DirectoryEntry root = Root)
+            {
+                entry = root.Children.Add(userDetails.Name, "user");
+            }
 
             if (!String.IsNullOrEmpty(userDetails.Password))
             {
@@ -192,11 +219,18 @@ namespace FTP2Web
         {
             List<DirectoryEntry> entries = new List<DirectoryEntry>();
 
-            foreach (DirectoryEntry entry in Root.Children)
+            using (DirectoryEntry root = Root)
             {
-                if (String.Compare(entry.SchemaClassName, schemaClassName, true) == 0)
+                foreach (DirectoryEntry entry in root.Children)
                 {
-                    entries.Add(entry);
+                    if (String.Compare(entry.SchemaClassName, schemaClassName, true) == 0)
+                    {
+                        entries.Add(entry);
+                    }
+                    else
+                    {
+                        entry.Dispose();
+                    }
                 }
             }
 
@@ -214,6 +248,7 @@ namespace FTP2Web
                 {
                     return entry;
                 }
+                entry.Dispose();
             }
 
             return null;
@@ -226,7 +261,10 @@ namespace FTP2Web
         {
             DirectoryEntry entry = new DirectoryEntry(account.Path);
             account.Name = entry.Name;
-            Root.Children.Remove(entry);
+            using (DirectoryEntry root = Root)
+            {
+                root.Children.Remove(entry);
+            }
 
             if (Global.DeleteFtpDirectories)
             {
@@ -273,14 +311,17 @@ namespace FTP2Web
 
             foreach (DirectoryEntry other in GetEntries(otherClassName))
             {
-                string otherName = other.Name;
-                bool want = wanted.Exists(delegate(string n) { return String.Compare(n, otherName, true) == 0; });
-                bool has = current.Exists(delegate(string n) { return String.Compare(n, otherName, true) == 0; });
-
-                if (want != has)
+                using (other)
                 {
-                    DirectoryEntry group = isGroup ? account : other;
-                    group.Invoke(want ? "Add" : "Remove", (isGroup ? other : account).Path);
+                    string otherName = other.Name;
+                    bool want = wanted.Exists(delegate(string n) { return String.Compare(n, otherName, true) == 0; });
+                    bool has = current.Exists(delegate(string n) { return String.Compare(n, otherName, true) == 0; });
+
+                    if (want != has)
+                    {
+                        DirectoryEntry group = isGroup ? account : other;
+                        group.Invoke(want ? "Add" : "Remove", (isGroup ? other : account).Path);
+                    }
                 }
             }
         }
@@ -294,7 +335,10 @@ namespace FTP2Web
 
             foreach (object adsObject in (IEnumerable)adsObjects)
             {
-                names.Add(new DirectoryEntry(adsObject).Name);
+                using (DirectoryEntry member = new DirectoryEntry(adsObject))
+                {
+                    names.Add(member.Name);
+                }
             }
 
             return names;

@@ -104,8 +104,10 @@ namespace FTP2Web
                 {
                     impersonator = new Impersonator(Global.OperationUser, null, Global.OperationPassword);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    lblError.Text = String.Format("Unable to use the operation account: {0}. Please contact the administrator.",
+                        HttpUtility.HtmlEncode(ex.Message));
                 }
 
             }
@@ -223,10 +225,11 @@ namespace FTP2Web
                 "<a id='aDetails' href='#' onclick=\"document.getElementById('divDetails').style.display = 'block';\">Details</a>" +
                 "<div id='divDetails' style='display:none'>{1}</div>";
 
-            string errDetails = string.Format(detailsBuilder.ToString(), exc.GetType(), exc.Message,
-                exc.TargetSite, exc.StackTrace.Replace("\r\n   at", "<br>at"));
+            string errDetails = string.Format(detailsBuilder.ToString(), HttpUtility.HtmlEncode(exc.GetType().ToString()),
+                HttpUtility.HtmlEncode(exc.Message), HttpUtility.HtmlEncode(Convert.ToString(exc.TargetSite)),
+                HttpUtility.HtmlEncode(exc.StackTrace).Replace("\r\n   at", "<br>at"));
 
-            scriptManager.AsyncPostBackErrorMessage = string.Format(errorTemplate, exc.Message, errDetails);
+            scriptManager.AsyncPostBackErrorMessage = string.Format(errorTemplate, HttpUtility.HtmlEncode(exc.Message), errDetails);
 
             try
             {
@@ -595,7 +598,7 @@ namespace FTP2Web
                 if (row.RowIndex == 0) //Skip "UP" record
                     continue;
 
-                if (((CheckBox)row.FindControl("cbSelect")).Checked)
+                if (((CheckBox)row.FindControl("cbSelect")).Checked && IsInBrowsedFolder(((HiddenField)row.FindControl("hfFullPath")).Value))
                 {
                     FileSystemItem item = new FileSystemItem(((HiddenField)row.FindControl("hfFullPath")).Value);
                     item.Lock();
@@ -611,7 +614,7 @@ namespace FTP2Web
                 if (row.RowIndex == 0)
                     continue;
 
-                if (((CheckBox)row.FindControl("cbSelect")).Checked)
+                if (((CheckBox)row.FindControl("cbSelect")).Checked && IsInBrowsedFolder(((HiddenField)row.FindControl("hfFullPath")).Value))
                 {
                     FileSystemItem item = new FileSystemItem(((HiddenField)row.FindControl("hfFullPath")).Value);
                     item.Unlock();
@@ -689,6 +692,15 @@ namespace FTP2Web
         }
 
         #region Utils...
+        /// <summary>
+        /// Checks that a path lies inside the folder that the file browser shows
+        /// </summary>
+        private bool IsInBrowsedFolder(string path)
+        {
+            string folder = Path.GetFullPath(tvFileList.Nodes[0].Value).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(path).StartsWith(folder, StringComparison.Ordinal);
+        }
+
         private TreeNode GetChildTreeNode(TreeNode node, string text)
         {
             foreach (TreeNode n in node.ChildNodes)
@@ -705,7 +717,7 @@ namespace FTP2Web
       
         protected void Page_PreRender(object sender, EventArgs e)
         {
-            if (Global.DemoMode)
+            if (Global.DemoMode || impersonator == null && Global.IsOperationAccountDefined)
             {
                 pnError.Attributes.Add("style", "padding: 3px");
                 return;

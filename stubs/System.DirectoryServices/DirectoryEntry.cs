@@ -13,7 +13,7 @@ namespace System.DirectoryServices
     /// <summary>
     /// An ADSI object: a node of the stand-in's tree, addressed by its ADsPath.
     /// </summary>
-    public class DirectoryEntry
+    public class DirectoryEntry : System.ComponentModel.Component
     {
         private readonly string path;
         private AdsiNode node;

@@ -51,13 +51,13 @@ namespace FTP2Web.Tests
             page = b.PostBack(page, "lbNewGroup", "");
             page = b.Submit(page, "btnAddUpdateGroup", "txtNewGroupName", "crew",
                 "txtNewGroupDescription", "Crew", Box(page, "cblAvailableUsers", "ann"), "ann");
-            Assert.Contains("<td>ann</td>", page.Row("gvGroups", "crew"));
+            Assert.Contains("<td title=\"ann\">ann</td>", page.Row("gvGroups", "crew"));
             Assert.True(Directory.Exists(Path.Combine(site.DataStore, "crew")));
 
             page = b.PostBack(page, page.Target("gvGroups", "crew", "lbSelect"), "");
             page = b.Submit(page, "btnAddUpdateGroup", "txtNewGroupDescription", "Crew 2", Box(page, "cblAvailableUsers", "ann"), null,
                 Box(page, "cblAvailableUsers", "TestUser1"), "TestUser1");
-            Assert.Matches("<td>TestUser1</td><td[^>]*>Crew 2</td>", page.Row("gvGroups", "crew"));
+            Assert.Contains("<td title=\"TestUser1\">TestUser1</td><td>Crew 2</td>", page.Row("gvGroups", "crew"));
         }
 
         [Fact]
@@ -86,6 +86,7 @@ namespace FTP2Web.Tests
             With("ftpStoreRoot", "IIS://localhost/W3SVC/1/Root", "IIS://localhost/MSFTPSVC/1/Root", p => p.Html.Contains("W3SVC/1/Root"), () =>
             {
                 Browser b;
+                AddFolder(out b, "opsx", "Docs");
                 Page page = AddFolder(out b, "ops", "Logs");
                 string config = File.ReadAllText(Path.Combine(site.Run, "applicationHost.config"));
                 Assert.Contains("path=\"/ops/Logs\"", config);
@@ -97,7 +98,9 @@ namespace FTP2Web.Tests
                 Assert.Contains("<virtualDirectory path=\"/sre\" physicalPath=\"" + Path.Combine(site.DataStore, "sre") + "\"", config);
                 Assert.Contains("<virtualDirectory path=\"/sre/Logs\" physicalPath=\"" + Path.Combine(site.DataStore, "sre", "Logs") + "\"", config);
                 Assert.Contains("<location path=\"Default Web Site/sre/Logs\">", config);
-                Assert.DoesNotContain("/ops", config);
+                Assert.DoesNotContain("\"/ops\"", config);
+                Assert.DoesNotContain("/ops/", config);
+                Assert.Contains("<virtualDirectory path=\"/opsx/Docs\" physicalPath=\"" + Path.Combine(site.DataStore, "opsx", "Docs") + "\"", config);
             });
         }
 
@@ -201,8 +204,13 @@ namespace FTP2Web.Tests
             Assert.Null(site.Vdir("admin"));
             Assert.False(Directory.Exists(Path.Combine(site.Run, "homes", "admin")));
             Assert.NotNull(site.Vdir("ann", "Mine"));
-            b.PostBack(page, page.Target("gvFolders", "Mine", "lbDelete"), "");
+
+            page = b.PostBack(page, page.Target("gvFolders", "Mine", "lbSelect"), "");
+            page = b.Submit(page, "btnAddUpdateFolder", "ddlAvailableOwners", "TestUser1");
             Assert.Null(site.Vdir("ann", "Mine"));
+            Assert.NotNull(site.Vdir("TestUser1", "Mine"));
+            b.PostBack(page, page.Target("gvFolders", "Mine", "lbDelete"), "");
+            Assert.Null(site.Vdir("TestUser1", "Mine"));
         }
 
         [Fact]
@@ -237,11 +245,18 @@ namespace FTP2Web.Tests
         [Fact]
         public void OperationAccountThatCannotLogOnIsMarked()
         {
+            site.SetSetting("operationAccountPassword", HexEncoding.ToString(new Cryptor().EncryptString("ops-pwd")));
             With("operationAccountName", "ftpops", "", p => p.Html.Contains("Some errors are detected"), () =>
             {
                 Browser b;
-                Assert.Matches("txtOperationAccountName\"[^>]*background-color:#FFE8E8", Open(out b).Html);
+                Page page = Open(out b);
+                Assert.Matches("txtOperationAccountName\"[^>]*background-color:#FFE8E8", page.Html);
+                Assert.DoesNotContain("ops-pwd", page.Html);
+                site.SignIn("ann", "ann-pwd", out page);
+                Assert.Matches("id=\"pnError\"[^>]*style=\"padding: 3px\"", page.Html);
+                Assert.Contains("Unable to use the operation account", page.Html);
             });
+            site.SetSetting("operationAccountPassword", "");
         }
 
         [Fact]
@@ -339,6 +354,7 @@ namespace FTP2Web.Tests
             Browser boss = site.SignIn("Boss", "boss-pwd", out page);
             Assert.EndsWith("/AdminPanel.aspx", page.Url);
             page = boss.PostBack(page, page.Target("gvAdmins", "boss", "lbSelect"), "");
+            Assert.DoesNotMatch("name=\"txtNewAdmin(Name|Password)\"[^>]*(readonly|value=\"[^\"])", boss.PostBack(page, "lbNewAdmin", "").Html);
             boss.Submit(page, "btnAddUpdateAdmin", "txtNewAdminPassword", "new-pwd", "txtNewAdminPasswordConfirm", "new-pwd");
             Thread.Sleep(2500);
             site.SignIn("boss", "new-pwd", out page);
@@ -350,6 +366,38 @@ namespace FTP2Web.Tests
             Assert.Equal("", admin.Get("AdminPanel.aspx").Row("gvAdmins", "boss"));
             site.SignIn("boss", "new-pwd", out page);
             Assert.Contains("Wrong user name or password.", page.Html);
+        }
+
+        [Fact]
+        public void AdminIsAddedUnderTheClearPasswordFormat()
+        {
+            string config = Path.Combine(site.Root, "web.config");
+            string saved = File.ReadAllText(config);
+            File.WriteAllText(config, saved.Replace("\"SHA1\"", "\"Clear\"").Replace("FA885E4C64BD4942912BBA76143BD1999673A926", "clear-pwd"));
+            try
+            {
+                Thread.Sleep(2500);
+                Page page = Site.Until(() => SignIn("admin", "clear-pwd"), p => p.Url.EndsWith("/AdminPanel.aspx"));
+                Browser admin = site.SignIn("admin", "clear-pwd", out page);
+                admin.Submit(admin.PostBack(page, "lbNewAdmin", ""), "btnAddUpdateAdmin", "txtNewAdminName", "Clara",
+                    "txtNewAdminPassword", "clara-pwd", "txtNewAdminPasswordConfirm", "clara-pwd");
+                Assert.Contains("password=\"clara-pwd\"", File.ReadAllText(config));
+                Thread.Sleep(2500);
+                Assert.EndsWith("/AdminPanel.aspx", SignIn("clara", "clara-pwd").Url);
+            }
+            finally
+            {
+                File.WriteAllText(config, saved);
+                Thread.Sleep(2500);
+                Site.Until(() => SignIn("admin", "ftp2web"), p => p.Url.EndsWith("/AdminPanel.aspx"));
+            }
+        }
+
+        private Page SignIn(string name, string password)
+        {
+            Page page;
+            site.SignIn(name, password, out page);
+            return page;
         }
 
         [Fact]

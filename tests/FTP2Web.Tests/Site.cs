@@ -344,6 +344,22 @@ namespace FTP2Web.Tests
             return Submit(page, null, all.ToArray());
         }
 
+        /// <summary>
+        /// Runs __doPostBack(target, argument) as a partial postback of an update panel; the page is the answer's delta.
+        /// </summary>
+        public Page AsyncPostBack(Page page, string panel, string target, string argument)
+        {
+            client.DefaultRequestHeaders.Add("X-MicrosoftAjax", "Delta=true");
+            try
+            {
+                return PostBack(page, target, argument, "scriptManager", panel + "|" + target, "__ASYNCPOST", "true");
+            }
+            finally
+            {
+                client.DefaultRequestHeaders.Remove("X-MicrosoftAjax");
+            }
+        }
+
         private static Page Send(HttpRequestMessage request, HttpClient client)
         {
             using (HttpResponseMessage response = client.SendAsync(request).Result)

@@ -87,7 +87,7 @@ namespace FTP2Web.Tests
             browser.Get("Login.aspx");
             Assert.Equal("image/jpeg", browser.Get("FTP2Web.aspx").ContentType);
             browser.Get("Logout.aspx", false);
-            Assert.NotEqual("image/jpeg", browser.Get("FTP2Web.aspx").ContentType);
+            Assert.Equal("", Read(browser.Get("FTP2Web.aspx").Body));
         }
 
         /// <summary>

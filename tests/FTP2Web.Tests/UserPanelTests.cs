@@ -116,6 +116,13 @@ namespace FTP2Web.Tests
             File.WriteAllText(Path.Combine(folder, "new.txt"), "1");
             page = browser.Submit(page, "ibtnRefreshFileBrowser.x");
             Assert.Contains("new.txt", page.Html);
+
+            string select = Regex.Match(page.Row("gvFileList", "Café&Co"), @"Select\$\d+").Value;
+            Directory.Delete(Path.Combine(folder, "Café&Co"), true);
+            Page error = browser.AsyncPostBack(page, "upFolders", "gvFileList", select);
+            Assert.Contains("|error|500|", error.Html);
+            Assert.Contains("&amp;Co", error.Html);
+            Assert.DoesNotContain("&Co", error.Html.Replace("&amp;Co", ""));
             page = browser.PostBack(page, "lbClose", "");
             Assert.DoesNotContain("gvFileList", page.Html);
         }
