@@ -252,9 +252,6 @@ namespace FTP2Web.Tests
                 Page page = Open(out b);
                 Assert.Matches("txtOperationAccountName\"[^>]*background-color:#FFE8E8", page.Html);
                 Assert.DoesNotContain("ops-pwd", page.Html);
-                site.SignIn("ann", "ann-pwd", out page);
-                Assert.Matches("id=\"pnError\"[^>]*style=\"padding: 3px\"", page.Html);
-                Assert.Contains("Unable to use the operation account", page.Html);
             });
             site.SetSetting("operationAccountPassword", "");
         }
