@@ -374,8 +374,9 @@ namespace FTP2Web.Tests
             try
             {
                 Thread.Sleep(2500);
-                Page page = Site.Until(() => SignIn("admin", "clear-pwd"), p => p.Url.EndsWith("/AdminPanel.aspx"));
-                Browser admin = site.SignIn("admin", "clear-pwd", out page);
+                Browser admin = null;
+                Page page = Site.Until(() => { Page p; admin = site.SignIn("admin", "clear-pwd", out p); return p; },
+                    p => p.Url.EndsWith("/AdminPanel.aspx"));
                 admin.Submit(admin.PostBack(page, "lbNewAdmin", ""), "btnAddUpdateAdmin", "txtNewAdminName", "Clara",
                     "txtNewAdminPassword", "clara-pwd", "txtNewAdminPasswordConfirm", "clara-pwd");
                 Assert.Contains("password=\"clara-pwd\"", File.ReadAllText(config));
