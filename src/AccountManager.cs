@@ -1,21 +1,6 @@
-using System;
 using System.Collections.Generic;
-using System.Web;
-using System.Web.UI.WebControls;
-using System.Web.Hosting;
-using System.Web.Configuration;
-using System.Configuration.Internal;
-using System.Security.Cryptography;
-using System.DirectoryServices;
-using System.Management;
-using Microsoft.Web.Administration;
-using System.Security.Principal;
 using System.ComponentModel;
-using System.Web.Security;
 using System.Data;
-using System.Web.UI;
-using System.Data.SqlClient;
-using System.Web.Profile;
 
 namespace FTP2Web
 {

@@ -1,13 +1,3 @@
-using System.Web;
-using System.Web.UI.WebControls;
-using System.Web.Hosting;
-using System.Web.Configuration;
-using System.Configuration.Internal;
-using System.Security.Cryptography;
-using System.DirectoryServices;
-using System.Management;
-using Microsoft.Web.Administration;
-
 namespace FTP2Web
 {
     public class AdminAccount

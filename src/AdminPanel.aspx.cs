@@ -5,13 +5,9 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Web.Configuration;
-using System.Configuration;
 using System.IO;
-using System.Collections;
 using System.Collections.Generic;
-using System.Data;
 using System.DirectoryServices;
-using System.Security.Principal;
 using System.Drawing;
 
 namespace FTP2Web

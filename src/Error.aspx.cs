@@ -1,24 +1,10 @@
 using System;
-using System.Collections;
-using System.Linq;
 using System.Web;
 using System.Web.Security;
-using System.Web.UI;
-using System.Web.UI.HtmlControls;
-using System.Web.UI.WebControls;
-using System.Web.UI.WebControls.WebParts;
 using System.Text;
-using System.Security;
-using System.Collections.Generic;
-using System.Security.Principal;
-using System.Security.Cryptography.X509Certificates;
 using System.Web.Configuration;
 using System.Runtime.Serialization.Formatters.Soap;
 using System.IO;
-using System.Data.SqlClient;
-using System.Data.OleDb;
-using Microsoft.Web.Administration;
-using System.Diagnostics;
 
 namespace FTP2Web
 {

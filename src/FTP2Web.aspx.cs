@@ -1,21 +1,4 @@
 using System;
-using System.Web;
-using System.Web.UI.WebControls;
-using System.Web.Hosting;
-using System.Web.Configuration;
-using System.Configuration.Internal;
-using System.Security.Cryptography;
-using System.DirectoryServices;
-using System.Management;
-using Microsoft.Web.Administration;
-using System.Security.Principal;
-using System.Web.Security;
-using System.Web.UI;
-using System.Data.SqlClient;
-using System.Web.Profile;
-using System.Drawing;
-using System.Drawing.Text;
-using System.Drawing.Imaging;
 
 namespace FTP2Web
 {

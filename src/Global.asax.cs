@@ -1,22 +1,12 @@
 using System;
 using System.Web;
-using System.Web.UI.WebControls;
 using System.Web.Hosting;
 using System.Web.Configuration;
 using System.Configuration;
-using System.Configuration.Internal;
-using System.Security.Cryptography;
 using System.DirectoryServices;
-using System.Management;
-using Microsoft.Web.Administration;
 using System.Security.Principal;
 using System.Web.Security;
-using System.Data;
-using System.Web.UI;
-using System.Data.SqlClient;
-using System.Web.Profile;
 using System.Threading;
-using System.Web.SessionState;
 
 namespace FTP2Web
 {

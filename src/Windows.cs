@@ -1,6 +1,4 @@
 using System.Runtime.InteropServices;
-using System.Security.Principal;
-using System.Security.AccessControl;
 
 namespace FTP2Web
 {

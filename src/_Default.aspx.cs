@@ -10,7 +10,6 @@ using System.IO;
 using System.Runtime.Serialization.Formatters.Soap;
 using System.Drawing;
 using System.Web.Configuration;
-using System.Management;
 using Image = System.Web.UI.WebControls.Image;
 
 namespace FTP2Web
