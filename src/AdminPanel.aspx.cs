@@ -9,6 +9,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.DirectoryServices;
 using System.Drawing;
+using System.Runtime.Serialization.Formatters.Soap;
 
 namespace FTP2Web
 {
@@ -382,8 +383,7 @@ namespace FTP2Web
             {
                 using (FileStream fs = new FileStream(Path.Combine(Server.MapPath("~/"), "exceptions.xml"), FileMode.Append))
                 {
-                    System.Runtime.Serialization.Formatters.Soap.SoapFormatter soapFormatter =
-                        new System.Runtime.Serialization.Formatters.Soap.SoapFormatter();
+                    SoapFormatter soapFormatter = new SoapFormatter();
                     soapFormatter.Serialize(fs, baseException);
                 }
             }
@@ -913,7 +913,7 @@ namespace FTP2Web
 
         protected void gvUsers_RowCreated(object sender, GridViewRowEventArgs e)
         {
-            foreach (System.Web.UI.Control ctrl in e.Row.Cells[ciAdminDelete].Controls)
+            foreach (Control ctrl in e.Row.Cells[ciAdminDelete].Controls)
             {
                 IButtonControl ibtn = ctrl as IButtonControl;
                 if (ibtn != null)
@@ -928,19 +928,19 @@ namespace FTP2Web
 
         protected void gvUsers_RowDataBound(object sender, GridViewRowEventArgs e)
         {
-            bool show_passwords = (Session["ShowPasswords"] as Nullable<bool>) ?? false;
+            bool showPasswords = (Session["ShowPasswords"] as Nullable<bool>) ?? false;
      
             if (Global.AuthenticationMode == AuthenticationMode.Forms)
             {
                 if (e.Row.RowType == DataControlRowType.Header)
                 {
                     ImageButton ibtnShowPasswords = (ImageButton)e.Row.FindControl("ibtnShowPasswords");
-                    ibtnShowPasswords.ImageUrl = show_passwords ? "Images/hidepasswords.gif" : "Images/showpasswords.gif";
-                    ibtnShowPasswords.ToolTip = show_passwords ? "Hide passwords" : "Show passwords";
+                    ibtnShowPasswords.ImageUrl = showPasswords ? "Images/hidepasswords.gif" : "Images/showpasswords.gif";
+                    ibtnShowPasswords.ToolTip = showPasswords ? "Hide passwords" : "Show passwords";
                 }
             }
 
-            if (Global.AuthenticationMode == AuthenticationMode.Windows || !show_passwords)
+            if (Global.AuthenticationMode == AuthenticationMode.Windows || !showPasswords)
             {
                 if (e.Row.RowType == DataControlRowType.DataRow)
                     e.Row.Cells[ciUserPassword].Text = passwordStub;
@@ -963,7 +963,7 @@ namespace FTP2Web
 
         protected void gvGroups_RowCreated(object sender, GridViewRowEventArgs e)
         {
-            foreach (System.Web.UI.Control ctrl in e.Row.Cells[ciAdminDelete].Controls)
+            foreach (Control ctrl in e.Row.Cells[ciAdminDelete].Controls)
             {
                 IButtonControl ibtn = ctrl as IButtonControl;
                 if (ibtn != null)
@@ -1021,7 +1021,7 @@ namespace FTP2Web
 
         protected void gvAdmins_RowCreated(object sender, GridViewRowEventArgs e)
         {
-            foreach (System.Web.UI.Control ctrl in e.Row.Cells[ciAdminDelete].Controls)
+            foreach (Control ctrl in e.Row.Cells[ciAdminDelete].Controls)
             {
                 IButtonControl ibtn = ctrl as IButtonControl;
                 if (ibtn != null)
@@ -1110,11 +1110,11 @@ namespace FTP2Web
                 {
                     return;
                 }
-                string deletedOwnerShortName = folder.OwnerShortName;
-                if (String.Compare(deletedOwnerShortName, "TestUser1", true) == 0 ||
-                    String.Compare(deletedOwnerShortName, "TestUser2", true) == 0 ||
-                    String.Compare(deletedOwnerShortName, "JohnDow", true) == 0 ||
-                    String.Compare(deletedOwnerShortName, "Group1", true) == 0)
+                string ownerShortName = folder.OwnerShortName;
+                if (String.Compare(ownerShortName, "TestUser1", true) == 0 ||
+                    String.Compare(ownerShortName, "TestUser2", true) == 0 ||
+                    String.Compare(ownerShortName, "JohnDow", true) == 0 ||
+                    String.Compare(ownerShortName, "Group1", true) == 0)
                 {
                     ShowMessage("In the demo version you cannot delete this folder.");
                     e.Cancel = true;
@@ -1124,7 +1124,7 @@ namespace FTP2Web
 
         protected void gvFolders_RowCreated(object sender, GridViewRowEventArgs e)
         {
-            foreach (System.Web.UI.Control ctrl in e.Row.Cells[ciAdminDelete].Controls)
+            foreach (Control ctrl in e.Row.Cells[ciAdminDelete].Controls)
             {
                 IButtonControl ibtn = ctrl as IButtonControl;
                 if (ibtn != null)
@@ -1299,11 +1299,11 @@ namespace FTP2Web
             if (Global.DemoMode)
             {
                 // disable edit some folders in the demo version
-                string deletedOwnerShortName = folder.OwnerShortName;
-                if (String.Compare(deletedOwnerShortName, "TestUser1", true) == 0 ||
-                    String.Compare(deletedOwnerShortName, "TestUser2", true) == 0 ||
-                    String.Compare(deletedOwnerShortName, "JohnDow", true) == 0 ||
-                    String.Compare(deletedOwnerShortName, "Group1", true) == 0)
+                string ownerShortName = folder.OwnerShortName;
+                if (String.Compare(ownerShortName, "TestUser1", true) == 0 ||
+                    String.Compare(ownerShortName, "TestUser2", true) == 0 ||
+                    String.Compare(ownerShortName, "JohnDow", true) == 0 ||
+                    String.Compare(ownerShortName, "Group1", true) == 0)
                 {
                     ShowMessage("In the demo version you cannot change this folder.");
                     gvFolders.SelectedIndex = -1;
@@ -1340,16 +1340,16 @@ namespace FTP2Web
 
         protected void ibtnShowPasswords_Click(object sender, ImageClickEventArgs e)
         {
-            bool show_passwords = (Session["ShowPasswords"] as Nullable<bool>) ?? false;
-            Session["ShowPasswords"] = !show_passwords;
+            bool showPasswords = (Session["ShowPasswords"] as Nullable<bool>) ?? false;
+            Session["ShowPasswords"] = !showPasswords;
             gvUsers.DataBind();
             upUsers.Update();
         }
 
         protected void btnSaveSettings_Click(object sender, EventArgs e)
         {
-            System.Configuration.Configuration wfsConfig = WebConfigurationManager.OpenWebConfiguration("~/");
-            AuthenticationSection authSection = (AuthenticationSection)wfsConfig.GetSection("system.web/authentication");
+            System.Configuration.Configuration webConfig = WebConfigurationManager.OpenWebConfiguration("~/");
+            AuthenticationSection authSection = (AuthenticationSection)webConfig.GetSection("system.web/authentication");
             Cryptor cryptor = new Cryptor();
 
             // re-validate to fire CustomValidators 
@@ -1382,16 +1382,16 @@ namespace FTP2Web
                 ScriptManager.RegisterStartupScript(this, GetType(), "refreshPage",
                     "window.location.reload(true);", true);
             }
-            wfsConfig.AppSettings.Settings["directoryRoot"].Value = rbActiveDirectory.Checked ? txtDirectoryRoot.Text : String.Empty;
-            wfsConfig.AppSettings.Settings["dataStoreRoot"].Value = txtFilesystemRoot.Text;
-            wfsConfig.AppSettings.Settings["ftpStoreRoot"].Value = txtFtpRoot.Text;
-            wfsConfig.AppSettings.Settings["ftpHostName"].Value = txtFtpHost.Text;
+            webConfig.AppSettings.Settings["directoryRoot"].Value = rbActiveDirectory.Checked ? txtDirectoryRoot.Text : String.Empty;
+            webConfig.AppSettings.Settings["dataStoreRoot"].Value = txtFilesystemRoot.Text;
+            webConfig.AppSettings.Settings["ftpStoreRoot"].Value = txtFtpRoot.Text;
+            webConfig.AppSettings.Settings["ftpHostName"].Value = txtFtpHost.Text;
 
-            wfsConfig.AppSettings.Settings["operationAccountName"].Value = txtOperationAccountName.Text;
+            webConfig.AppSettings.Settings["operationAccountName"].Value = txtOperationAccountName.Text;
             if (!String.IsNullOrEmpty(OperationPasswordEntered) && !String.IsNullOrEmpty(txtOperationAccountName.Text))
             {
-                wfsConfig.AppSettings.Settings["operationAccountPassword"].Value = HexEncoding.ToString(
-                    (cryptor.EncryptString(OperationPasswordEntered)));
+                webConfig.AppSettings.Settings["operationAccountPassword"].Value = HexEncoding.ToString(
+                    cryptor.EncryptString(OperationPasswordEntered));
 
                 // the password fields stay empty: the password is not sent back to the browser
                 txtOperationAccountPassword.Attributes.Add("value", String.Empty);
@@ -1399,18 +1399,18 @@ namespace FTP2Web
             }
             else
             {
-                wfsConfig.AppSettings.Settings["operationAccountPassword"].Value = String.Empty;
+                webConfig.AppSettings.Settings["operationAccountPassword"].Value = String.Empty;
                 
                 txtOperationAccountPassword.Attributes.Add("value", String.Empty);
                 txtOperationAccountPasswordConfirm.Attributes.Add("value", String.Empty);
             }
 
-            wfsConfig.AppSettings.Settings["allowRegistration"].Value = cbAllowRegistration.Checked.ToString();
-            wfsConfig.AppSettings.Settings["enableFolderBrowser"].Value = cbEnableFolderBrowser.Checked.ToString();
-            wfsConfig.AppSettings.Settings["allowCreateFolders"].Value = cbAllowCreateFolders.Checked.ToString();
-            wfsConfig.AppSettings.Settings["deleteFtpDirectories"].Value = cbDeleteFtpDirectories.Checked.ToString();
-            wfsConfig.AppSettings.Settings["deleteFilesystemDirectories"].Value = cbDeleteFilesystemDirectories.Checked.ToString();
-            Global.SaveConfiguration(wfsConfig);
+            webConfig.AppSettings.Settings["allowRegistration"].Value = cbAllowRegistration.Checked.ToString();
+            webConfig.AppSettings.Settings["enableFolderBrowser"].Value = cbEnableFolderBrowser.Checked.ToString();
+            webConfig.AppSettings.Settings["allowCreateFolders"].Value = cbAllowCreateFolders.Checked.ToString();
+            webConfig.AppSettings.Settings["deleteFtpDirectories"].Value = cbDeleteFtpDirectories.Checked.ToString();
+            webConfig.AppSettings.Settings["deleteFilesystemDirectories"].Value = cbDeleteFilesystemDirectories.Checked.ToString();
+            Global.SaveConfiguration(webConfig);
 
             // reset white background
             txtDirectoryRoot.BackColor = txtFtpRoot.BackColor = txtFilesystemRoot.BackColor = txtOperationAccountName.BackColor =
@@ -1446,8 +1446,8 @@ namespace FTP2Web
                 ScriptManager.RegisterStartupScript(this, GetType(), "demoLimitations", "var demoMode = true;", true);
             }
 
-            bool show_passwords = (Session["ShowPasswords"] as Nullable<bool>) ?? false;
-            if (Global.AuthenticationMode == AuthenticationMode.Forms && show_passwords) // plain-text pasword display
+            bool showPasswords = (Session["ShowPasswords"] as Nullable<bool>) ?? false;
+            if (Global.AuthenticationMode == AuthenticationMode.Forms && showPasswords) // plain-text pasword display
             {
                 txtNewUserPasswordConfirm.Visible = rfvNewUserPasswordConfirm.Visible = lblUserPasswordConfirm.Visible = cvUserPasswordsMatch.Visible = false;
                 txtNewUserPassword.TextMode = txtNewUserPasswordConfirm.TextMode = TextBoxMode.SingleLine;
