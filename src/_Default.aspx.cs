@@ -33,7 +33,7 @@ namespace FTP2Web
 
         private Impersonator impersonator;
 
-        private string selectedGroup;
+        private string selectedOwner;
 
         protected HtmlForm formMain;
         protected ScriptManager scriptManager;
@@ -133,7 +133,7 @@ namespace FTP2Web
             imgNewFolder.Visible = lbNewFolder.Visible = Global.AllowCreateFolders;
 
             //Preserve selected in add container dropdown item value.
-            selectedGroup = ddlAvailableOwners.SelectedValue;
+            selectedOwner = ddlAvailableOwners.SelectedValue;
 
             ddlAvailableOwners.Items.Clear();
             ddlAvailableOwners.Items.Add(CurrentUserName);
@@ -152,7 +152,7 @@ namespace FTP2Web
                     ddlAvailableOwners.Items.Add(group);
                 }
             }
-            ddlAvailableOwners.SelectedIndex = ddlAvailableOwners.Items.IndexOf(ddlAvailableOwners.Items.FindByValue(selectedGroup));
+            ddlAvailableOwners.SelectedIndex = ddlAvailableOwners.Items.IndexOf(ddlAvailableOwners.Items.FindByValue(selectedOwner));
             
             if (!IsPostBack)
             {
@@ -297,19 +297,17 @@ namespace FTP2Web
             if (!Page.IsValid) 
                 return;
 
-            string id;
-
-            id = cbConcealFtpName.Checked ? Guid.NewGuid().ToString() : null;
+            string ftpName = cbConcealFtpName.Checked ? Guid.NewGuid().ToString() : null;
 
             switch (btnAddUpdateFolder.CommandName)
             {
                 case "Add":
                     Global.FolderManager.AddFolder(new FtpFolder(0, txtNewFolderName.Text, txtNewFolderDescription.Text,
-                      selectedGroup, id, string.Empty, Global.CurrentUserName, cbAllowRead.Checked, cbAllowWrite.Checked));
+                      selectedOwner, ftpName, string.Empty, Global.CurrentUserName, cbAllowRead.Checked, cbAllowWrite.Checked));
                     break;
                 case "Update":
                     Global.FolderManager.UpdateFolder(new FtpFolder((int)gvFolders.SelectedDataKey.Value, txtNewFolderName.Text,
-                        txtNewFolderDescription.Text, selectedGroup, id, string.Empty, null, cbAllowRead.Checked, cbAllowWrite.Checked));
+                        txtNewFolderDescription.Text, selectedOwner, ftpName, string.Empty, null, cbAllowRead.Checked, cbAllowWrite.Checked));
                     break;
             }
 
@@ -336,7 +334,7 @@ namespace FTP2Web
             {
                 if (gvFolders.SelectedRow != null)
                 {
-                    string oldValue = gvFolders.SelectedRow.Cells[2].Text;
+                    string oldValue = gvFolders.SelectedRow.Cells[ciFolderName].Text;
                     if (string.Compare(args.Value, oldValue, true) == 0)
                         args.IsValid = true;
                     else
@@ -348,7 +346,7 @@ namespace FTP2Web
 
         protected void gvFolders_RowCreated(object sender, GridViewRowEventArgs e)
         {
-            foreach (Control c in e.Row.Cells[0].Controls)
+            foreach (Control c in e.Row.Cells[ciFolderDelete].Controls)
             {
                 IButtonControl button = c as IButtonControl;
                 if (button != null && button.CommandName == "Delete")
@@ -398,8 +396,8 @@ namespace FTP2Web
             else if (e.CommandName == "BrowseFolder")
             {
                 pnFileBrowser.Visible = true;
-                int i = int.Parse(e.CommandArgument.ToString());
-                FtpFolder folder = Global.FolderManager.GetFolder(i);
+                int folderId = int.Parse(e.CommandArgument.ToString());
+                FtpFolder folder = Global.FolderManager.GetFolder(folderId);
 
                 string folderPath;
 
@@ -463,18 +461,14 @@ namespace FTP2Web
                         }
 
                         e.Row.Cells[ciFileBrowserName].Text = parentDirStub;
-                        Image img1 = (Image)e.Row.FindControl("imgIcon");
-                        img1.ImageUrl = "~/Images/up.gif";
+                        Image upIcon = (Image)e.Row.FindControl("imgIcon");
+                        upIcon.ImageUrl = "~/Images/up.gif";
     
                         ((CheckBox)e.Row.FindControl("cbSelect")).Attributes.Add("onclick", 
                             "selectCheckBoxes('" + gvFileList.ClientID + "' , '" + ((CheckBox)e.Row.FindControl("cbSelect")).ClientID + "')");
                     }
                     else
                     {
-
-                        //Get full path...
-                        string fullPath = item.FullName;
-
                         switch (item.GetLockStatus())
                         {
                             case LockStatus.NotLocked:
@@ -482,29 +476,29 @@ namespace FTP2Web
                                 break;
                             case LockStatus.Locked:
                                 e.Row.ForeColor = Color.Red;
-                                Image img1 = (Image)e.Row.FindControl("imgLock");
-                                img1.ImageUrl = "~/Images/lock.gif";
-                                img1.Visible = true;
+                                Image lockIcon = (Image)e.Row.FindControl("imgLock");
+                                lockIcon.ImageUrl = "~/Images/lock.gif";
+                                lockIcon.Visible = true;
                                 break;
                             case LockStatus.LockedInherited:
                                 e.Row.ForeColor = Color.Red;
-                                Image img2 = (Image)e.Row.FindControl("imgLock");
-                                img2.ImageUrl = "~/Images/lockdisabled.gif";
-                                img2.Visible = true;
+                                Image inheritedLockIcon = (Image)e.Row.FindControl("imgLock");
+                                inheritedLockIcon.ImageUrl = "~/Images/lockdisabled.gif";
+                                inheritedLockIcon.Visible = true;
                                 ((CheckBox)e.Row.FindControl("cbSelect")).Enabled = false;
                                 break;
                             case LockStatus.LockedOther:
                                 e.Row.ForeColor = Color.Gray;
-                                Image img3 = (Image)e.Row.FindControl("imgLock");
-                                img3.ImageUrl = "~/Images/lockdisabled.gif";
-                                img3.Visible = true;
+                                Image otherLockIcon = (Image)e.Row.FindControl("imgLock");
+                                otherLockIcon.ImageUrl = "~/Images/lockdisabled.gif";
+                                otherLockIcon.Visible = true;
                                 ((CheckBox)e.Row.FindControl("cbSelect")).Enabled = false;
                                 break;
                         }
 
-                        Image img4 = (Image)e.Row.FindControl("imgIcon");
-                        img4.ImageUrl = item.Type == FileSystemType.Directory ? "~/Images/folder.gif" : "~/Images/noicon.gif";
-                        ((HiddenField)e.Row.FindControl("hfFullPath")).Value = fullPath;
+                        Image icon = (Image)e.Row.FindControl("imgIcon");
+                        icon.ImageUrl = item.Type == FileSystemType.Directory ? "~/Images/folder.gif" : "~/Images/noicon.gif";
+                        ((HiddenField)e.Row.FindControl("hfFullPath")).Value = item.FullName;
                     }
 
                     if (item.Type != FileSystemType.ParentDirectory)
@@ -649,15 +643,14 @@ namespace FTP2Web
 
         private void BindFileList(string filePath)
         {
-            List<FileSystemItem> itemsList = FileSystemManager.GetItems(filePath);
-            gvFileList.DataSource = itemsList;
+            gvFileList.DataSource = FileSystemManager.GetItems(filePath);
             gvFileList.DataBind();
         }
 
         private void RefreshTree(string folderDirectory)
         {
             tvFileList.Nodes.Clear();
-            TreeNode node = new System.Web.UI.WebControls.TreeNode(Path.GetFileName(folderDirectory), folderDirectory);
+            TreeNode node = new TreeNode(Path.GetFileName(folderDirectory), folderDirectory);
             node.PopulateOnDemand = true;
             tvFileList.Nodes.Add(node);
             node.Select();
