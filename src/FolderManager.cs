@@ -75,7 +75,7 @@ namespace FTP2Web
         [DataObjectMethod(DataObjectMethodType.Select, true)]
         public List<FtpFolder> GetFolders(string ownerName, string ownerGroups)
         {
-            List<FtpFolder> FolderDetails = new List<FtpFolder>();
+            List<FtpFolder> folders = new List<FtpFolder>();
             bool allowRead;
             bool allowWrite;
 
@@ -85,7 +85,7 @@ namespace FTP2Web
                 {
                     allowRead = dr["allowRead"] != DBNull.Value ? (bool)dr["allowRead"] : true;
                     allowWrite = dr["allowWrite"] != DBNull.Value ? (bool)dr["allowWrite"] : true;
-                    FolderDetails.Add(new FtpFolder(int.Parse(dr["id"].ToString()), dr["name"].ToString(), dr["description"].ToString(), dr["ownerName"].ToString(), dr["ftpName"].ToString(), dr["location"].ToString(), dr["creatorName"].ToString(), allowRead, allowWrite));
+                    folders.Add(new FtpFolder(int.Parse(dr["id"].ToString()), dr["name"].ToString(), dr["description"].ToString(), dr["ownerName"].ToString(), dr["ftpName"].ToString(), dr["location"].ToString(), dr["creatorName"].ToString(), allowRead, allowWrite));
                 }
             }
             else if (ownerName != String.Empty)
@@ -96,7 +96,7 @@ namespace FTP2Web
                     {
                         allowRead = dr["allowRead"] != DBNull.Value ? (bool)dr["allowRead"] : true;
                         allowWrite = dr["allowWrite"] != DBNull.Value ? (bool)dr["allowWrite"] : true;
-                        FolderDetails.Add(new FtpFolder(int.Parse(dr["id"].ToString()), dr["name"].ToString(), dr["description"].ToString(), dr["ownerName"].ToString(), dr["ftpName"].ToString(), dr["location"].ToString(), dr["creatorName"].ToString(), allowRead, allowWrite));
+                        folders.Add(new FtpFolder(int.Parse(dr["id"].ToString()), dr["name"].ToString(), dr["description"].ToString(), dr["ownerName"].ToString(), dr["ftpName"].ToString(), dr["location"].ToString(), dr["creatorName"].ToString(), allowRead, allowWrite));
                     }
                 }
 
@@ -111,13 +111,13 @@ namespace FTP2Web
                         {
                             allowRead = dr["allowRead"] != DBNull.Value ? (bool)dr["allowRead"] : true;
                             allowWrite = dr["allowWrite"] != DBNull.Value ? (bool)dr["allowWrite"] : true;
-                            FolderDetails.Add(new FtpFolder(int.Parse(dr["id"].ToString()), dr["name"].ToString(), dr["description"].ToString(), dr["ownerName"].ToString(), dr["ftpName"].ToString(), dr["location"].ToString(), dr["creatorName"].ToString(), allowRead, allowWrite));
+                            folders.Add(new FtpFolder(int.Parse(dr["id"].ToString()), dr["name"].ToString(), dr["description"].ToString(), dr["ownerName"].ToString(), dr["ftpName"].ToString(), dr["location"].ToString(), dr["creatorName"].ToString(), allowRead, allowWrite));
                         }
                     }
                 }
 
             }
-            return FolderDetails;
+            return folders;
         }
 
         /// <summary>
@@ -231,8 +231,8 @@ namespace FTP2Web
 
             string physicalPath;
             string vpath;
-            string oldFolderPvr;
-            string newFolderPvr;
+            string oldOwnerVirtualPath;
+            string newOwnerVirtualPath;
 
             if (Global.IsFtp7)
             {
@@ -244,8 +244,8 @@ namespace FTP2Web
                     // Locate the default application
                     Application application = site.Applications[0];
 
-                    oldFolderPvr = String.Format("/{0}", oldOwnerName);
-                    newFolderPvr = String.Format("/{0}", newOwnerName);
+                    oldOwnerVirtualPath = String.Format("/{0}", oldOwnerName);
+                    newOwnerVirtualPath = String.Format("/{0}", newOwnerName);
 
                     Configuration config = sm.GetApplicationHostConfiguration();
 
@@ -254,12 +254,12 @@ namespace FTP2Web
                     {
                         vpath = vd.Path;
 
-                        if (vpath == oldFolderPvr || vpath.StartsWith(oldFolderPvr + "/"))
+                        if (vpath == oldOwnerVirtualPath || vpath.StartsWith(oldOwnerVirtualPath + "/"))
                         {
-                            vd.Path = newFolderPvr + vpath.Substring(oldFolderPvr.Length);
+                            vd.Path = newOwnerVirtualPath + vpath.Substring(oldOwnerVirtualPath.Length);
                             vd.PhysicalPath = MoveOwnerPath(vd.PhysicalPath, oldOwnerName, newOwnerName);
 
-                            //driectory is actually a location in applicationHost.config.
+                            //directory is actually a location in applicationHost.config.
                             config.RenameLocationPath(String.Format("{0}{1}", Global.FtpSiteName, vpath), String.Format("{0}{1}", Global.FtpSiteName, vd.Path));
                         }
                     }
@@ -274,8 +274,8 @@ namespace FTP2Web
                     return;
                 }
 
-                using (DirectoryEntry ftDir = new DirectoryEntry(entPath))
-                using (DirectoryEntry childEntry = GetChildEntry(ftDir, oldOwnerName))
+                using (DirectoryEntry ftpRoot = new DirectoryEntry(entPath))
+                using (DirectoryEntry childEntry = GetChildEntry(ftpRoot, oldOwnerName))
                 {
                     if (childEntry != null)
                     {
