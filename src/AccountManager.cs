@@ -113,8 +113,7 @@ namespace FTP2Web
 
             if (groupDetails.Users != null)
             {
-                string[] userSplit = groupDetails.Users.Split(',');
-                users = new List<string>(userSplit);
+                users = new List<string>(groupDetails.Users.Split(','));
             }
             else
             {
@@ -193,8 +192,7 @@ namespace FTP2Web
 
                 if (groupDetails.Users != null)
                 {
-                    string[] userSplit = groupDetails.Users.Split(',');
-                    users = new List<string>(userSplit);
+                    users = new List<string>(groupDetails.Users.Split(','));
                 }
                 else
                 {
@@ -306,8 +304,7 @@ namespace FTP2Web
 
             if (userDetails.Groups != null)
             {
-                string[] groupSplit = userDetails.Groups.Split(',');
-                groups = new List<string>(groupSplit);
+                groups = new List<string>(userDetails.Groups.Split(','));
             }
             else
             {
@@ -389,8 +386,7 @@ namespace FTP2Web
 
                 if (userDetails.Groups != null)
                 {
-                    string[] groupSplit = userDetails.Groups.Split(',');
-                    groups = new List<string>(groupSplit);
+                    groups = new List<string>(userDetails.Groups.Split(','));
                 }
                 else
                 {

@@ -1272,8 +1272,7 @@ namespace FTP2Web
             revNewUserPassword.Enabled = false;
              
             // reset group membership selection
-            string groupMembership = userAccount.Groups;
-            string[] groups = groupMembership.Split(',');
+            string[] groups = userAccount.Groups.Split(',');
 
             foreach (ListItem group in cblAvailableGroups.Items)
             {
