@@ -9,12 +9,12 @@ namespace FTP2Web
         protected void Page_Load(object sender, EventArgs e)
         {
 
-            using (CaptchaImage objCaptcha = new CaptchaImage(Convert.ToString(Session["CaptchaImageText"]), 200, 50, "Century Schoolbook"))
+            using (CaptchaImage captcha = new CaptchaImage(Convert.ToString(Session["CaptchaImageText"]), 200, 50, "Century Schoolbook"))
             {
                 // Clear the response stream and write the bytes of the image
                 Response.Clear();
                 Response.ContentType = "image/jpeg";
-                objCaptcha.Image.Save(Response.OutputStream, System.Drawing.Imaging.ImageFormat.Jpeg);
+                captcha.Image.Save(Response.OutputStream, System.Drawing.Imaging.ImageFormat.Jpeg);
             }
         }
     }
