@@ -1391,18 +1391,14 @@ namespace FTP2Web
             {
                 webConfig.AppSettings.Settings["operationAccountPassword"].Value = HexEncoding.ToString(
                     cryptor.EncryptString(OperationPasswordEntered));
-
-                // the password fields stay empty: the password is not sent back to the browser
-                txtOperationAccountPassword.Attributes.Add("value", String.Empty);
-                txtOperationAccountPasswordConfirm.Attributes.Add("value", String.Empty);
             }
             else
             {
                 webConfig.AppSettings.Settings["operationAccountPassword"].Value = String.Empty;
-                
-                txtOperationAccountPassword.Attributes.Add("value", String.Empty);
-                txtOperationAccountPasswordConfirm.Attributes.Add("value", String.Empty);
             }
+            // the password fields stay empty: the password is not sent back to the browser
+            txtOperationAccountPassword.Attributes.Add("value", String.Empty);
+            txtOperationAccountPasswordConfirm.Attributes.Add("value", String.Empty);
 
             webConfig.AppSettings.Settings["allowRegistration"].Value = cbAllowRegistration.Checked.ToString();
             webConfig.AppSettings.Settings["enableFolderBrowser"].Value = cbEnableFolderBrowser.Checked.ToString();
