@@ -71,8 +71,7 @@ namespace FTP2Web
         /// <param name="adminDetails">The properties of the new admin account</param>
         public void AddAdmin(AdminAccount adminDetails)
         {
-            string password = authSection.Forms.Credentials.PasswordFormat == FormsAuthPasswordFormat.Clear ? adminDetails.Password :
-                FormsAuthentication.HashPasswordForStoringInConfigFile(adminDetails.Password, authSection.Forms.Credentials.PasswordFormat.ToString());
+            string password = ToStoredPassword(adminDetails.Password);
 
             authSection.Forms.Credentials.Users.Add(new FormsAuthenticationUser(adminDetails.Name, password));
             
@@ -85,12 +84,22 @@ namespace FTP2Web
         /// <param name="adminDetails">The properties of the existing admin account</param>
         public void UpdateAdmin(AdminAccount adminDetails)
         {
-            string password = authSection.Forms.Credentials.PasswordFormat == FormsAuthPasswordFormat.Clear ? adminDetails.Password :
-                FormsAuthentication.HashPasswordForStoringInConfigFile(adminDetails.Password, authSection.Forms.Credentials.PasswordFormat.ToString());
+            string password = ToStoredPassword(adminDetails.Password);
 
             authSection.Forms.Credentials.Users[adminDetails.Name].Password = password;
                         
             Global.SaveConfiguration(configuration);
+        }
+
+        /// <summary>
+        /// Gets a password as web.config stores it: as is for the Clear format, else hashed in that format
+        /// </summary>
+        /// <param name="password">The password as entered</param>
+        /// <returns>Returns the password to store in the credentials</returns>
+        private string ToStoredPassword(string password)
+        {
+            return authSection.Forms.Credentials.PasswordFormat == FormsAuthPasswordFormat.Clear ? password :
+                FormsAuthentication.HashPasswordForStoringInConfigFile(password, authSection.Forms.Credentials.PasswordFormat.ToString());
         }
 
         #region Data Members
