@@ -88,15 +88,14 @@ namespace FTP2Web
         [DataObjectMethod(DataObjectMethodType.Insert, true)]
         public void AddGroup(GroupAccount groupDetails)
         {
-            DirectoryEntry entry;
             using (DirectoryEntry root = Root)
+            using (DirectoryEntry entry = root.Children.Add(groupDetails.Name, "group"))
             {
-                entry = root.Children.Add(groupDetails.Name, "group");
-            }
-            entry.Properties["Description"].Value = groupDetails.Description ?? String.Empty;
-            entry.CommitChanges();
+                entry.Properties["Description"].Value = groupDetails.Description ?? String.Empty;
+                entry.CommitChanges();
 
-            SetLinks(entry, groupDetails.Users, "User");
+                SetLinks(entry, groupDetails.Users, "User");
+            }
             groupDetails.CreateFilesystemDirectory();
         }
 
@@ -115,12 +114,14 @@ namespace FTP2Web
         [DataObjectMethod(DataObjectMethodType.Update, true)]
         public void UpdateGroup(GroupAccount groupDetails)
         {
-            DirectoryEntry entry = new DirectoryEntry(groupDetails.Path);
-            Rename(entry, groupDetails.Name);
-            entry.Properties["Description"].Value = groupDetails.Description ?? String.Empty;
-            entry.CommitChanges();
+            using (DirectoryEntry entry = new DirectoryEntry(groupDetails.Path))
+            {
+                Rename(entry, groupDetails.Name);
+                entry.Properties["Description"].Value = groupDetails.Description ?? String.Empty;
+                entry.CommitChanges();
 
-            SetLinks(entry, groupDetails.Users, "User");
+                SetLinks(entry, groupDetails.Users, "User");
+            }
         }
 
         #endregion
@@ -163,21 +164,19 @@ namespace FTP2Web
         [DataObjectMethod(DataObjectMethodType.Insert, true)]
         public void AddUser(UserAccount userDetails)
         {
-            DirectoryEntry entry;
             using (DirectoryEntry root = Root)
+            using (DirectoryEntry entry = root.Children.Add(userDetails.Name, "user"))
             {
-                entry = root.Children.Add(userDetails.Name, "user");
+                if (!String.IsNullOrEmpty(userDetails.Password))
+                {
+                    entry.Invoke("SetPassword", userDetails.Password);
+                }
+
+                entry.Properties["UserFlags"].Value = (int)(AdsUserFlag.NormalAccount | AdsUserFlag.DontExpirePassword | AdsUserFlag.PasswordCantChange);
+                entry.CommitChanges();
+
+                SetLinks(entry, userDetails.Groups, "Group");
             }
-
-            if (!String.IsNullOrEmpty(userDetails.Password))
-            {
-                entry.Invoke("SetPassword", userDetails.Password);
-            }
-
-            entry.Properties["UserFlags"].Value = (int)(AdsUserFlag.NormalAccount | AdsUserFlag.DontExpirePassword | AdsUserFlag.PasswordCantChange);
-            entry.CommitChanges();
-
-            SetLinks(entry, userDetails.Groups, "Group");
             userDetails.CreateFilesystemDirectory();
         }
 
@@ -196,16 +195,18 @@ namespace FTP2Web
         [DataObjectMethod(DataObjectMethodType.Update, true)]
         public void UpdateUser(UserAccount userDetails)
         {
-            DirectoryEntry entry = new DirectoryEntry(userDetails.Path);
-            Rename(entry, userDetails.Name);
-
-            if (!String.IsNullOrEmpty(userDetails.Password))
+            using (DirectoryEntry entry = new DirectoryEntry(userDetails.Path))
             {
-                entry.Invoke("SetPassword", userDetails.Password);
-                entry.CommitChanges();
-            }
+                Rename(entry, userDetails.Name);
 
-            SetLinks(entry, userDetails.Groups, "Group");
+                if (!String.IsNullOrEmpty(userDetails.Password))
+                {
+                    entry.Invoke("SetPassword", userDetails.Password);
+                    entry.CommitChanges();
+                }
+
+                SetLinks(entry, userDetails.Groups, "Group");
+            }
         }
 
         #endregion
@@ -242,16 +243,21 @@ namespace FTP2Web
         /// </summary>
         private DirectoryEntry FindEntry(string name, string schemaClassName)
         {
+            DirectoryEntry found = null;
+
             foreach (DirectoryEntry entry in GetEntries(schemaClassName))
             {
-                if (String.Compare(entry.Name, name, true) == 0)
+                if (found == null && String.Compare(entry.Name, name, true) == 0)
                 {
-                    return entry;
+                    found = entry;
                 }
-                entry.Dispose();
+                else
+                {
+                    entry.Dispose();
+                }
             }
 
-            return null;
+            return found;
         }
 
         /// <summary>
@@ -259,10 +265,10 @@ namespace FTP2Web
         /// </summary>
         private void DeleteAccount(Account account)
         {
-            DirectoryEntry entry = new DirectoryEntry(account.Path);
-            account.Name = entry.Name;
+            using (DirectoryEntry entry = new DirectoryEntry(account.Path))
             using (DirectoryEntry root = Root)
             {
+                account.Name = entry.Name;
                 root.Children.Remove(entry);
             }
 
