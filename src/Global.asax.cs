@@ -167,15 +167,7 @@ namespace FTP2Web
             }
             set
             {
-                if (configuration.AppSettings.Settings["ftpHostName"] == null)
-                {
-                    configuration.AppSettings.Settings.Add("ftpHostName", value);
-                }
-                else
-                {
-                    configuration.AppSettings.Settings["ftpHostName"].Value = value;
-                }
-                configuration.Save();
+                SetAppSetting("ftpHostName", value);
             }
         }
 
@@ -383,15 +375,7 @@ namespace FTP2Web
             }
             set
             {
-                if (configuration.AppSettings.Settings["demoStoreRoot"] == null)
-                {
-                    configuration.AppSettings.Settings.Add("demoStoreRoot", value);
-                }
-                else
-                {
-                    configuration.AppSettings.Settings["demoStoreRoot"].Value = value;
-                }
-                configuration.Save();
+                SetAppSetting("demoStoreRoot", value);
             }
         }
 
@@ -509,15 +493,7 @@ namespace FTP2Web
             }
             set
             {
-                if (configuration.AppSettings.Settings["demoMode"] == null)
-                {
-                    configuration.AppSettings.Settings.Add("demoMode", value.ToString());
-                }
-                else
-                {
-                    configuration.AppSettings.Settings["demoMode"].Value = value.ToString();
-                }
-                configuration.Save();
+                SetAppSetting("demoMode", value.ToString());
             }
         }
 
@@ -556,6 +532,24 @@ namespace FTP2Web
         {
             config.Save(ConfigurationSaveMode.Full);
             ThreadPool.QueueUserWorkItem(delegate { Thread.Sleep(1000); HttpRuntime.UnloadAppDomain(); });
+        }
+
+        /// <summary>
+        /// Sets an application setting in the web.config file, adding it when absent, and saves the file
+        /// </summary>
+        /// <param name="key">The key of the setting</param>
+        /// <param name="value">The new value</param>
+        private static void SetAppSetting(string key, string value)
+        {
+            if (configuration.AppSettings.Settings[key] == null)
+            {
+                configuration.AppSettings.Settings.Add(key, value);
+            }
+            else
+            {
+                configuration.AppSettings.Settings[key].Value = value;
+            }
+            configuration.Save();
         }
 
         /// <summary>
